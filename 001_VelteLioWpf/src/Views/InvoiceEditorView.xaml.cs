@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using VelteLio.Application.Invoices;
+using VelteLio.Domain;
+using VelteLio.Pdf;
+using VelteLio.Wpf.Services;
+
+namespace VelteLio.Wpf.Views;
+
+/// <summary>
+/// Draft proposed by the assistant; the editor reviews it before creating the invoice.
+/// </summary>
+internal sealed record InvoiceAiDraftResult(
+    int CustomerId,
+    DateOnly DueDate,
+    string? Notes,
+    IReadOnlyList<InvoiceLine> Lines);

@@ -1,0 +1,1 @@
+namespace VelteLio.Application.Services.Assistant;

@@ -1,0 +1,3 @@
+using VelteLio.Domain.Models;
+
+namespace VelteLio.Application.Services;

@@ -1,0 +1,4 @@
+using Microsoft.Data.Sqlite;
+using VelteLio.Domain;
+
+namespace VelteLio.Infrastructure.Repositories;
