@@ -11,7 +11,7 @@ public sealed class FinancialYearClosing
     /// Provisional is the default, and ClosedAt stays null until the year is closed.
     /// </summary>
     public int Year { get; set; }
-    public FinancialYearStatus Status { get; set; } = FinancialYearStatus.Provisional;
+    public FinancialYearStatus Status { get; set; } = FinancialYearStatus.Open;
     public DateTime? ClosedAt { get; set; }
     public string? Notes { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.Now;

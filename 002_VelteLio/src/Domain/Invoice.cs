@@ -13,16 +13,16 @@ public sealed class Invoice
     public InvoiceStatus Status { get; set; } = InvoiceStatus.Draft;
 
     /// <summary>Sprachsnapshot: spätere Änderungen am Kunden ändern hier nichts.</summary>
-    public CustomerLanguage Language { get; set; } = CustomerLanguage.German;
+    public CustomerLanguage Language { get; set; } = CustomerLanguage.DE;
 
     /// <summary>Art der Zahlungsreferenz: 0 QR, 1 SCOR, 2 ohne.</summary>
-    public InvoicePaymentReferenceType PaymentReferenceType { get; set; } = InvoicePaymentReferenceType.Qr;
+    public InvoicePaymentReferenceType PaymentReferenceType { get; set; } = InvoicePaymentReferenceType.QrReference;
 
     /// <summary>Gesetzter IBAN-Snapshot; leer heisst: aktuelles Hauptkonto verwenden.</summary>
     public string? PaymentAccountIbanSnapshot { get; set; }
 
     /// <summary>Regular oder Storno — siehe InvoiceType.</summary>
-    public InvoiceType InvoiceType { get; set; } = InvoiceType.Regular;
+    public InvoiceType InvoiceType { get; set; } = InvoiceType.Standard;
 
     /// <summary>Bei einer Teilrechnung: Nummer der Tranche. Sonst null.</summary>
     public int? InstallmentNo { get; set; }

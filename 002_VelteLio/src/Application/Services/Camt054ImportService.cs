@@ -881,7 +881,7 @@ SELECT last_insert_rowid();";
         cmd.Parameters.AddValue("$reference", reference);
         cmd.Parameters.AddValue("$notes", notes);
         cmd.Parameters.AddValue("$source", SourceName);
-        cmd.Parameters.AddValue("$payment_method", (int)PaymentMethod.BankTransfer);
+        cmd.Parameters.AddValue("$payment_method", (int)FinancialPaymentMethod.Bank);
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
 

@@ -1,5 +1,4 @@
     using System.Security.Cryptography;
-    using VelteLio.Domain.Models;
 
 namespace VelteLio.Application.Services;
 

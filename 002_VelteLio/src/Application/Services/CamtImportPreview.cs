@@ -63,7 +63,7 @@ public sealed class CamtImportEntryPreview
     /// with a match but a zero amount is not booked.
     /// </summary>
     public bool WillBook => MatchedInvoiceId.HasValue && BookedAmount > 0 &&
-        (Status == BankImportEntryStatus.Matched ||
-         Status == BankImportEntryStatus.PartiallyMatched ||
-         Status == BankImportEntryStatus.OverpaidMatched);
+        (Status == BankImportEntryStatus.Booked ||
+         Status == BankImportEntryStatus.PartiallyBooked ||
+         Status == BankImportEntryStatus.Overpayment);
 }

@@ -1,6 +1,4 @@
 using Microsoft.Data.Sqlite;
-using VelteLio.Domain.Models;
-using VelteLio.Domain.Services;
 using VelteLio.Infrastructure.Database;
 
 namespace VelteLio.Application.Services;

@@ -39,7 +39,7 @@ public static class DocumentSummaryPresentationService
             };
 
             // Document-discount and other non-normal lines add nothing to either total.
-            if (line.LineType != DocumentLineType.Normal) continue;
+            if (line.LineType != DocumentLineType.Standard) continue;
 
             // Each line is rounded to cents before summing, so the subtotal can differ from
             // rounding the raw sum: 3 × 0.335 = 1.005 rounds to 1.01.

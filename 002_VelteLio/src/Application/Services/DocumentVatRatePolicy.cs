@@ -17,7 +17,7 @@ public static class DocumentVatRatePolicy
         // Zero-net lines and non-normal lines add no rate, so an unused 8.1% line does not force a
         // mixed-rate result.
         return quote.Lines
-            .Where(line => line.LineType == DocumentLineType.Normal && line.LineNet != 0m)
+            .Where(line => line.LineType == DocumentLineType.Standard && line.LineNet != 0m)
             .Select(line => NormalizeRate(line.VatRate))
             .Distinct()
             .OrderBy(rate => rate)
@@ -31,7 +31,7 @@ public static class DocumentVatRatePolicy
         if (!invoice.VatApplied) return new[] { 0m };
 
         return invoice.Lines
-            .Where(line => line.LineType == DocumentLineType.Normal && line.LineNet != 0m)
+            .Where(line => line.LineType == DocumentLineType.Standard && line.LineNet != 0m)
             .Select(line => NormalizeRate(line.VatRate))
             .Distinct()
             .OrderBy(rate => rate)

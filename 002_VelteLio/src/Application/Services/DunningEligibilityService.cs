@@ -49,7 +49,7 @@ public sealed class DunningEligibilityService(IInvoiceRepository invoices, Dunni
         // levels are skipped. If none qualifies, it falls back to currentLevel + 1, which then
         // resolves to a disabled placeholder rule below.
         DunningLevel nextLevel = rules.Values
-            .Where(r => r.IsEnabled && r.Level > currentLevel && r.Level <= DunningLevel.Level3)
+            .Where(r => r.IsEnabled && r.Level > currentLevel && r.Level <= DunningLevel.SecondReminder)
             .Select(r => r.Level)
             .DefaultIfEmpty(currentLevel + 1)
             .Min();
@@ -96,7 +96,7 @@ public sealed class DunningEligibilityService(IInvoiceRepository invoices, Dunni
         {
             // Beyond Level3 there is no further automatic step. This is reported separately from a
             // level that is merely disabled.
-            reason = currentLevel >= DunningLevel.Level3
+            reason = currentLevel >= DunningLevel.SecondReminder
                 ? AppText.T("DunningReasonNoFurtherAutomaticLevel")
                 : AppText.T("DunningReasonNextLevelDisabled");
         }

@@ -229,7 +229,7 @@ public sealed class ExternalBackupService
             // the "<tenant>_" prefix and extension so retention still matches it.
             if (File.Exists(finalPath))
             {
-                finalPath = Path.Combine(targetDirectory, $"{tenantName}_{now.ToLocalTime():yyyyMMdd_HHmmss}_{Guid.NewGuid():N}{BackupService.Extension}");
+                finalPath = Path.Combine(targetDirectory, $"{tenantName}_{now.ToLocalTime():yyyyMMdd_HHmmss}_{Guid.NewGuid():N}{BackupService.BackupExtension}");
             }
             File.Move(temporaryPath, finalPath);
 
@@ -275,7 +275,7 @@ public sealed class ExternalBackupService
             {
                 // At most 1,000 files are inspected per destination, so that a large or slow
                 // synced folder cannot stall discovery.
-                files = Directory.EnumerateFiles(backupRoot, "*" + BackupService.Extension, SearchOption.AllDirectories)
+                files = Directory.EnumerateFiles(backupRoot, "*" + BackupService.BackupExtension, SearchOption.AllDirectories)
                     .Take(1_000)
                     .ToArray();
             }
@@ -359,7 +359,7 @@ public sealed class ExternalBackupService
     {
         foreach (var staleFile in Directory.EnumerateFiles(
                      targetDirectory,
-                     safeTenantName + "_*" + BackupService.Extension + ".*.tmp",
+                     safeTenantName + "_*" + BackupService.BackupExtension + ".*.tmp",
                      SearchOption.TopDirectoryOnly))
         {
             try
@@ -384,7 +384,7 @@ public sealed class ExternalBackupService
         // A stored retention of zero or less falls back to the default of 30 rather than deleting
         // every backup.
         var keep = retentionCount <= 0 ? ExternalBackupSettings.DefaultRetentionCount : retentionCount;
-        var oldFiles = Directory.EnumerateFiles(targetDirectory, safeTenantName + "_*" + BackupService.Extension, SearchOption.TopDirectoryOnly)
+        var oldFiles = Directory.EnumerateFiles(targetDirectory, safeTenantName + "_*" + BackupService.BackupExtension, SearchOption.TopDirectoryOnly)
             .Select(path => new FileInfo(path))
             .OrderByDescending(x => x.CreationTimeUtc)
             .ThenByDescending(x => x.LastWriteTimeUtc)

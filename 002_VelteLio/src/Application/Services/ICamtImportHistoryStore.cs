@@ -1,3 +1,2 @@
-using VelteLio.Domain.Models;
 
 namespace VelteLio.Application.Services;

@@ -96,7 +96,7 @@ public sealed class InvoiceService
     /// </summary>
     private void EnsureQuoteBillingIntact(Invoice? persisted, Invoice candidate)
     {
-        if (persisted is null || (persisted.SourceQuoteId is null && persisted.InvoiceType == InvoiceType.Invoice)) return;
+        if (persisted is null || (persisted.SourceQuoteId is null && persisted.InvoiceType == InvoiceType.Standard)) return;
         if (candidate.InvoiceType != persisted.InvoiceType || candidate.InstallmentNo != persisted.InstallmentNo
             || candidate.SourceQuoteId != persisted.SourceQuoteId)
             throw new InvalidOperationException(AppText.T("ErrorQuoteInvoiceBillingFieldsImmutable"));

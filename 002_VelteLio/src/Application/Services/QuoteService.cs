@@ -365,7 +365,7 @@ public sealed class QuoteService
 
         // InBilling is left out so that further down payments and the final invoice can still be
         // issued.
-        if (quote.Status is QuoteStatus.Exported or QuoteStatus.Converted or QuoteStatus.Accepted or QuoteStatus.Rejected or QuoteStatus.FullyBilled)
+        if (quote.Status is QuoteStatus.Converted or QuoteStatus.Accepted or QuoteStatus.Rejected or QuoteStatus.FullyBilled)
         {
             throw new InvalidOperationException(AppText.T("ErrorQuoteCannotBeBilledInCurrentStatus"));
         }
@@ -412,7 +412,7 @@ public sealed class QuoteService
            + 1;
 
     public static bool IsLockedForDirectEditing(QuoteStatus status)
-        => status is QuoteStatus.Exported or QuoteStatus.Converted or QuoteStatus.InBilling or QuoteStatus.FullyBilled or QuoteStatus.Accepted or QuoteStatus.Rejected;
+        => status is QuoteStatus.Converted or QuoteStatus.InBilling or QuoteStatus.FullyBilled or QuoteStatus.Accepted or QuoteStatus.Rejected;
 
     public Quote Clone(Quote source)
     {

@@ -3,16 +3,6 @@ using System.IO;
 namespace VelteLio.Application.Services;
 
 /// <summary>
-/// Describes why a tenant database location is unsafe or notable.
-/// </summary>
-public enum TenantLocationRisk
-{
-    None,
-    NetworkShare,
-    CloudSync
-}
-
-/// <summary>
 /// Result of evaluating a tenant location for risks.
 /// </summary>
 /// <param name="Risk">Detected risk category.</param>

@@ -387,15 +387,15 @@ public sealed class MigrationService
             Execute(connection, transaction,
                 $"UPDATE quotes\r\n" +
                 $"SET status={(int)QuoteStatus.Sent}, converted_invoice_id=NULL, updated_at=CURRENT_TIMESTAMP\r\n" +
-                $"WHERE status IN ({(int)QuoteStatus.PartiallyInvoiced},{(int)QuoteStatus.FullyInvoiced})\r\n" +
+                $"WHERE status IN ({(int)QuoteStatus.InBilling},{(int)QuoteStatus.FullyBilled})\r\n" +
                 $"  AND NOT EXISTS (SELECT 1 FROM invoices i WHERE i.source_quote_id=quotes.id AND i.status<>{(int)InvoiceStatus.Cancelled});\r\n\r\n" +
                 $"UPDATE quotes\r\n" +
-                $"SET status={(int)QuoteStatus.PartiallyInvoiced},\r\n" +
+                $"SET status={(int)QuoteStatus.InBilling},\r\n" +
                 $"    converted_invoice_id=(SELECT MAX(i.id) FROM invoices i WHERE i.source_quote_id=quotes.id AND i.status<>{(int)InvoiceStatus.Cancelled}),\r\n" +
                 $"    updated_at=CURRENT_TIMESTAMP\r\n" +
-                $"WHERE status={(int)QuoteStatus.FullyInvoiced}\r\n" +
+                $"WHERE status={(int)QuoteStatus.FullyBilled}\r\n" +
                 $"  AND NOT EXISTS (SELECT 1 FROM invoices i WHERE i.source_quote_id=quotes.id AND i.status<>{(int)InvoiceStatus.Cancelled}\r\n" +
-                $"                  AND i.invoice_type IN ({(int)InvoiceDocumentType.Standard},{(int)InvoiceDocumentType.Final}));");
+                $"                  AND i.invoice_type IN ({(int)InvoiceType.Standard},{(int)InvoiceType.Final}));");
         }
     }
 

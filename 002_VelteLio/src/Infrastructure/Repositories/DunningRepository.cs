@@ -458,7 +458,7 @@ UPDATE dunning_documents
 SET status=$status,error_message=$error,updated_at=CURRENT_TIMESTAMP
 WHERE id=$id AND run_id=$run AND status=$pending;
 """;
-        cmd.Parameters.AddValue("$status", (int)DunningDocumentStatus.Failed);
+        cmd.Parameters.AddValue("$status", (int)DunningDocumentStatus.Error);
         cmd.Parameters.AddValue("$error", error);
         cmd.Parameters.AddValue("$id", documentId);
         cmd.Parameters.AddValue("$run", runId);

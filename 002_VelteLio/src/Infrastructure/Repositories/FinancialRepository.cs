@@ -669,9 +669,9 @@ WHERE UPPER(credit_debit_indicator)='CRDT'
   AND status NOT IN ($not_relevant,$duplicate,$error)
   AND unallocated_amount > 0
   AND substr(COALESCE(value_date,booking_date),1,4)=$year;";
-            cmd.AddValue("$not_relevant", (int)BankImportMatchStatus.NotRelevant);
-            cmd.AddValue("$duplicate", (int)BankImportMatchStatus.Duplicate);
-            cmd.AddValue("$error", (int)BankImportMatchStatus.Error);
+            cmd.AddValue("$not_relevant", (int)BankImportEntryStatus.NotRelevant);
+            cmd.AddValue("$duplicate", (int)BankImportEntryStatus.Duplicate);
+            cmd.AddValue("$error", (int)BankImportEntryStatus.Error);
             cmd.AddValue("$year", year.ToString("0000"));
             // COALESCE makes the query return 0 instead of NULL when nothing matches, so the
             // conversion never sees a null.
@@ -715,7 +715,7 @@ ORDER BY i.invoice_date,i.invoice_no;";
             // date text order correctly.
             cmd.AddValue("$date", date.ToString("yyyy-MM-dd"));
             cmd.AddValue("$cancelled", (int)InvoiceStatus.Cancelled);
-            cmd.AddValue("$dunning_completed", (int)DunningStatus.Completed);
+            cmd.AddValue("$dunning_completed", (int)DunningDocumentStatus.Completed);
             cmd.AddValue("$draft", (int)InvoiceStatus.Draft);
 
             var result = new List<OpenReceivableAtDate>();
@@ -1107,7 +1107,7 @@ ORDER BY created_at,id;";
                 Year = r.GetInt32(r.GetOrdinal("year")),
                 PositionType = Enum.IsDefined(typeof(FinancialYearPositionType), rawType)
                     ? (FinancialYearPositionType)rawType
-                    : FinancialYearPositionType.Other,
+                    : FinancialYearPositionType.OtherAsset,
                 Label = DbUtils.GetStringOrEmpty(r, "label"),
                 Amount = DbUtils.GetDecimalSafe(r, "amount"),
                 Notes = DbUtils.GetNullableString(r, "notes"),

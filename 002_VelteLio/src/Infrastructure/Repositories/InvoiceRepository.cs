@@ -79,9 +79,9 @@ ORDER BY i.invoice_date DESC, i.id DESC
         cmd.Parameters.AddValue("$open", (int)InvoiceStatus.Open);
         cmd.Parameters.AddValue("$sent", (int)InvoiceStatus.Sent);
         cmd.Parameters.AddValue("$partial", (int)InvoiceStatus.PartiallyPaid);
-        cmd.Parameters.AddValue("$first", (int)InvoiceStatus.DunningFirst);
-        cmd.Parameters.AddValue("$second", (int)InvoiceStatus.DunningSecond);
-        cmd.Parameters.AddValue("$collection", (int)InvoiceStatus.DunningCollection);
+        cmd.Parameters.AddValue("$first", (int)InvoiceStatus.FirstReminder);
+        cmd.Parameters.AddValue("$second", (int)InvoiceStatus.SecondReminder);
+        cmd.Parameters.AddValue("$collection", (int)InvoiceStatus.Collection);
         if (!string.IsNullOrWhiteSpace(search))
         {
             conditions.Add("(i.invoice_no LIKE $search OR i.payment_reference LIKE $search OR i.source_quote_no LIKE $search OR c.name LIKE $search)");
@@ -759,7 +759,7 @@ WHERE id=$id;
             // Once an invoice has been sent, has a PDF, has payments, has a dunning document with
             // status 1 or is cancelled, its number and reference are fixed. The checks run in this
             // order, so the first matching lock sets the message.
-            var sentLocked = !r.IsDBNull(2) || status is InvoiceStatus.Sent or InvoiceStatus.DunningFirst or InvoiceStatus.DunningSecond or InvoiceStatus.DunningCollection;
+            var sentLocked = !r.IsDBNull(2) || status is InvoiceStatus.Sent or InvoiceStatus.FirstReminder or InvoiceStatus.SecondReminder or InvoiceStatus.Collection;
             var pdfLocked = !r.IsDBNull(3);
             var invoiceDate = DateOnly.Parse(r.GetString(4));
             // PartiallyPaid and Paid lock the number even when no active payment row remains.
@@ -888,7 +888,7 @@ UPDATE bank_import_entries SET matched_invoice_no=$no WHERE matched_invoice_id=$
                 InvoiceId = r.GetInt32(r.GetOrdinal("invoice_id")),
                 ProductId = r.IsDBNull(r.GetOrdinal("product_id")) ? null : r.GetInt32(r.GetOrdinal("product_id")),
                 Position = r.GetInt32(r.GetOrdinal("position")),
-                LineType = HasColumn(r, "line_type") && r.GetInt32(r.GetOrdinal("line_type")) == (int)DocumentLineType.Subtotal ? DocumentLineType.Subtotal : DocumentLineType.Item,
+                LineType = HasColumn(r, "line_type") && r.GetInt32(r.GetOrdinal("line_type")) == (int)DocumentLineType.DocumentDiscount ? DocumentLineType.DocumentDiscount : DocumentLineType.Standard,
                 ItemNo = DbUtils.GetStringOrEmpty(r, "item_no"),
                 Text = DbUtils.GetStringOrEmpty(r, "text"),
                 Description = DbUtils.GetStringOrEmpty(r, "description"),
@@ -1018,7 +1018,7 @@ UPDATE bank_import_entries SET matched_invoice_no=$no WHERE matched_invoice_id=$
             paid,
             latestPaymentDate,
             DateOnly.FromDateTime(DateTime.Today),
-            hasBeenSent: hasBeenSent);
+            wasSent: hasBeenSent);
         if (transition is null)
             return;
 

@@ -1,9 +1,6 @@
 using Microsoft.Data.Sqlite;
 using VelteLio.Application.Services;
-using VelteLio.Application.Services.Documents;
-using VelteLio.Application.Services.Files;
 using VelteLio.Application.Services.Licensing;
-using VelteLio.Application.Services.Receipts;
 using VelteLio.Domain;
 using VelteLio.Infrastructure.Repositories;
 using System.Collections.Frozen;

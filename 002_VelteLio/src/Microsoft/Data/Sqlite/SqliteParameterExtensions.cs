@@ -12,4 +12,10 @@ internal static class SqliteParameterExtensions
         // A null value is sent as DBNull.Value so the column is written as SQL NULL.
         return parameters.AddWithValue(parameterName, value ?? DBNull.Value);
     }
+
+    public static SqliteParameter AddValue(this SqliteCommand command, string parameterName, object? value)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        return command.Parameters.AddValue(parameterName, value);
+    }
 }
