@@ -4,15 +4,6 @@ using VelteLio.Domain;
 namespace VelteLio.Application.Services;
 
 /// <summary>
-/// Normalised QR-IBAN and structured reference data for one Swiss QR bill.
-/// </summary>
-public sealed record InvoiceQrPaymentData(
-    string AccountIban,
-    InvoicePaymentReferenceType ReferenceType,
-    string StructuredReference,
-    string CreditorReference);
-
-/// <summary>
 /// Validates Swiss QR bill inputs before PDF generation or QR overlay rendering.
 /// </summary>
 public static class SwissQrBillInputValidator
