@@ -87,11 +87,11 @@ public sealed class InvoicePdfService(LocalizationService texts)
                     .PaddingTop(20)
                     .Dynamic(new PdfPositionsPaginationComponent<PdfPositionPart<InvoiceLine>>(
                         PdfPositionParts.Expand(orderedLines, line => line.Description),
-                        first: c => FirstPagePrefix(c, company, invoice, title, palette, copyAsOf),
-                        header: c => PositionHeader(c, invoice.Language, invoice.VatApplied, palette),
-                        position: (c, part) => PositionRow(c, invoice, part, invoice.VatApplied, palette),
-                        closing: c => ClosingSummary(c, invoice, relatedQuoteInvoices, hasAkontoOverview, palette),
-                        trailing: c => InvoiceTrailingBlock(c, company, invoice, payment)));
+                        composeFirstPagePrefix: c => FirstPagePrefix(c, company, invoice, title, palette, copyAsOf),
+                        composeTableHeader: c => PositionHeader(c, invoice.Language, invoice.VatApplied, palette),
+                        composeRow: (c, part) => PositionRow(c, invoice, part, invoice.VatApplied, palette),
+                        composeSummary: c => ClosingSummary(c, invoice, relatedQuoteInvoices, hasAkontoOverview, palette),
+                        composeTrailingBlock: c => InvoiceTrailingBlock(c, company, invoice, payment)));
 
                 page.Footer().Element(c => PdfLayoutPolicy.PageFooterWithMargins(c, company));
             });

@@ -17,20 +17,20 @@ public static class PdfColorPaletteFactory
         if (string.Equals(normalized, "#1565C0", StringComparison.OrdinalIgnoreCase))
         {
             return new PdfColorPalette(
-                Primary: QuestPDF.Helpers.Colors.Blue.Darken3,
-                Ink: QuestPDF.Helpers.Colors.Blue.Darken4,
-                Soft: QuestPDF.Helpers.Colors.Blue.Lighten5,
-                AccentSoft: QuestPDF.Helpers.Colors.Indigo.Lighten5);
+                Accent: QuestPDF.Helpers.Colors.Blue.Darken3,
+                Strong: QuestPDF.Helpers.Colors.Blue.Darken4,
+                Background: QuestPDF.Helpers.Colors.Blue.Lighten5,
+                SoftBackground: QuestPDF.Helpers.Colors.Indigo.Lighten5);
         }
 
         var primary = EnsureContrastOnWhite(normalized, minimumRatio: 4.5);
         // Ink starts at 72% of primary, which already has 4.5:1, then must reach 7:1 on white.
         var ink = EnsureContrastOnWhite(Darken(primary, 0.72), minimumRatio: 7.0);
         return new PdfColorPalette(
-            Primary: primary,
-            Ink: ink,
-            Soft: BlendWithWhite(primary, whiteShare: 0.90),
-            AccentSoft: BlendWithWhite(primary, whiteShare: 0.94));
+            Accent: primary,
+            Strong: ink,
+            Background: BlendWithWhite(primary, whiteShare: 0.90),
+            SoftBackground: BlendWithWhite(primary, whiteShare: 0.94));
     }
 
     /// <summary>

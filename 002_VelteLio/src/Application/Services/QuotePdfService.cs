@@ -663,7 +663,7 @@ public sealed class QuotePdfService
             // reads as part of the heading text.
             IReadOnlyList<RichTextRun> headingRuns = string.IsNullOrEmpty(chunk.Prefix)
                 ? chunk.Runs
-                : new[] { new RichTextRun(chunk.Prefix + " ", Bold: true) }
+                : new[] { new RichTextRun(chunk.Prefix + " ", Bold: true, Italic: false, Underline: false) }
                     .Concat(chunk.Runs).ToArray();
             const float headingFontSize = bodyFontSize + 1f;
             const float headingLineHeight = 1.12f;
