@@ -57,8 +57,11 @@ internal sealed class Box : Slot
     private float Left(Ctx ctx, float x, float w) =>
         L + (W is { } width ? x + (ctx.Align == 2 ? w - width : ctx.Align == 1 ? (w - width) / 2 : 0) : x);
 
-    public override float Draw(List<Run>? canvas, Ctx ctx, float x, float y, float w) =>
-        H ?? T + B + base.Draw(canvas, Inner(ctx), Left(ctx, x, w), y + T, (W ?? w) - L - R);
+    public override float Draw(List<Run>? canvas, Ctx ctx, float x, float y, float w)
+    {
+        var height = T + B + base.Draw(canvas, Inner(ctx), Left(ctx, x, w), y + T, (W ?? w) - L - R);
+        return H ?? height;
+    }
 
     public override float Natural(Ctx ctx) => W ?? L + R + base.Natural(Inner(ctx));
 
