@@ -370,11 +370,8 @@ internal sealed class Flow(float top, float bottom)
         Y = Top;
     }
 
-    public void Advance(float height)
-    {
-        Y += height;
-        if (Y > Bottom) NewPage();
-    }
+    /// <summary>Space past the page end is dropped; the next block then starts a new page.</summary>
+    public void Advance(float height) => Y = Math.Min(Y + height, Bottom);
 
     /// <summary>A block that does not fit below the cursor moves to a new page, unless the page is empty.</summary>
     public void Place(float height, Action<float> draw)
