@@ -1,4 +1,3 @@
-using VelteLio.Application.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -148,7 +147,7 @@ internal static class LicenseHelper
     private static LicenseState ResolveUnlicensedTrialState(bool hasStoredLicense)
     {
         var serverTrial = TrialServerService.ResolveTrialStart();
-        if (serverTrial.Kind == TrialServerResultKind.AuthoritativeStart && serverTrial.TrialStartUtc.HasValue)
+        if (serverTrial.Kind == TrialServerResultKind.Authoritative && serverTrial.TrialStartUtc.HasValue)
         {
             // The server start is truncated to a UTC date and persisted as local markers, so a
             // later offline start uses this same date.

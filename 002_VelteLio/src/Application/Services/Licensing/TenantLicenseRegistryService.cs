@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
+using VelteLio.Infrastructure.Database;
 
 namespace VelteLio.Application.Services.Licensing;
 
@@ -277,10 +278,10 @@ internal static class TenantLicenseRegistryService
 
         try
         {
-            var factory = new SqliteConnectionFactory(readOnly: true);
+            var factory = new SqliteConnectionFactory(poolingEnabled: false);
             factory.UseDatabase(
                 System.IO.Path.GetFullPath(tenantPath),
-                ensureCompanyProfile: false);
+                readOnly: false);
 
             if (!HasMetadataSchema(factory))
                 return;

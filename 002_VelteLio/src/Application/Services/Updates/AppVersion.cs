@@ -10,6 +10,9 @@ public readonly record struct AppVersion(int Major, int Minor, int Patch, int Bu
         @"^\s*v?(?<major>\d+)\.(?<minor>\d+)(?:\.(?<patch>\d+))?(?:\.(?<revision>\d+))?(?:-(?<suffix>[0-9A-Za-z.\-]+))?(?:\+.*)?\s*$",
         RegexOptions.CultureInvariant);
 
+    public static AppVersion Parse(string? text)
+        => TryParse(text, out var version) ? version : throw new FormatException($"'{text}' is not a version.");
+
     /// <summary>Parses both SemVer suffixes (<c>1.0.15-5155</c>) and legacy MSI versions (<c>1.0.15.5150</c>).</summary>
     public static bool TryParse(string? text, out AppVersion version)
     {

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using VelteLio.Infrastructure;
-using VelteLio.Services;
 
 namespace VelteLio.Application.Services.Updates;
 
@@ -88,7 +87,7 @@ public sealed class UpdateCheckService
         }
         catch (FormatException ex)
         {
-            return new UpdateCheckResult.CheckFailed(
+            return new UpdateCheckResult(default, UpdateCheckStatus.Failed, null, null,
                 FormattableString.Invariant($"Current version is not comparable: '{currentVersionText}' ({ex.Message})"));
         }
 
@@ -98,7 +97,7 @@ public sealed class UpdateCheckService
             // Null means the line has no feed yet, which is an answer and not a failure.
             if (await _readFeed(FeedFileName(current.Major), cancellationToken).ConfigureAwait(false) is not { } json)
             {
-                return new UpdateCheckResult.NoReleaseInFeed();
+                return new UpdateCheckResult(current, UpdateCheckStatus.NoReleaseInFeed, null, null, null);
             }
 
             latest = ParseEntry(json, current.Major);
@@ -107,18 +106,18 @@ public sealed class UpdateCheckService
         {
             // Cancellation by the caller is not caught here and still propagates; only a timeout
             // or transport error becomes CheckFailed.
-            return new UpdateCheckResult.CheckFailed(ex.Message);
+            return new UpdateCheckResult(current, UpdateCheckStatus.Failed, null, null, ex.Message);
         }
         catch (Exception ex) when (ex is JsonException or IOException or FormatException or InvalidDataException)
         {
-            return new UpdateCheckResult.CheckFailed($"Release feed is not usable: {ex.Message}");
+            return new UpdateCheckResult(current, UpdateCheckStatus.Failed, null, null, $"Release feed is not usable: {ex.Message}");
         }
 
         // Equal versions count as up to date; an older feed version does too, so a withdrawn
         // release never offers a downgrade.
         return latest.Version > current
-            ? new UpdateCheckResult.NewVersionAvailable(latest)
-            : new UpdateCheckResult.UpToDate();
+            ? new UpdateCheckResult(current, UpdateCheckStatus.UpdateAvailable, latest, null, null)
+            : new UpdateCheckResult(current, UpdateCheckStatus.UpToDate, null, null, null);
     }
 
     /// <summary>Parses one stream's feed entry. Throws: a bad feed is no verdict at all.</summary>

@@ -8,5 +8,6 @@ public enum UpdateCheckStatus
     /// </summary>
     UpToDate = 0,
     UpdateAvailable = 1,
-    Failed = 2
+    Failed = 2,
+    NoReleaseInFeed = 3
 }

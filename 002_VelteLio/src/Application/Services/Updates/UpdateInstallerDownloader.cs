@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Text.RegularExpressions;
-using VelteLio.Services;
 
 namespace VelteLio.Application.Services.Updates;
 
