@@ -1,7 +1,7 @@
 // Stand-in for the vendor's shop API, for runs on this machine only (loopback). Licence activation is
 // always rejected and the trial start it reports lies so far back that no trial is left. News come
-// from a JSON file: an array of records with id, published_at, updated_at and title_/message_/content_
-// per language (de, fr, en, it).
+// from a JSON file, read on every request: an array of records with id, published_at, updated_at and
+// title_/message_/content_ per language (de, fr, en, it); a file that cannot be read answers 500.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -12,7 +12,7 @@ namespace LicenseServer;
 public sealed class StandInServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly JsonArray _news;
+    private readonly string? _newsFile;
 
     public StandInServer(string? newsFile = null, int port = 0)
     {
@@ -24,7 +24,7 @@ public sealed class StandInServer : IDisposable
             probe.Stop();
         }
 
-        _news = newsFile is null ? [] : JsonNode.Parse(File.ReadAllText(newsFile))!.AsArray();
+        _newsFile = newsFile;
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
         _listener.Prefixes.Add(BaseAddress.AbsoluteUri);
         _listener.Start();
@@ -43,7 +43,10 @@ public sealed class StandInServer : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
 
-            var (status, body) = Answer(context.Request.HttpMethod, context.Request.Url!.AbsolutePath.Trim('/'));
+            int status;
+            JsonNode? body;
+            try { (status, body) = Answer(context.Request.HttpMethod, context.Request.Url!.AbsolutePath.Trim('/')); }
+            catch (Exception ex) { (status, body) = (500, new JsonObject { ["error"] = ex.Message }); }
             var bytes = Encoding.UTF8.GetBytes(body?.ToJsonString() ?? string.Empty);
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json; charset=utf-8";
@@ -60,13 +63,15 @@ public sealed class StandInServer : IDisposable
             return (200, new JsonObject { ["trial_start_utc"] = "1970-01-01T00:00:00Z", ["registered_now"] = false });
         if (method != "GET")
             return (405, null);
+
+        var news = _newsFile is null ? [] : JsonNode.Parse(File.ReadAllText(_newsFile))!.AsArray();
         if (path == "api/news")
-            return (200, new JsonArray(_news.Select(item => Project(item!, "content_", CamelCase)).ToArray()));
+            return (200, new JsonArray(news.Select(item => Project(item!, "content_", CamelCase)).ToArray()));
         if (path == "api/news/ids")
-            return (200, new JsonArray(_news.Select(item => item!["id"]!.DeepClone()).ToArray()));
+            return (200, new JsonArray(news.Select(item => item!["id"]!.DeepClone()).ToArray()));
 
         var item = path.StartsWith("api/news/", StringComparison.Ordinal)
-            ? _news.FirstOrDefault(news => news!["id"]!.ToString() == path["api/news/".Length..])
+            ? news.FirstOrDefault(entry => entry!["id"]!.ToString() == path["api/news/".Length..])
             : null;
         return item is null ? (404, null) : (200, Project(item, "message_", key => key));
     }
