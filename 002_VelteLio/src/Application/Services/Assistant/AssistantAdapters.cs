@@ -1,5 +1,3 @@
-using VelteLio.Application.Commands;
-using VelteLio.Application.Validation;
 using VelteLio.Domain;
 using VelteLio.Infrastructure.Repositories;
 

@@ -99,7 +99,7 @@ internal sealed class AssistantChatModelService : IDisposable
         try
         {
             ThrowIfDisposed();
-            return _weights.Tokenize(text, addBos: false, special: true, Encoding.UTF8).Length;
+            return _weights.Tokenize(text, add_bos: false, special: true, Encoding.UTF8).Length;
         }
         finally
         {

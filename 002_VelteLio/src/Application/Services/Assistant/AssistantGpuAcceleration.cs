@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 
-using VelteLio.Application.Presentation;
 
 namespace VelteLio.Application.Services.Assistant;
 

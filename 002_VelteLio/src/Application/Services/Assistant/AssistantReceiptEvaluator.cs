@@ -1,4 +1,3 @@
-using VelteLio.Application.Services.Receipts;
 
 namespace VelteLio.Application.Services.Assistant;
 

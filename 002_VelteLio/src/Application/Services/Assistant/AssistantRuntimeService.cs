@@ -210,7 +210,7 @@ internal sealed class AssistantRuntimeService : IDisposable
             throw new AssistantLoadException(
                 AssistantLoadFailureKind.UnsupportedHardware,
                 _cachedUnsupportedDetails,
-                result: null);
+                innerException: null);
         }
 
         try
@@ -244,7 +244,8 @@ internal sealed class AssistantRuntimeService : IDisposable
             // Other failures are classified but not cached, so the next call tries again.
             throw AssistantLoadException.ClassifyInitializationFailure(
                 "Local AI runtime initialization failed before a chat model could be confirmed.",
-                ex);
+                [ex],
+                confirmedGpuAndCpuFailure: false);
         }
     }
 

@@ -62,7 +62,7 @@ internal sealed class InvoiceDraftAssistantService
 
         progress?.Report(new InvoiceDraftProgress(12, InvoiceDraftStage.LoadingModel));
         var runtime = await AssistantRuntimeService.Instance
-            .GetForLocalTaskAsync(AppContext.BaseDirectory, preferredLanguage, cancellationToken: cancellationToken)
+            .GetForLocalTaskAsync(AppContext.BaseDirectory, preferredLanguage, progress: null, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         progress?.Report(new InvoiceDraftProgress(32, InvoiceDraftStage.UnderstandingRequest));
@@ -70,6 +70,7 @@ internal sealed class InvoiceDraftAssistantService
                 BuildIntentPrompt(request, invoiceDate),
                 BuildStructuredSystemPrompt(),
                 IntentTokens,
+                progress: null,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
@@ -87,6 +88,7 @@ internal sealed class InvoiceDraftAssistantService
                     BuildRepairPrompt(rawIntent, IntentSchema),
                     BuildStructuredSystemPrompt(),
                     480,
+                    progress: null,
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             intent = ParseResult(repaired, ParseIntent);
@@ -116,6 +118,7 @@ internal sealed class InvoiceDraftAssistantService
                 BuildResolutionPrompt(intent, customerCandidates, candidateSets, preferredLanguage),
                 BuildResolutionSystemPrompt(),
                 ResolutionTokens,
+                progress: null,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
@@ -131,6 +134,7 @@ internal sealed class InvoiceDraftAssistantService
                     BuildRepairPrompt(rawResolution, ResolutionSchema),
                     BuildResolutionSystemPrompt(),
                     420,
+                    progress: null,
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             resolution = ParseResult(repaired, ParseResolution);

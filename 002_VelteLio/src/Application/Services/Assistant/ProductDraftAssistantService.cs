@@ -29,6 +29,7 @@ internal sealed class ProductDraftAssistantService
         VelteLioAssistantRuntime runtime = await AssistantRuntimeService.Instance.GetForLocalTaskAsync(
             AppContext.BaseDirectory,
             uiLanguage,
+            progress: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         progress?.Report(new ProductDraftProgress(38, ProductDraftStage.UnderstandingRequest));
@@ -36,6 +37,7 @@ internal sealed class ProductDraftAssistantService
             BuildPrompt(request, defaultVatRate),
             BuildSystemPrompt(),
             DraftTokens,
+            progress: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         ProductDraftRaw draft;
@@ -53,6 +55,7 @@ internal sealed class ProductDraftAssistantService
                 BuildRepairPrompt(raw),
                 BuildSystemPrompt(),
                 560,
+                progress: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             draft = ParseResult(repairedJson);
         }

@@ -63,6 +63,7 @@ internal sealed class QuoteDraftAssistantService
             BuildIntentPrompt(request, quoteDate),
             BuildStructuredSystemPrompt(),
             IntentTokens,
+            progress: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         QuoteDraftIntent intent;
@@ -76,6 +77,7 @@ internal sealed class QuoteDraftAssistantService
                 BuildRepairPrompt(intentRaw, IntentSchema),
                 BuildStructuredSystemPrompt(),
                 maxTokens: 480,
+                progress: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             intent = ParseResult(repairedIntent, ParseIntent);
         }
@@ -104,6 +106,7 @@ internal sealed class QuoteDraftAssistantService
             BuildResolutionPrompt(intent, customerCandidates, productCandidates, preferredLanguage),
             BuildResolutionSystemPrompt(),
             ResolutionTokens,
+            progress: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         QuoteDraftResolution resolution;
@@ -115,6 +118,7 @@ internal sealed class QuoteDraftAssistantService
                 BuildRepairPrompt(resolutionRaw, ResolutionSchema),
                 BuildResolutionSystemPrompt(),
                 maxTokens: 420,
+                progress: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             resolution = ParseResult(repairedResolution, ParseResolution);
         }

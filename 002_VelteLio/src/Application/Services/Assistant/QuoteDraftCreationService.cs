@@ -1,6 +1,5 @@
 using VelteLio.Application.Services;
 using VelteLio.Domain;
-using VelteLio.Repositories;
 
 namespace VelteLio.Application.Services.Assistant;
 

@@ -123,7 +123,7 @@ internal sealed class ReceiptAnalysisService
             if (receiptRuntime is null)
             {
                 sharedRuntime = await AssistantRuntimeService.Instance
-                    .GetForLocalTaskAsync(AppContext.BaseDirectory, language: language, cancellationToken: cancellationToken)
+                    .GetForLocalTaskAsync(AppContext.BaseDirectory, preferredLanguage: language, progress: null, cancellationToken: cancellationToken)
                     .ConfigureAwait(false);
             }
 
@@ -134,11 +134,13 @@ internal sealed class ReceiptAnalysisService
                     userPrompt,
                     BuildReceiptSystemPrompt(),
                     maxTokens: maxTokens,
+                    progress: null,
                     cancellationToken: cancellationToken)
                 : sharedRuntime!.GenerateTaskAsync(
                     userPrompt,
                     BuildReceiptSystemPrompt(),
                     maxTokens: maxTokens,
+                    progress: null,
                     cancellationToken: cancellationToken);
 
             var raw = await GenerateAsync(

@@ -209,7 +209,7 @@ internal sealed class VelteLioAssistantRuntime : IDisposable
                     throw AssistantLoadException.ClassifyInitializationFailure(
                         AppText.T("AssistantErrorNoLocalModelProfileCouldBeLoaded"),
                         startupFailures,
-                        assumeCorruptModelWhenUnknown: true);
+                        confirmedGpuAndCpuFailure: true);
                 }
             }
 
