@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using LLama.Native;
 
 namespace VelteLio.Application.Services.Assistant;
@@ -13,14 +14,14 @@ internal static class AssistantGpuBackend
         try
         {
             // The backend is fixed once the library is loaded; later runtimes keep it.
-            if (!NativeLibraryConfig.LibraryHasLoaded)
+            if (!NativeLibraryConfig.LLama.LibraryHasLoaded)
             {
                 NativeLibraryConfig.All.WithCuda(false).WithVulkan(assessment.IsSuitable).WithAutoFallback(true);
             }
 
             var supportsOffload = NativeApi.llama_supports_gpu_offload();
             var devices = Enumerable.Range(0, (int)NativeApi.ggml_backend_dev_count())
-                .Select(index => NativeApi.ggml_backend_dev_name(NativeApi.ggml_backend_dev_get((nuint)index)));
+                .Select(index => Marshal.PtrToStringUTF8(NativeApi.ggml_backend_dev_name(NativeApi.ggml_backend_dev_get((nuint)index))));
             return new AssistantGpuBackendState(
                 supportsOffload,
                 supportsOffload && assessment.IsSuitable,

@@ -47,8 +47,8 @@ internal sealed class QuoteDraftAssistantService
         ArgumentException.ThrowIfNullOrWhiteSpace(request);
 
         progress?.Report(new QuoteDraftProgress(5, QuoteDraftStage.Preparing));
-        var customers = _customers.GetAll(includeHidden: false);
-        var activeProducts = _products.GetAll(includeHidden: false);
+        var customers = _customers.GetAll(includeInactive: false);
+        var activeProducts = _products.GetAll(includeInactive: false);
         // GetAll may return an empty collection. The empty list keeps later dictionary and
         // candidate code on a valid, non-null sequence.
         if (activeProducts.Count == 0) activeProducts = [];

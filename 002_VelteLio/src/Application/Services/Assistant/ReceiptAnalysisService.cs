@@ -85,7 +85,7 @@ internal sealed class ReceiptAnalysisService
         if (!IsSupportedFile(path))
             throw new NotSupportedException(AppText.T("ReceiptAnalysisUnsupportedFileType"));
 
-        if (entryType is not (FinancialEntryType.Expense or FinancialEntryType.Income))
+        if (entryType is not (FinancialEntryType.Expense or FinancialEntryType.OtherIncome))
             throw new InvalidOperationException(AppText.T("ReceiptAnalysisErrorEntryTypeUnsupported"));
 
         var fileExtension = Path.GetExtension(path).ToLowerInvariant();
@@ -686,7 +686,7 @@ internal sealed class ReceiptAnalysisService
 
     private static string BuildRepairPrompt(FinancialEntryType entryType, string previousAnswer)
     {
-        var defaultCategory = entryType == FinancialEntryType.Income ? "OtherIncome" : "OtherExpense";
+        var defaultCategory = entryType == FinancialEntryType.OtherIncome ? "OtherIncome" : "OtherExpense";
         return
             "Formatiere die folgende vorherige Ausgabe als exakt ein gültiges JSON-Objekt neu.\r\n" +
             "Keine Erklärung, kein Markdown, keine zusätzlichen Schlüssel.\r\n" +
@@ -832,7 +832,7 @@ internal sealed class ReceiptAnalysisService
     private static FinancialCategory? ParseCategory(string value, FinancialEntryType entryType)
     {
         // Income is always OtherIncome, whatever the model answered.
-        if (entryType == FinancialEntryType.Income)
+        if (entryType == FinancialEntryType.OtherIncome)
             return FinancialCategory.OtherIncome;
 
         if (!Enum.TryParse<FinancialCategory>(value, ignoreCase: true, out var category))
