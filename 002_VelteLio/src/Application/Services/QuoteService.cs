@@ -365,7 +365,7 @@ public sealed class QuoteService
 
         // InBilling is left out so that further down payments and the final invoice can still be
         // issued.
-        if (quote.Status is QuoteStatus.Converted or QuoteStatus.Accepted or QuoteStatus.Rejected or QuoteStatus.FullyBilled)
+        if (quote.Status is QuoteStatus.Converted or QuoteStatus.Rejected or QuoteStatus.FullyBilled)
         {
             throw new InvalidOperationException(AppText.T("ErrorQuoteCannotBeBilledInCurrentStatus"));
         }
