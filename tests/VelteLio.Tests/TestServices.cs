@@ -1,4 +1,5 @@
 using VelteLio.Application.Services;
+using VelteLio.Domain;
 using VelteLio.Infrastructure.Database;
 using VelteLio.Infrastructure.Repositories;
 
@@ -79,6 +80,35 @@ public sealed class TestServices : IDisposable
     public DunningReportService DunningReport { get; }
     public DunningRunService DunningRun { get; }
     public DunningDocumentRegenerationService DunningRegeneration { get; }
+
+    /// <summary>A company profile that passes the QR-bill checks (IBAN and QR-IBAN).</summary>
+    public CompanyProfile SetUpCompany()
+    {
+        var company = Company.Get();
+        company.CompanyName = string.IsNullOrWhiteSpace(company.CompanyName) ? "Test GmbH" : company.CompanyName;
+        (company.Street, company.HouseNo, company.PostalCode, company.City) = ("Hauptstrasse", "1", "8000", "Zürich");
+        (company.Iban, company.QrIban) = ("CH9300762011623852957", "CH4431999123000889012");
+        Company.Save(company);
+        return Company.Get();
+    }
+
+    public Customer AddCustomer(string name = "Muster AG")
+    {
+        var customer = new Customer { Name = name, Street = "Bahnhofstrasse", HouseNo = "5", PostalCode = "3000", City = "Bern" };
+        Customers.Save(customer);
+        return customer;
+    }
+
+    /// <summary>An open invoice with one line of the given net price at 8.1 % VAT.</summary>
+    public Invoice AddInvoice(Customer customer, decimal net, int dueInDays = 30)
+    {
+        var invoice = InvoiceService.CreateDraft(customer.Id);
+        invoice.DueDate = DateOnly.FromDateTime(DateTime.Today).AddDays(dueInDays);
+        invoice.InvoiceDate = invoice.DueDate.AddDays(-30);
+        invoice.Lines.Add(new InvoiceLine { Position = 1, Text = "Beratung", Quantity = 1, UnitPrice = net, VatRate = 8.1m });
+        InvoiceService.Save(invoice);
+        return Invoices.GetById(invoice.Id)!;
+    }
 
     public void Dispose()
     {

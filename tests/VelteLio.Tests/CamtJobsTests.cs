@@ -1,0 +1,63 @@
+using VelteLio.Domain;
+
+namespace VelteLio.Tests;
+
+public sealed class CamtJobsTests
+{
+    private static string Camt054(string reference, string amount, DateOnly date) => $"""
+        <?xml version="1.0" encoding="UTF-8"?>
+        <Document xmlns="urn:iso:std:iso:20022:tech:xsd:camt.054.001.04">
+          <BkToCstmrDbtCdtNtfctn>
+            <GrpHdr><MsgId>MSG-1</MsgId></GrpHdr>
+            <Ntfctn>
+              <Id>NTF-1</Id>
+              <Acct><Id><IBAN>CH4431999123000889012</IBAN></Id></Acct>
+              <Ntry>
+                <Amt Ccy="CHF">{amount}</Amt>
+                <CdtDbtInd>CRDT</CdtDbtInd>
+                <Sts>BOOK</Sts>
+                <BookgDt><Dt>{date:yyyy-MM-dd}</Dt></BookgDt>
+                <ValDt><Dt>{date:yyyy-MM-dd}</Dt></ValDt>
+                <AcctSvcrRef>BANK-0001</AcctSvcrRef>
+                <NtryDtls><TxDtls>
+                  <Refs><EndToEndId>E2E-1</EndToEndId></Refs>
+                  <Amt Ccy="CHF">{amount}</Amt>
+                  <CdtDbtInd>CRDT</CdtDbtInd>
+                  <RltdPties><Dbtr><Nm>Muster AG</Nm></Dbtr></RltdPties>
+                  <RmtInf><Strd><CdtrRefInf><Tp><CdOrPrtry><Prtry>QRR</Prtry></CdOrPrtry></Tp><Ref>{reference}</Ref></CdtrRefInf></Strd></RmtInf>
+                </TxDtls></NtryDtls>
+              </Ntry>
+            </Ntfctn>
+          </BkToCstmrDbtCdtNtfctn>
+        </Document>
+        """;
+
+    [Fact]
+    public void Camt054_books_the_payment_against_the_invoice_once_and_the_journal_lists_both_imports()
+    {
+        using var s = new TestServices();
+        s.SetUpCompany();
+        var invoice = s.AddInvoice(s.AddCustomer(), 100m);
+        var file = Path.Combine(s.Directory, "camt054.xml");
+        File.WriteAllText(file, Camt054(invoice.PaymentReference, "108.10", DateOnly.FromDateTime(DateTime.Today)));
+
+        var preview = s.Camt.Preview(file);
+        var entry = Assert.Single(preview.Entries);
+        Assert.Equal((BankImportEntryStatus.Booked, invoice.Id, 108.10m), (entry.Status, entry.MatchedInvoiceId, entry.BookedAmount));
+        var first = s.Camt.Commit(preview);
+
+        Assert.Equal((1, 108.10m), (first.BookedEntries, first.BookedAmount));
+        var paid = s.Invoices.GetById(invoice.Id)!;
+        Assert.Equal((InvoiceStatus.Paid, "camt.054"), (paid.Status, Assert.Single(paid.Payments).Source));
+
+        var again = s.Camt.Preview(file);
+        Assert.True(again.IsDuplicateFile);
+        var second = s.Camt.Commit(again);
+
+        Assert.Equal((0, 1, 0m), (second.BookedEntries, second.DuplicateEntries, second.BookedAmount));
+        Assert.Single(s.Invoices.GetPayments(invoice.Id));
+        var batches = s.Camt.GetBatches();
+        Assert.Equal(new[] { "Duplicate", "Imported" }, batches.Select(b => b.Status));
+        Assert.Equal(invoice.InvoiceNo, Assert.Single(s.Camt.GetEntries(first.BatchId)).MatchedInvoiceNo);
+    }
+}
