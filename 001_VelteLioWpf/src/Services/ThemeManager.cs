@@ -4,14 +4,6 @@ using VelteLio.Wpf.Infrastructure;
 
 namespace VelteLio.Wpf.Services;
 
-public enum AppTheme
-{
-    Dark,
-    Light,
-    HighContrast,
-    VelteLioBlue
-}
-
 public sealed record AppThemeOption(AppTheme Theme, string Id, string DisplayName)
 {
     public override string ToString() => DisplayName;

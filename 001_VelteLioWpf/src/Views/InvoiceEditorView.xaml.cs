@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using VelteLio.Application.Invoices;
 using VelteLio.Domain;
-using VelteLio.Pdf;
 using VelteLio.Wpf.Services;
 
 namespace VelteLio.Wpf.Views;

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using VelteLio.Application.Billing;
 using VelteLio.Application.Services;
 using VelteLio.Application.Services.Assistant;
 using VelteLio.Domain;
@@ -682,7 +681,7 @@ public partial class QuoteEditorWindow : Window
         var prompt = new QuoteAcceptedBillingWindow { Owner = this };
         // Dismissing the choice, or choosing None, drops the prompt for this save and still closes
         // the window with success.
-        if (prompt.ShowDialog() != true || prompt.Choice == QuoteAcceptedBillingChoice.None)
+        if (prompt.ShowDialog() != true || prompt.Choice == QuoteAcceptedBillingChoice.Cancel)
         {
             _acceptedBillingPromptPending = false;
             return true;
