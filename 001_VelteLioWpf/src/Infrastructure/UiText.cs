@@ -16,7 +16,7 @@ internal static class UiText
 {
     private static readonly CultureInfo FallbackCulture = new("de");
     private static bool _wpfBindingCultureConfigured;
-    public static AppLanguage AppLanguage { get; private set; } = AppLanguage.Deutsch;
+    public static AppLanguage AppLanguage { get; private set; } = AppLanguage.DE;
     public static CultureInfo Culture { get; private set; } = FallbackCulture;
     private static CultureInfo _bindingCulture = FallbackCulture;
 
@@ -73,10 +73,10 @@ internal static class UiText
 
     public static CustomerLanguage ContentLanguage(AppLanguage language) => language switch
     {
-        AppLanguage.Deutsch => CustomerLanguage.GeschaeftsdeutschCH,
-        AppLanguage.Francais => CustomerLanguage.FrancaisCH,
-        AppLanguage.Italiano => CustomerLanguage.ItalianoCH,
-        _ => CustomerLanguage.EnglishCH,
+        AppLanguage.DE => CustomerLanguage.DE,
+        AppLanguage.FR => CustomerLanguage.FR,
+        AppLanguage.IT => CustomerLanguage.IT,
+        _ => CustomerLanguage.EN,
     };
 
     public static string T(string key) => AppText.T(key, Culture);
@@ -171,22 +171,22 @@ internal static class UiText
 
     public static string LanguageName(CustomerLanguage language) => language switch
     {
-        CustomerLanguage.GeschaeftsdeutschCH => "Deutsch",
-        CustomerLanguage.FrancaisCH => "Français",
-        CustomerLanguage.ItalianoCH => "Italiano",
-        CustomerLanguage.EnglishCH => "English",
+        CustomerLanguage.DE => "Deutsch",
+        CustomerLanguage.FR => "Français",
+        CustomerLanguage.IT => "Italiano",
+        CustomerLanguage.EN => "English",
         _ => language.ToString(),
     };
 
     public static string LanguageName(AppLanguage language) => language switch
     {
-        AppLanguage.Deutsch => "Deutsch",
-        AppLanguage.Francais => "Français",
-        AppLanguage.Italiano => "Italiano",
-        AppLanguage.Englisch => "English",
-        AppLanguage.Espanol => "Español",
-        AppLanguage.Portugues => "Português",
-        AppLanguage.Albanisch => "Shqip",
+        AppLanguage.DE => "Deutsch",
+        AppLanguage.FR => "Français",
+        AppLanguage.IT => "Italiano",
+        AppLanguage.EN => "English",
+        AppLanguage.ES => "Español",
+        AppLanguage.PT => "Português",
+        AppLanguage.SQ => "Shqip",
         _ => language.ToString(),
     };
 
@@ -213,17 +213,17 @@ internal static class UiText
         AppLanguage = language;
         Culture = language switch
         {
-            AppLanguage.Francais => new CultureInfo("fr-CH"),
-            AppLanguage.Italiano => new CultureInfo("it-CH"),
-            AppLanguage.Englisch => new CultureInfo("en-CH"),
-            AppLanguage.Espanol => SwissFormatted("es-ES"),
-            AppLanguage.Portugues => SwissFormatted("pt-PT"),
-            AppLanguage.Albanisch => SwissFormatted("sq-AL"),
+            AppLanguage.FR => new CultureInfo("fr-CH"),
+            AppLanguage.IT => new CultureInfo("it-CH"),
+            AppLanguage.EN => new CultureInfo("en-CH"),
+            AppLanguage.ES => SwissFormatted("es-ES"),
+            AppLanguage.PT => SwissFormatted("pt-PT"),
+            AppLanguage.SQ => SwissFormatted("sq-AL"),
             _ => new CultureInfo("de-CH"),
         };
         // Spanish, Portuguese and Albanian bind WPF values with en-CH instead of their own
         // culture.
-        _bindingCulture = language is AppLanguage.Espanol or AppLanguage.Portugues or AppLanguage.Albanisch
+        _bindingCulture = language is AppLanguage.ES or AppLanguage.PT or AppLanguage.SQ
             ? new CultureInfo("en-CH")
             : Culture;
         AppText.ConfigureApplicationCulture(Culture);

@@ -81,7 +81,7 @@ internal static class WpfLocalization
     private static string Translate(string source)
     {
         // German is the source language, so nothing is translated when it is selected.
-        if (UiText.AppLanguage == AppLanguage.DeutschSchweiz || string.IsNullOrWhiteSpace(source))
+        if (UiText.AppLanguage == AppLanguage.DE || string.IsNullOrWhiteSpace(source))
         {
             return source;
         }

@@ -502,7 +502,7 @@ public partial class AssistantSetupWindow : Window
     /// </summary>
     private static string FormatBytes(long bytes)
     {
-        var french = UiText.CurrentLanguage == VelteLio.Domain.CustomerLanguage.French;
+        var french = UiText.CurrentLanguage == VelteLio.Domain.CustomerLanguage.FR;
         if (bytes >= 1024L * 1024L * 1024L)
         {
             return (bytes / 1024d / 1024d / 1024d).ToString("0.0", UiText.Culture) + " " + (french ? "Go" : "GB");

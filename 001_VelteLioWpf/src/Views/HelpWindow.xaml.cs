@@ -90,9 +90,9 @@ public partial class HelpWindow : Window
             "Help",
             UiText.CurrentLanguage switch
             {
-                CustomerLanguage.Francais => "help.fr.html",
-                CustomerLanguage.Italiano => "help.it.html",
-                CustomerLanguage.English => "help.en.html",
+                CustomerLanguage.FR => "help.fr.html",
+                CustomerLanguage.IT => "help.it.html",
+                CustomerLanguage.EN => "help.en.html",
                 _ => "help.de.html"
             });
 

@@ -34,9 +34,9 @@ public partial class PartnerProgramView : IDisposable
         // Any language without its own shop locale falls back to German.
         var locale = language switch
         {
-            CustomerLanguage.French => "fr",
-            CustomerLanguage.Italian => "it",
-            CustomerLanguage.English => "en",
+            CustomerLanguage.FR => "fr",
+            CustomerLanguage.IT => "it",
+            CustomerLanguage.EN => "en",
             _ => "de",
         };
         return new Uri("https://shop.vendor.example/partner-program/" + locale, UriKind.Absolute);

@@ -170,7 +170,7 @@ public partial class ProductAiDraftWindow : Window
         // The description is always edited as German rich text. The preview shows only its
         // plain-text form, while _description keeps the markup.
         if (RichTextEditorWindow.TryEdit(this, _description,
-            Domain.CustomerLanguage.De, out var edited))
+            Domain.CustomerLanguage.DE, out var edited))
         {
             _description = edited;
             DescriptionPreviewBox.Text = Application.Services.RichTextContent.ToPlainText(_description);

@@ -42,9 +42,9 @@ public partial class ProductEditWindow : Window
         DiscountFromBox.Text = product.DiscountFromQuantity.ToString("0.##", UiText.Culture);
         PercentBasedCheck.IsChecked = product.IsPercentBased;
         ActiveCheck.IsChecked = product.IsActive;
-        LoadTranslation(CustomerLanguage.French, FrNameBox);
-        LoadTranslation(CustomerLanguage.Italian, ItNameBox);
-        LoadTranslation(CustomerLanguage.English, EnNameBox);
+        LoadTranslation(CustomerLanguage.FR, FrNameBox);
+        LoadTranslation(CustomerLanguage.IT, ItNameBox);
+        LoadTranslation(CustomerLanguage.EN, EnNameBox);
         RefreshDescriptionPreviews();
         UpdateDiscountLimitHint();
         Loaded += (_, _) =>
@@ -101,9 +101,9 @@ public partial class ProductEditWindow : Window
     private void RefreshDescriptionPreviews()
     {
         DescriptionPreviewBox.Text = RichTextContent.ToPlainText(_descriptionDe);
-        FrDescriptionBox.Text = RichTextContent.ToPlainText(GetTranslationDescription(CustomerLanguage.French));
-        ItDescriptionBox.Text = RichTextContent.ToPlainText(GetTranslationDescription(CustomerLanguage.Italian));
-        EnDescriptionBox.Text = RichTextContent.ToPlainText(GetTranslationDescription(CustomerLanguage.English));
+        FrDescriptionBox.Text = RichTextContent.ToPlainText(GetTranslationDescription(CustomerLanguage.FR));
+        ItDescriptionBox.Text = RichTextContent.ToPlainText(GetTranslationDescription(CustomerLanguage.IT));
+        EnDescriptionBox.Text = RichTextContent.ToPlainText(GetTranslationDescription(CustomerLanguage.EN));
     }
 
     private string GetTranslationDescription(CustomerLanguage language)
@@ -112,7 +112,7 @@ public partial class ProductEditWindow : Window
     private void EditDescription_Click(object sender, RoutedEventArgs e)
     {
         // A cancelled editor returns false and keeps the previous description.
-        if (!RichTextEditorWindow.TryEdit(this, _descriptionDe, CustomerLanguage.German, out var updated)) return;
+        if (!RichTextEditorWindow.TryEdit(this, _descriptionDe, CustomerLanguage.DE, out var updated)) return;
         _descriptionDe = updated;
         RefreshDescriptionPreviews();
     }
@@ -151,13 +151,13 @@ public partial class ProductEditWindow : Window
             {
                 switch (translation.Language)
                 {
-                    case CustomerLanguage.French:
+                    case CustomerLanguage.FR:
                         FrNameBox.Text = translation.Name;
                         break;
-                    case CustomerLanguage.Italian:
+                    case CustomerLanguage.IT:
                         ItNameBox.Text = translation.Name;
                         break;
-                    case CustomerLanguage.English:
+                    case CustomerLanguage.EN:
                         EnNameBox.Text = translation.Name;
                         break;
                 }
@@ -297,9 +297,9 @@ public partial class ProductEditWindow : Window
     private List<ProductTranslation> BuildTranslations()
     {
         var result = new List<ProductTranslation>();
-        AddTranslation(result, CustomerLanguage.French, FrNameBox.Text);
-        AddTranslation(result, CustomerLanguage.Italian, ItNameBox.Text);
-        AddTranslation(result, CustomerLanguage.English, EnNameBox.Text);
+        AddTranslation(result, CustomerLanguage.FR, FrNameBox.Text);
+        AddTranslation(result, CustomerLanguage.IT, ItNameBox.Text);
+        AddTranslation(result, CustomerLanguage.EN, EnNameBox.Text);
         return result;
     }
 

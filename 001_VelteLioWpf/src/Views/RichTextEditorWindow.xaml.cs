@@ -16,7 +16,7 @@ public partial class RichTextEditorWindow
     private readonly CustomerLanguage _language;
     private readonly CancellationTokenSource _assistantCancellation = new();
 
-    public RichTextEditorWindow(string value, CustomerLanguage language = CustomerLanguage.NorwegianBokmal)
+    public RichTextEditorWindow(string value, CustomerLanguage language = CustomerLanguage.DE)
     {
         InitializeComponent();
         RichTextValue = value ?? string.Empty;

@@ -405,19 +405,19 @@ public partial class TermsView : UserControl, IRefreshableView
             _suppressSettingEvents = false;
         }
 
-        Render(CustomerLanguage.German);
-        Render(CustomerLanguage.French);
-        Render(CustomerLanguage.Italian);
-        Render(CustomerLanguage.English);
+        Render(CustomerLanguage.DE);
+        Render(CustomerLanguage.FR);
+        Render(CustomerLanguage.IT);
+        Render(CustomerLanguage.EN);
     }
 
     private void Render(CustomerLanguage language)
     {
         var target = language switch
         {
-            CustomerLanguage.French => FrenchPreview,
-            CustomerLanguage.Italian => ItalianPreview,
-            CustomerLanguage.English => EnglishPreview,
+            CustomerLanguage.FR => FrenchPreview,
+            CustomerLanguage.IT => ItalianPreview,
+            CustomerLanguage.EN => EnglishPreview,
             _ => GermanPreview
         };
 
@@ -507,13 +507,13 @@ public partial class TermsView : UserControl, IRefreshableView
     {
         switch (language)
         {
-            case CustomerLanguage.French:
+            case CustomerLanguage.FR:
                 _terms.ContentFr = value;
                 break;
-            case CustomerLanguage.Italian:
+            case CustomerLanguage.IT:
                 _terms.ContentIt = value;
                 break;
-            case CustomerLanguage.English:
+            case CustomerLanguage.EN:
                 _terms.ContentEn = value;
                 break;
             // Any language not matched above is written to the German master, the same as in
@@ -527,12 +527,12 @@ public partial class TermsView : UserControl, IRefreshableView
     private CustomerLanguage SelectedLanguage()
     {
         if (LanguageTabs.SelectedItem == FrenchTab)
-            return CustomerLanguage.French;
+            return CustomerLanguage.FR;
         if (LanguageTabs.SelectedItem == ItalianTab)
-            return CustomerLanguage.Italian;
+            return CustomerLanguage.IT;
         if (LanguageTabs.SelectedItem == EnglishTab)
-            return CustomerLanguage.English;
-        return CustomerLanguage.German;
+            return CustomerLanguage.EN;
+        return CustomerLanguage.DE;
     }
 
     /// <summary>
@@ -541,10 +541,10 @@ public partial class TermsView : UserControl, IRefreshableView
     private static CustomerLanguage ParseLanguage(string value)
         => value.ToUpperInvariant() switch
         {
-            "FR" => CustomerLanguage.French,
-            "IT" => CustomerLanguage.Italian,
-            "EN" => CustomerLanguage.English,
-            _ => CustomerLanguage.German
+            "FR" => CustomerLanguage.FR,
+            "IT" => CustomerLanguage.IT,
+            "EN" => CustomerLanguage.EN,
+            _ => CustomerLanguage.DE
         };
 
     /// <summary>
@@ -553,9 +553,9 @@ public partial class TermsView : UserControl, IRefreshableView
     private static string LanguageLabel(CustomerLanguage language)
         => language switch
         {
-            CustomerLanguage.French => "FR",
-            CustomerLanguage.Italian => "IT",
-            CustomerLanguage.English => "EN",
+            CustomerLanguage.FR => "FR",
+            CustomerLanguage.IT => "IT",
+            CustomerLanguage.EN => "EN",
             _ => "DE"
         };
 }

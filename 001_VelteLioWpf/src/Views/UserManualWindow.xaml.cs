@@ -102,9 +102,9 @@ public partial class UserManualWindow : Window
         // Any language not listed, German included, gets the "DE" suffix.
         var languageSuffix = _manualLanguage switch
         {
-            CustomerLanguage.French => "FR",
-            CustomerLanguage.Italian => "IT",
-            CustomerLanguage.English => "EN",
+            CustomerLanguage.FR => "FR",
+            CustomerLanguage.IT => "IT",
+            CustomerLanguage.EN => "EN",
             _ => "DE"
         };
         var fileName = WindowHelpers.ChooseSaveFile(
