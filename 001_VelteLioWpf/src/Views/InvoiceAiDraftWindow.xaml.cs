@@ -75,7 +75,7 @@ public partial class InvoiceAiDraftWindow : Window
         LineTypeOptions = new[]
         {
             new LineTypeOption(DocumentLineType.Standard, UiText.T("LineTypeStandard")),
-            new LineTypeOption(DocumentLineType.Discount, UiText.T("LineTypeDocumentDiscount"))
+            new LineTypeOption(DocumentLineType.DocumentDiscount, UiText.T("LineTypeDocumentDiscount"))
         };
         DiscountOptions = new[]
         {
@@ -455,7 +455,7 @@ public partial class InvoiceAiDraftWindow : Window
         var line = new InvoiceLine
         {
             Position = _lines.Count + 1,
-            LineType = DocumentLineType.Discount,
+            LineType = DocumentLineType.DocumentDiscount,
             ItemNo = "RABATT",
             Text = UiText.T("NewDocumentDiscountText"),
             Quantity = 1,
@@ -564,7 +564,7 @@ public partial class InvoiceAiDraftWindow : Window
             return;
         }
 
-        if (e.Row.Item is not InvoiceLine line || line.LineType != DocumentLineType.Discount)
+        if (e.Row.Item is not InvoiceLine line || line.LineType != DocumentLineType.DocumentDiscount)
         {
             return;
         }

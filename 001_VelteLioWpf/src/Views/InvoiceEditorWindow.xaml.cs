@@ -225,7 +225,7 @@ public partial class InvoiceEditorWindow : Window
         InstallmentBox.Text = _invoice.InstallmentNo?.ToString(UiText.Culture) ?? string.Empty;
         // Invoices that are saved and linked to a quote, or that are not Regular, keep a fixed
         // type and installment number.
-        if (_invoice.Id > 0 && (_invoice.SourceQuoteId.HasValue || _invoice.InvoiceType != InvoiceType.Regular))
+        if (_invoice.Id > 0 && (_invoice.SourceQuoteId.HasValue || _invoice.InvoiceType != InvoiceType.Standard))
         {
             InvoiceTypeBox.IsEnabled = false;
             InstallmentBox.IsEnabled = false;
@@ -1105,7 +1105,7 @@ public partial class InvoiceEditorWindow : Window
     /// </summary>
     private static IEnumerable<InvoiceStatus> AllowedEditorStatuses(Invoice invoice) =>
         invoice.Id == 0
-            ? new[] { InvoiceStatus.Draft, InvoiceStatus.Created, InvoiceStatus.Sent }
+            ? new[] { InvoiceStatus.Draft, InvoiceStatus.Open, InvoiceStatus.Sent }
             : InvoiceStatusPolicy.ManualTargets(invoice.Status);
     /// <summary>
     /// Every character that is invalid in a file name becomes '_', and null becomes empty.

@@ -735,7 +735,7 @@ namespace VelteLio.Wpf.Views
             }
             // These statuses are changed by sending, due dates, payments or disputes, not by hand.
             if (invoice.Status is InvoiceStatus.Sent
-                or InvoiceStatus.Due or InvoiceStatus.Overdue or InvoiceStatus.PartiallyPaid or InvoiceStatus.InDispute)
+                or InvoiceStatus.PartiallyPaid)
             {
                 blockedReason = UiText.T("InvoiceStatusWorkflowControlled");
                 return new[] { invoice.Status };
@@ -781,7 +781,7 @@ namespace VelteLio.Wpf.Views
             }
             // A down-payment invoice cannot be cancelled while an active final invoice for the
             // same quote refers to it.
-            if (invoice.InvoiceType == InvoiceType.Akontorechnung && invoice.SourceQuoteId is { } srcQuoteId)
+            if (invoice.InvoiceType == InvoiceType.Akonto && invoice.SourceQuoteId is { } srcQuoteId)
             {
                 var referencing = _services.Invoices.FindActiveFinalInvoiceNo(srcQuoteId);
                 if (referencing is not null)
@@ -809,8 +809,7 @@ namespace VelteLio.Wpf.Views
                 return UiText.T("InvoiceFinancialLockedPaid");
             // A SentAt value locks the invoice even if its status was later set back from Sent.
             if (invoice.Status is InvoiceStatus.Sent
-                or InvoiceStatus.Due or InvoiceStatus.Overdue or
-                InvoiceStatus.InDispute || invoice.SentAt.HasValue)
+                || invoice.SentAt.HasValue)
                 return UiText.T("InvoiceFinancialLockedSent");
 
             // Completed dunning documents lock the invoice even when it was never marked as sent.

@@ -180,9 +180,8 @@ public partial class QuoteEditorWindow : Window
         StatusBox.ItemsSource = Enum.GetValues<QuoteStatus>()
             .Where(
                 status => status is not (
-                    QuoteStatus.ConvertedToInvoice or
-                    QuoteStatus.ConvertedToPartialInvoice or
-                    QuoteStatus.ConvertedToAkonto))
+                    QuoteStatus.Converted or
+                    QuoteStatus.InBilling))
             .Select(x => new QuoteStatusOption(x, UiText.QuoteStatusLabel(x)))
             .ToArray();
         StatusBox.SelectedValue = _quote.Status;
@@ -900,8 +899,8 @@ public partial class QuoteEditorWindow : Window
         if (InvoicePaymentRules.HasActivePayments(invoice))
             return UiText.T("InvoiceFinancialLockedPaid");
         if (invoice.Status is InvoiceStatus.Sent
-            or InvoiceStatus.SentEmail or InvoiceStatus.Paid
-            or InvoiceStatus.PartiallyPaid or InvoiceStatus.Overdue)
+            or InvoiceStatus.Paid
+            or InvoiceStatus.PartiallyPaid)
             return UiText.T("InvoiceFinancialLockedSent");
         if (_services.DunningRepository.GetCompletedDocuments(invoice.Id).Count > 0)
             return UiText.T("InvoiceFinancialLockedDunning");
