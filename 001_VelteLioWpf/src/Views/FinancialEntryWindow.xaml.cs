@@ -49,7 +49,7 @@ public partial class FinancialEntryWindow
         // A stored payment method that is not in the list for this entry type falls back to
         // Undefined.
         if (PaymentMethodBox.SelectedIndex < 0)
-            PaymentMethodBox.SelectedValue = FinancialPaymentMethod.Undefined;
+            PaymentMethodBox.SelectedValue = FinancialPaymentMethod.Unknown;
 
         ConfigureByType();
         LoadVatState();
@@ -88,11 +88,10 @@ public partial class FinancialEntryWindow
 
     private void ConfigureByType()
     {
-        bool isIncome = _entry.EntryType == FinancialEntryType.Income;
+        bool isIncome = _entry.EntryType == FinancialEntryType.OtherIncome;
         bool isExpense = _entry.EntryType == FinancialEntryType.Expense;
-        bool reverse = _entry.EntryType is FinancialEntryType.CreditNote or FinancialEntryType.Void;
-        Visibility counterpartyVisibility = reverse ? Visibility.Collapsed : Visibility.Visible;
-        Visibility descriptionVisibility = reverse && string.IsNullOrWhiteSpace(_entry.Description) ? Visibility.Collapsed : Visibility.Visible;
+        Visibility counterpartyVisibility = Visibility.Visible;
+        Visibility descriptionVisibility = Visibility.Visible;
         Visibility categoryVisibility = isExpense ? Visibility.Visible : Visibility.Collapsed;
         Visibility vatVisibility = (isIncome || isExpense) && _services.Financial.VatFieldsShouldBeShown(_entry) ? Visibility.Visible : Visibility.Collapsed;
 
@@ -113,10 +112,6 @@ public partial class FinancialEntryWindow
         VatLabel.Visibility = vatVisibility;
         VatInfoButton.Visibility = vatVisibility;
         VatRow.Height = vatVisibility == Visibility.Visible ? new GridLength(78) : new GridLength(0);
-
-        // Credit notes and voids get the type label as their description when none was entered.
-        if (reverse && string.IsNullOrWhiteSpace(DescriptionBox.Text))
-            DescriptionBox.Text = FinancialUi.EntryTypeLabel(_entry.EntryType);
     }
 
     private void LoadVatState()
@@ -124,7 +119,7 @@ public partial class FinancialEntryWindow
         // Entries whose type or settings do not allow VAT always start unchecked, so CaptureVat
         // stores no VAT for them.
         bool supported = _services.Financial.VatFieldsShouldBeShown(_entry)
-                         && _entry.EntryType is FinancialEntryType.Income or FinancialEntryType.Expense;
+                         && _entry.EntryType is FinancialEntryType.OtherIncome or FinancialEntryType.Expense;
         if (!supported)
         {
             VatIncludedCheck.IsChecked = false;
@@ -281,7 +276,7 @@ public partial class FinancialEntryWindow
 
         // Analysis runs only for income or expense entries, and only when the assistant model is
         // installed and loaded. Otherwise the files are just queued.
-        if (_entry.EntryType is not (FinancialEntryType.Income or FinancialEntryType.Expense) ||
+        if (_entry.EntryType is not (FinancialEntryType.OtherIncome or FinancialEntryType.Expense) ||
             !AssistantModelFiles.AreInstalled ||
             !AssistantRuntimeService.Instance.IsLoaded)
         {
@@ -358,9 +353,9 @@ public partial class FinancialEntryWindow
             Counterparty = CounterpartyBox.Text.Trim(),
             Description = DescriptionBox.Text.Trim(),
             Category = _entry.EntryType == FinancialEntryType.Expense
-                ? (CategoryBox.SelectedValue is FinancialCategory category ? category : FinancialCategory.Other)
-                : (_entry.EntryType == FinancialEntryType.Income ? FinancialCategory.Sale : FinancialCategory.Other),
-            PaymentMethod = PaymentMethodBox.SelectedValue is FinancialPaymentMethod p ? p : FinancialPaymentMethod.Undefined,
+                ? (CategoryBox.SelectedValue is FinancialCategory category ? category : FinancialCategory.OtherExpense)
+                : (_entry.EntryType == FinancialEntryType.OtherIncome ? FinancialCategory.OtherIncome : FinancialCategory.None),
+            PaymentMethod = PaymentMethodBox.SelectedValue is FinancialPaymentMethod p ? p : FinancialPaymentMethod.Unknown,
             Amount = TryDecimal(AmountBox.Text, out decimal amount) ? amount : 0,
             Currency = _entry.Currency,
             Notes = string.IsNullOrWhiteSpace(NotesBox.Text) ? null : NotesBox.Text.Trim()
@@ -497,11 +492,11 @@ public partial class FinancialEntryWindow
             _entry.Counterparty = CounterpartyBox.Text.Trim();
             _entry.Description = DescriptionBox.Text.Trim();
             _entry.Amount = amount;
-            _entry.PaymentMethod = PaymentMethodBox.SelectedValue is FinancialPaymentMethod method ? method : FinancialPaymentMethod.Undefined;
+            _entry.PaymentMethod = PaymentMethodBox.SelectedValue is FinancialPaymentMethod method ? method : FinancialPaymentMethod.Unknown;
             _entry.Notes = string.IsNullOrWhiteSpace(NotesBox.Text) ? null : NotesBox.Text.Trim();
             _entry.Category = _entry.EntryType == FinancialEntryType.Expense
-                ? (CategoryBox.SelectedValue is FinancialCategory category ? category : FinancialCategory.Other)
-                : (_entry.EntryType == FinancialEntryType.Income ? FinancialCategory.Sale : FinancialCategory.Other);
+                ? (CategoryBox.SelectedValue is FinancialCategory category ? category : FinancialCategory.OtherExpense)
+                : (_entry.EntryType == FinancialEntryType.OtherIncome ? FinancialCategory.OtherIncome : FinancialCategory.None);
 
             // VAT is captured before validation so the validator sees the final breakdown.
             CaptureVat(_entry);
@@ -529,7 +524,7 @@ public partial class FinancialEntryWindow
         // or expense. In every other case any existing breakdown is cleared.
         bool supports = VatPanel.Visibility == Visibility.Visible
                         && VatIncludedCheck.IsChecked == true
-                        && target.EntryType is FinancialEntryType.Income or FinancialEntryType.Expense;
+                        && target.EntryType is FinancialEntryType.OtherIncome or FinancialEntryType.Expense;
         if (!supports)
         {
             target.VatBreakdown.Clear();

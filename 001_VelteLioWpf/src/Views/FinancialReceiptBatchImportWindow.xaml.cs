@@ -60,7 +60,7 @@ public partial class FinancialReceiptBatchImportWindow : Window
         FinancialEntry? seedEntry)
     {
         // Only income and expense entries are supported; any other type throws.
-        if (entryType is not (FinancialEntryType.Income or FinancialEntryType.Expense))
+        if (entryType is not (FinancialEntryType.OtherIncome or FinancialEntryType.Expense))
         {
             throw new ArgumentOutOfRangeException(nameof(entryType));
         }
@@ -363,7 +363,7 @@ public partial class FinancialReceiptBatchImportWindow : Window
             // A stored payment method that is not in the list falls back to Transfer.
             if (PaymentMethodBox.SelectedIndex < 0)
             {
-                PaymentMethodBox.SelectedValue = FinancialPaymentMethod.Transfer;
+                PaymentMethodBox.SelectedValue = FinancialPaymentMethod.Bank;
             }
             NotesBox.Text = item.Entry.Notes ?? string.Empty;
             VatIncludedCheck.IsChecked = item.VatIncluded;
@@ -603,10 +603,10 @@ public partial class FinancialReceiptBatchImportWindow : Window
             item.Entry.Description = DescriptionBox.Text.Trim();
             item.Entry.Category = _entryType == FinancialEntryType.Expense && CategoryBox.SelectedValue is FinancialCategory c
                 ? c
-                : FinancialCategory.Other;
+                : _entryType == FinancialEntryType.Expense ? FinancialCategory.OtherExpense : FinancialCategory.OtherIncome;
             item.Entry.PaymentMethod = PaymentMethodBox.SelectedValue is FinancialPaymentMethod p
                 ? p
-                : FinancialPaymentMethod.Transfer;
+                : FinancialPaymentMethod.Bank;
             // An empty amount is stored as zero, which ValidateBlocking and the list state then
             // treat as not yet reviewed.
             if (string.IsNullOrWhiteSpace(AmountBox.Text))
@@ -951,7 +951,7 @@ public partial class FinancialReceiptBatchImportWindow : Window
                     new DateOnly(_year, 1, 15),
                     "UI Test Lieferant AG",
                     "Automatisch erkannter Testbeleg",
-                    FinancialCategory.SoftwareAndLicenses,
+                    FinancialCategory.OfficeAndEquipment,
                     42.50m,
                     8.1m,
                     3.18m,
@@ -999,9 +999,9 @@ public partial class FinancialReceiptBatchImportWindow : Window
         {
             item.Entry.Category = category;
         }
-        if (_entryType == FinancialEntryType.Income)
+        if (_entryType == FinancialEntryType.OtherIncome)
         {
-            item.Entry.Category = FinancialCategory.Other;
+            item.Entry.Category = FinancialCategory.OtherIncome;
         }
         if (result.Amount is > 0)
         {

@@ -30,7 +30,7 @@ public partial class PaymentEditWindow : Window
         AmountBox.Text = _maxAmount.ToString("0.00", UiText.Culture);
         DatePicker.SelectedDate = DateTime.Today;
         MethodBox.ItemsSource = _methods;
-        MethodBox.SelectedValue = FinancialPaymentMethod.BankTransfer;
+        MethodBox.SelectedValue = FinancialPaymentMethod.Bank;
         ReferenceBox.Text = invoice.PaymentReference;
         Loaded += (_, _) =>
         {
@@ -53,7 +53,7 @@ public partial class PaymentEditWindow : Window
             _services.Invoices.RecordPayment(_invoice.Id, amount, DateOnly.FromDateTime(DatePicker.SelectedDate ?? DateTime.Today),
                 string.IsNullOrWhiteSpace(ReferenceBox.Text) ? null : ReferenceBox.Text.Trim(),
                 string.IsNullOrWhiteSpace(NotesBox.Text) ? null : NotesBox.Text.Trim(), "manual",
-                MethodBox.SelectedValue is FinancialPaymentMethod m ? m : FinancialPaymentMethod.BankTransfer);
+                MethodBox.SelectedValue is FinancialPaymentMethod m ? m : FinancialPaymentMethod.Bank);
             // Setting DialogResult closes the dialog; the caller reloads only when it returns
             // true, so failures keep it open with an error shown.
             DialogResult = true;

@@ -151,7 +151,7 @@ public partial class FinancialYearClosingWindow : Window
     /// Edits require both write permission and draft status; ApplyState only tests for Closed, so
     /// any other status shows the controls but blocks these actions.
     /// </summary>
-    private bool CanEdit() => _canWrite && _closing.Status == FinancialYearStatus.Draft;
+    private bool CanEdit() => _canWrite && _closing.Status == FinancialYearStatus.Open;
 
     private void ApplyState()
     {
