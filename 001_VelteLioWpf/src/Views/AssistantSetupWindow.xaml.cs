@@ -327,13 +327,13 @@ public partial class AssistantSetupWindow : Window
     {
         var message = hardware.SetupRating switch
         {
-            AssistantHardwareRating.Normal => UiText.T("AssistantSetupConfirmNormal"),
+            AssistantHardwareRating.Good => UiText.T("AssistantSetupConfirmNormal"),
             AssistantHardwareRating.Limited => UiText.T("AssistantSetupConfirmLimited"),
             _ => UiText.T("AssistantSetupConfirmVeryLimited"),
         };
         // Anything below Normal gets a warning icon, and the dialog defaults to No so that
         // pressing Enter declines.
-        var icon = hardware.SetupRating == AssistantHardwareRating.Normal
+        var icon = hardware.SetupRating == AssistantHardwareRating.Good
             ? MessageBoxImage.Question
             : MessageBoxImage.Warning;
 
@@ -351,7 +351,7 @@ public partial class AssistantSetupWindow : Window
         HardwareText.Text = BuildFriendlyHardwareSummary(hardware);
         var brush = hardware.SetupRating switch
         {
-            AssistantHardwareRating.Normal => "SuccessBrush",
+            AssistantHardwareRating.Good => "SuccessBrush",
             AssistantHardwareRating.Limited => "WarningBrush",
             _ => "ErrorBrush",
         };
@@ -367,14 +367,14 @@ public partial class AssistantSetupWindow : Window
 
     private string BuildFriendlyHardwareSummary(AssistantHardwareAssessment hardware)
     {
-        if (hardware.SetupRating == AssistantHardwareRating.Normal)
+        if (hardware.SetupRating == AssistantHardwareRating.Good)
         {
             return UiText.T("AssistantSetupHardwareGood");
         }
 
         // Here the overall rating is Normal but the setup rating is not. That difference is read
         // as the machine lacking only a recommended GPU.
-        if (hardware.Rating == AssistantHardwareRating.Normal)
+        if (hardware.Rating == AssistantHardwareRating.Good)
         {
             return UiText.T("AssistantSetupHardwareNoRecommendedGpu");
         }
@@ -386,7 +386,7 @@ public partial class AssistantSetupWindow : Window
             return UiText.T("AssistantSetupHardwareLowFreeMemory");
         }
 
-        if (hardware.Rating == AssistantHardwareRating.InsufficientForLocalModel)
+        if (hardware.Rating == AssistantHardwareRating.Poor)
         {
             return UiText.T("AssistantSetupHardwareBelowMinimum");
         }
@@ -417,8 +417,8 @@ public partial class AssistantSetupWindow : Window
         // means only the GPU is missing.
         var assessment = hardware.SetupRating switch
         {
-            AssistantHardwareRating.Normal => UiText.T("AssistantSetupAssessmentGood"),
-            AssistantHardwareRating.Limited => hardware.Rating == AssistantHardwareRating.Normal
+            AssistantHardwareRating.Good => UiText.T("AssistantSetupAssessmentGood"),
+            AssistantHardwareRating.Limited => hardware.Rating == AssistantHardwareRating.Good
                 ? UiText.T("AssistantSetupAssessmentNoGpu")
                 : UiText.T("AssistantSetupAssessmentLimited"),
             _ => UiText.T("AssistantSetupAssessmentBelowMinimum"),

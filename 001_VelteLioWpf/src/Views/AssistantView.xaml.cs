@@ -597,7 +597,7 @@ public partial class AssistantView : UserControl, IRefreshableView, IDisposable
         // A poor overall rating combined with a recommended setup rating is checked first and wins
         // over all single reasons below. The reason checks then go from most to least severe.
         if (hardware.Rating == AssistantHardwareRating.Poor
-            && hardware.SetupRating == AssistantHardwareRating.Recommended)
+            && hardware.SetupRating == AssistantHardwareRating.Good)
             return UiText.T("AssistantHardwareWarningNoRecommendedGpuMarkdown");
         if (reasons.Contains("32BitProcess", StringComparer.Ordinal))
             return UiText.T("AssistantHardwareWarning32BitMarkdown");

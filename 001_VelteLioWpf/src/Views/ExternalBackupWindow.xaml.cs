@@ -55,8 +55,8 @@ public partial class ExternalBackupWindow : Window
         StatusText.Text = status.Health switch
         {
             ExternalBackupHealth.NotConfigured => UiText.T("ExternalBackupNotConfiguredShort"),
-            ExternalBackupHealth.Protected => UiText.T("ExternalBackupCurrentShort"),
-            ExternalBackupHealth.Pending => UiText.T("ExternalBackupPendingShort"),
+            ExternalBackupHealth.Healthy => UiText.T("ExternalBackupCurrentShort"),
+            ExternalBackupHealth.NeedsBackup => UiText.T("ExternalBackupPendingShort"),
             ExternalBackupHealth.DestinationUnavailable => UiText.T("ExternalBackupUnavailableShort"),
             ExternalBackupHealth.Failed => AppText.Format("ExternalBackupFailedDetail", status.ErrorMessage!),
             _ => UiText.T("ExternalBackupUnknownShort")

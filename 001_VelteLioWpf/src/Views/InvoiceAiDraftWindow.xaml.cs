@@ -767,10 +767,10 @@ public partial class InvoiceAiDraftWindow : Window
         {
             InvoiceDraftStage.Preparing => UiText.T("InvoiceAiStatusPreparing"),
             InvoiceDraftStage.LoadingModel => UiText.T("InvoiceAiStatusLoadingModel"),
-            InvoiceDraftStage.Understanding => UiText.T("InvoiceAiStatusUnderstanding"),
-            InvoiceDraftStage.Matching => UiText.T("InvoiceAiStatusMatching"),
-            InvoiceDraftStage.Building => UiText.T("InvoiceAiStatusBuilding"),
-            InvoiceDraftStage.Complete => UiText.T("InvoiceAiStatusComplete"),
+            InvoiceDraftStage.UnderstandingRequest => UiText.T("InvoiceAiStatusUnderstanding"),
+            InvoiceDraftStage.MatchingRecords => UiText.T("InvoiceAiStatusMatching"),
+            InvoiceDraftStage.BuildingProposal => UiText.T("InvoiceAiStatusBuilding"),
+            InvoiceDraftStage.Completed => UiText.T("InvoiceAiStatusComplete"),
             _ => UiText.T("InvoiceAiStatusPreparing")
         };
     }

@@ -284,9 +284,9 @@ public partial class ProductAiDraftWindow : Window
         {
             Application.Services.Assistant.ProductDraftStage.Preparing => Infrastructure.UiText.T("ProductAiStatusPreparing"),
             Application.Services.Assistant.ProductDraftStage.LoadingModel => Infrastructure.UiText.T("ProductAiStatusLoadingModel"),
-            Application.Services.Assistant.ProductDraftStage.Understanding => Infrastructure.UiText.T("ProductAiStatusUnderstanding"),
-            Application.Services.Assistant.ProductDraftStage.Building => Infrastructure.UiText.T("ProductAiStatusBuilding"),
-            Application.Services.Assistant.ProductDraftStage.Complete => Infrastructure.UiText.T("ProductAiStatusComplete"),
+            Application.Services.Assistant.ProductDraftStage.UnderstandingRequest => Infrastructure.UiText.T("ProductAiStatusUnderstanding"),
+            Application.Services.Assistant.ProductDraftStage.BuildingProposal => Infrastructure.UiText.T("ProductAiStatusBuilding"),
+            Application.Services.Assistant.ProductDraftStage.Completed => Infrastructure.UiText.T("ProductAiStatusComplete"),
             _ => Infrastructure.UiText.T("ProductAiStatusPreparing")
         };
     }

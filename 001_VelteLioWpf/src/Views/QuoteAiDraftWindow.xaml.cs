@@ -664,10 +664,10 @@ public partial class QuoteAiDraftWindow : Window
         {
             QuoteDraftStage.Preparing => UiText.T("QuoteAiStatusPreparing"),
             QuoteDraftStage.LoadingModel => UiText.T("QuoteAiStatusLoadingModel"),
-            QuoteDraftStage.Interpreting => UiText.T("QuoteAiStatusUnderstanding"),
-            QuoteDraftStage.ResolvingProducts => UiText.T("QuoteAiStatusMatching"),
+            QuoteDraftStage.UnderstandingRequest => UiText.T("QuoteAiStatusUnderstanding"),
+            QuoteDraftStage.MatchingRecords => UiText.T("QuoteAiStatusMatching"),
             QuoteDraftStage.BuildingProposal => UiText.T("QuoteAiStatusBuilding"),
-            QuoteDraftStage.Complete => UiText.T("QuoteAiStatusComplete"),
+            QuoteDraftStage.Completed => UiText.T("QuoteAiStatusComplete"),
             _ => UiText.T("QuoteAiStatusPreparing")
         };
     }

@@ -181,7 +181,7 @@ public partial class RichTextEditorWindow
                     // letters or Roman numerals come back as bullets.
                     var kind = list.MarkerStyle == TextMarkerStyle.Decimal
                         ? RichTextBlockKind.Numbered
-                        : RichTextBlockKind.Bulleted;
+                        : RichTextBlockKind.Bullet;
                     foreach (var item in list.ListItems)
                     {
                         // Nested lists and other non-paragraph blocks inside an item are skipped;

@@ -469,7 +469,7 @@ public partial class TermsView : UserControl, IRefreshableView
 
             var kind = block.Kind;
             // Every kind other than NumberedItem is drawn with disc markers.
-            var marker = kind == RichTextBlockKind.NumberedItem
+            var marker = kind == RichTextBlockKind.Numbered
                 ? TextMarkerStyle.Decimal
                 : TextMarkerStyle.Disc;
             var list = new List { MarkerStyle = marker, Padding = new Thickness(20, 0, 0, 0), Margin = new Thickness(0) };

@@ -56,7 +56,7 @@ public partial class UpdateCheckWindow
 
     private void Render()
     {
-        if (_result is null || _result.Status == UpdateCheckStatus.Unavailable)
+        if (_result is null || _result.Status == UpdateCheckStatus.Failed)
         {
             // The service's own message is preferred; the generic text is only a fallback.
             StatusText.Text = _result?.ErrorMessage ?? UiText.T("UpdateCheckFailed");
