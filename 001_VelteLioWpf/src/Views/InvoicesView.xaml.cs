@@ -297,6 +297,16 @@ namespace VelteLio.Wpf.Views
                 AddStatusFilterMenuItem(UiText.Status(status), $"status:{(int)status}");
         }
 
+        /// <summary>
+        /// Every status in lifecycle order, which the enum's own order is not: reminders before
+        /// partial and full payment, cancelled last.
+        /// </summary>
+        private static InvoiceStatus[] FinancialInvoiceStatuses() =>
+        [
+            InvoiceStatus.Draft, InvoiceStatus.Open, InvoiceStatus.Sent, InvoiceStatus.FirstReminder, InvoiceStatus.SecondReminder,
+            InvoiceStatus.Collection, InvoiceStatus.PartiallyPaid, InvoiceStatus.Paid, InvoiceStatus.Cancelled,
+        ];
+
         private void AddStatusFilterMenuItem(string text, string tag)
         {
             var item = new MenuItem
