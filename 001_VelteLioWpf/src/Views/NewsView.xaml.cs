@@ -27,6 +27,10 @@ public partial class NewsView : IRefreshableView
         ApplyLocalizedText();
         Preview.ShowEmpty(UiText.T("NewsPreviewEmpty"));
         NotificationBar.Visibility = Visibility.Collapsed;
+        // Hooked after the saved choice is shown, so showing it saves and announces nothing.
+        NotificationCheck.IsChecked = _services.Settings.LoadNewsNotificationsEnabled();
+        NotificationCheck.Checked += NotificationCheck_Changed;
+        NotificationCheck.Unchecked += NotificationCheck_Changed;
         Unloaded += NewsView_Unloaded;
     }
 
@@ -90,6 +94,8 @@ public partial class NewsView : IRefreshableView
             // The preview is refreshed once after population because the selection events raised
             // while populating were ignored.
             GridStateOverlay.Visibility = Visibility.Collapsed;
+            // Notifications are offered once the news service has answered.
+            NotificationBar.Visibility = Visibility.Visible;
             ShowSelectedPreview();
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
