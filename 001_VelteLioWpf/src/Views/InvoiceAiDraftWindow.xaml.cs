@@ -75,7 +75,7 @@ public partial class InvoiceAiDraftWindow : Window
         LineTypeOptions = new[]
         {
             new LineTypeOption(DocumentLineType.Standard, UiText.T("LineTypeStandard")),
-            new LineTypeOption(DocumentLineType.Discount, UiText.T("LineTypeDocumentDiscount"))
+            new LineTypeOption(DocumentLineType.DocumentDiscount, UiText.T("LineTypeDocumentDiscount"))
         };
         DiscountOptions = new[]
         {
@@ -455,7 +455,7 @@ public partial class InvoiceAiDraftWindow : Window
         var line = new InvoiceLine
         {
             Position = _lines.Count + 1,
-            LineType = DocumentLineType.Discount,
+            LineType = DocumentLineType.DocumentDiscount,
             ItemNo = "RABATT",
             Text = UiText.T("NewDocumentDiscountText"),
             Quantity = 1,
@@ -564,7 +564,7 @@ public partial class InvoiceAiDraftWindow : Window
             return;
         }
 
-        if (e.Row.Item is not InvoiceLine line || line.LineType != DocumentLineType.Discount)
+        if (e.Row.Item is not InvoiceLine line || line.LineType != DocumentLineType.DocumentDiscount)
         {
             return;
         }
@@ -767,10 +767,10 @@ public partial class InvoiceAiDraftWindow : Window
         {
             InvoiceDraftStage.Preparing => UiText.T("InvoiceAiStatusPreparing"),
             InvoiceDraftStage.LoadingModel => UiText.T("InvoiceAiStatusLoadingModel"),
-            InvoiceDraftStage.Understanding => UiText.T("InvoiceAiStatusUnderstanding"),
-            InvoiceDraftStage.Matching => UiText.T("InvoiceAiStatusMatching"),
-            InvoiceDraftStage.Building => UiText.T("InvoiceAiStatusBuilding"),
-            InvoiceDraftStage.Complete => UiText.T("InvoiceAiStatusComplete"),
+            InvoiceDraftStage.UnderstandingRequest => UiText.T("InvoiceAiStatusUnderstanding"),
+            InvoiceDraftStage.MatchingRecords => UiText.T("InvoiceAiStatusMatching"),
+            InvoiceDraftStage.BuildingProposal => UiText.T("InvoiceAiStatusBuilding"),
+            InvoiceDraftStage.Completed => UiText.T("InvoiceAiStatusComplete"),
             _ => UiText.T("InvoiceAiStatusPreparing")
         };
     }
