@@ -29,7 +29,7 @@ public sealed class TenantAndMasterDataTests
             CustomerNo = s.Customers.NextCustomerNo(), Name = "Beispiel GmbH", ContactPerson = "Anna Muster",
             Street = "Bahnhofstrasse", HouseNo = "12a", PostalCode = "3000", City = "Bern", CountryCode = "CH",
             Email = "anna@example.ch", Phone = "031 000 00 00", VatNumber = "CHE-123.456.789 MWST",
-            Notes = "Stammkunde", Language = CustomerLanguage.FR, IsActive = false
+            Notes = "Stammkunde", Language = CustomerLanguage.FR
         };
         var id = s.Customers.Save(customer);
 
@@ -41,7 +41,8 @@ public sealed class TenantAndMasterDataTests
         Assert.Throws<CustomerNumberAlreadyExistsException>(() => s.Customers.Save(new Customer { CustomerNo = customer.CustomerNo, Name = "Zweit" }));
 
         s.Customers.Delete(id);
-        Assert.Null(s.Customers.GetById(id));
+        Assert.False(s.Customers.GetById(id)!.IsActive);
+        Assert.DoesNotContain(s.Customers.GetAll(includeInactive: false), c => c.Id == id);
     }
 
     [Fact]
