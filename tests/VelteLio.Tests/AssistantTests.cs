@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using VelteLio.Application.Services.Assistant;
-using Xunit;
 
 namespace VelteLio.Tests;
 
