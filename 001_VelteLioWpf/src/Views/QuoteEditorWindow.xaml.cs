@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using VelteLio.Application.Billing;
 using VelteLio.Application.Services;
 using VelteLio.Application.Services.Assistant;
 using VelteLio.Domain;
@@ -181,9 +180,8 @@ public partial class QuoteEditorWindow : Window
         StatusBox.ItemsSource = Enum.GetValues<QuoteStatus>()
             .Where(
                 status => status is not (
-                    QuoteStatus.ConvertedToInvoice or
-                    QuoteStatus.ConvertedToPartialInvoice or
-                    QuoteStatus.ConvertedToAkonto))
+                    QuoteStatus.Converted or
+                    QuoteStatus.InBilling))
             .Select(x => new QuoteStatusOption(x, UiText.QuoteStatusLabel(x)))
             .ToArray();
         StatusBox.SelectedValue = _quote.Status;
@@ -682,7 +680,7 @@ public partial class QuoteEditorWindow : Window
         var prompt = new QuoteAcceptedBillingWindow { Owner = this };
         // Dismissing the choice, or choosing None, drops the prompt for this save and still closes
         // the window with success.
-        if (prompt.ShowDialog() != true || prompt.Choice == QuoteAcceptedBillingChoice.None)
+        if (prompt.ShowDialog() != true || prompt.Choice == QuoteAcceptedBillingChoice.Cancel)
         {
             _acceptedBillingPromptPending = false;
             return true;
@@ -901,8 +899,8 @@ public partial class QuoteEditorWindow : Window
         if (InvoicePaymentRules.HasActivePayments(invoice))
             return UiText.T("InvoiceFinancialLockedPaid");
         if (invoice.Status is InvoiceStatus.Sent
-            or InvoiceStatus.SentEmail or InvoiceStatus.Paid
-            or InvoiceStatus.PartiallyPaid or InvoiceStatus.Overdue)
+            or InvoiceStatus.Paid
+            or InvoiceStatus.PartiallyPaid)
             return UiText.T("InvoiceFinancialLockedSent");
         if (_services.DunningRepository.GetCompletedDocuments(invoice.Id).Count > 0)
             return UiText.T("InvoiceFinancialLockedDunning");
