@@ -1,5 +1,4 @@
 using UglyToad.PdfPig;
-using Xunit;
 using VelteLio.Application.Services;
 using VelteLio.Domain;
 
