@@ -289,9 +289,10 @@ public static class ContainerExtensions
         content(descriptor);
     }
 
+    /// <summary>The image is not drawn; it takes the area its container gives it.</summary>
     public static ImageDescriptor Image(this IContainer container, byte[] data)
     {
-        Add(container, new ImageEl(data));
+        Add(container, new Box());
         return new ImageDescriptor();
     }
 

@@ -214,14 +214,6 @@ internal sealed class LayersEl : Element
     }
 }
 
-/// <summary>An image takes the area its container gives it; it is not drawn.</summary>
-internal sealed class ImageEl(byte[] data) : Element
-{
-    public readonly byte[] Data = data;
-
-    public override float Draw(List<Run>? canvas, Ctx ctx, float x, float y, float w) => 0;
-}
-
 /// <summary>The text elements of an SVG, placed by their coordinates scaled to the available width.</summary>
 internal sealed class SvgEl(string markup) : Element
 {
