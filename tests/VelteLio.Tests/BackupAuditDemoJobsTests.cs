@@ -25,6 +25,10 @@ public sealed class BackupAuditDemoJobsTests
     public void External_backup_is_written_to_the_configured_destination_and_the_status_turns_healthy()
     {
         using var s = new TestServices();
+        // The program's pooled connections keep the WAL file open, so reading the tenant for the backup changes no file.
+        using var held = s.ConnectionFactory.CreateConnection();
+        held.Open();
+        using (var read = held.CreateCommand()) { read.CommandText = "SELECT COUNT(*) FROM customers"; read.ExecuteScalar(); }
         var external = new ExternalBackupService(s.Backup, new AppSettingsService());
         Assert.Equal(ExternalBackupHealth.NotConfigured, external.GetStatus(s.TenantPath).Health);
         var destination = System.IO.Directory.CreateDirectory(Path.Combine(s.Directory, "usb")).FullName;
