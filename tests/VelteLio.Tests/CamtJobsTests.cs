@@ -60,4 +60,24 @@ public sealed class CamtJobsTests
         Assert.Equal(new[] { "Duplicate", "Imported" }, batches.Select(b => b.Status));
         Assert.Equal(invoice.InvoiceNo, Assert.Single(s.Camt.GetEntries(first.BatchId)).MatchedInvoiceNo);
     }
+
+    [Fact]
+    public void Overpayment_books_the_open_amount_and_an_unknown_reference_stays_unmatched()
+    {
+        using var s = new TestServices();
+        s.SetUpCompany();
+        var invoice = s.AddInvoice(s.AddCustomer(), 100m);
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var overpaid = Path.Combine(s.Directory, "over.xml");
+        File.WriteAllText(overpaid, Camt054(invoice.PaymentReference, "120.00", today));
+        var unknown = Path.Combine(s.Directory, "unknown.xml");
+        File.WriteAllText(unknown, Camt054("RF18539007547034", "50.00", today.AddDays(-1)));
+
+        var result = s.Camt.Commit(s.Camt.Preview(overpaid));
+        var entry = Assert.Single(s.Camt.Preview(unknown).Entries);
+
+        Assert.Equal((1, 108.10m), (result.OverpaymentEntries, result.BookedAmount));
+        Assert.Equal(11.90m, s.FinancialRepository.GetYearSummary(today.Year).UnassignedBankReceipts);
+        Assert.Equal((BankImportEntryStatus.Unmatched, (int?)null), (entry.Status, entry.MatchedInvoiceId));
+    }
 }

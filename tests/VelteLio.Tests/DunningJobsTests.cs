@@ -29,7 +29,11 @@ public sealed class DunningJobsTests
         var next = s.DunningEligibility.EvaluateCurrent(overdue.Id, today);
         Assert.Equal((DunningLevel.PaymentReminder, DunningLevel.FirstReminder, false), (next.CurrentLevel, next.Rule.Level, next.IsEligible));
 
-        var document = Assert.Single(s.DunningRepository.GetDocuments(overdue.Id));
+        var second = s.DunningRun.Execute(next.TriggerDate, [overdue.Id], output);
+        Assert.Equal((DunningLevel.FirstReminder, 20m), (second.Items.Single().Level, second.Items.Single().Fee));
+        Assert.Equal((20m, 128.10m), (s.Invoices.GetById(overdue.Id)!.ReminderFee, s.Invoices.GetById(overdue.Id)!.TotalGross));
+
+        var document = s.DunningRepository.GetDocuments(overdue.Id).Single(d => d.Level == DunningLevel.PaymentReminder);
         var again = Path.Combine(s.Directory, "Neu");
         var regenerated = s.DunningRegeneration.Regenerate(document.Id, again, overwrite: false);
         Assert.True(File.Exists(regenerated.PdfPath));

@@ -35,6 +35,7 @@ public sealed class FinanceJobsTests
         Assert.Equal(3, cashbook.Count);
         Assert.True(cashbook.Single(r => r.Source == CashbookSource.FinancialEntry && r.SourceId == expenseId).HasAttachment);
         var summary = s.FinancialRepository.GetYearSummary(Today.Year);
+        Assert.Equal(581m, Assert.Single(s.Financial.GetOpenReceivablesAt(Today)).OpenAmount);
         Assert.Equal((500m, 108.10m, 300m, 391.90m), (summary.InvoiceIncome, summary.Expenses, summary.PrivateWithdrawals, summary.CashBasisResult));
 
         s.FinancialRepository.CancelEntry(expenseId, "Fehlbuchung");

@@ -41,6 +41,9 @@ public sealed class QuoteInvoiceJobsTests
         var clone = s.QuoteService.Clone(saved);
         Assert.NotEqual(saved.QuoteNo, clone.QuoteNo);
         Assert.Equal((QuoteStatus.Draft, 632.39m), (s.Quotes.GetById(clone.Id)!.Status, s.Quotes.GetById(clone.Id)!.TotalGross));
+        Assert.Equal(2, s.Quotes.GetQuotes(QuoteStatus.Draft, "Muster").Count);
+        s.Quotes.Delete(clone.Id);
+        Assert.Null(s.Quotes.GetById(clone.Id));
     }
 
     [Fact]
@@ -57,6 +60,7 @@ public sealed class QuoteInvoiceJobsTests
         Assert.Equal((InvoiceType.Standard, quote.Id, 1081.00m), (saved.InvoiceType, saved.SourceQuoteId, saved.TotalGross));
         Assert.Equal(QuoteStatus.FullyBilled, s.Quotes.GetById(quote.Id)!.Status);
         Assert.Throws<InvalidOperationException>(() => s.QuoteService.ConvertToInvoice(quote));
+        Assert.Throws<InvalidOperationException>(() => s.Quotes.Delete(quote.Id));
     }
 
     [Fact]
