@@ -7,13 +7,11 @@ public sealed class QuoteInvoiceJobsTests
 {
     private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
 
-    private static Quote SavedQuote(TestServices s, params (decimal Quantity, decimal Price)[] lines)
+    private static Quote SavedQuote(TestServices s, decimal quantity, decimal price)
     {
         s.SetUpCompany();
-        var customer = s.AddCustomer();
-        var quote = s.QuoteService.CreateDraft(customer.Id);
-        foreach (var (quantity, price) in lines)
-            quote.Lines.Add(new QuoteLine { Position = quote.Lines.Count + 1, Text = "Arbeit", Quantity = quantity, UnitPrice = price, VatRate = 8.1m });
+        var quote = s.QuoteService.CreateDraft(s.AddCustomer().Id);
+        quote.Lines.Add(new QuoteLine { Position = 1, Text = "Arbeit", Quantity = quantity, UnitPrice = price, VatRate = 8.1m });
         s.QuoteService.Save(quote);
         return quote;
     }
@@ -29,7 +27,7 @@ public sealed class QuoteInvoiceJobsTests
         var quote = s.QuoteService.CreateDraft(customer.Id);
         quote.Lines.Add(s.QuoteService.CreateLineFromProduct(product, quote.Language, 5m));
         quote.Lines.Add(s.QuoteService.CreateLineFromProduct(product, quote.Language, 2m));
-        quote.Lines.Add(new QuoteLine { Position = 3, LineType = DocumentLineType.DocumentDiscount, DiscountPercent = 10m });
+        quote.Lines.Add(new QuoteLine { LineType = DocumentLineType.DocumentDiscount, DiscountPercent = 10m });
         for (var i = 0; i < quote.Lines.Count; i++) quote.Lines[i].Position = i + 1;
 
         s.QuoteService.Save(quote);
@@ -50,7 +48,7 @@ public sealed class QuoteInvoiceJobsTests
     public void Accepted_quote_becomes_one_standard_invoice()
     {
         using var s = new TestServices();
-        var quote = SavedQuote(s, (2m, 500m));
+        var quote = SavedQuote(s, 2m, 500m);
         quote.Status = QuoteStatus.Accepted;
         s.QuoteService.Save(quote);
 
@@ -67,7 +65,7 @@ public sealed class QuoteInvoiceJobsTests
     public void Accepted_quote_is_billed_by_an_akonto_percent_and_a_final_invoice_that_deducts_it()
     {
         using var s = new TestServices();
-        var quote = SavedQuote(s, (1m, 1000m));
+        var quote = SavedQuote(s, 1m, 1000m);
         quote.Status = QuoteStatus.Accepted;
         s.QuoteService.Save(quote);
 
@@ -89,7 +87,7 @@ public sealed class QuoteInvoiceJobsTests
     public void Terms_are_saved_in_four_languages_and_quote_and_terms_pdfs_are_written()
     {
         using var s = new TestServices();
-        var quote = SavedQuote(s, (1m, 100m));
+        var quote = SavedQuote(s, 1m, 100m);
         s.QuoteTerms.Save(new QuoteTerms { ContentDe = "AGB", ContentFr = "CG", ContentIt = "CG it", ContentEn = "Terms", IncludeInQuotePdf = true });
 
         var terms = s.QuoteTerms.Get();
