@@ -2,6 +2,8 @@ using System.Collections;
 using System.Globalization;
 using System.Resources;
 using System.Text.RegularExpressions;
+using VelteLio.Application.Services.Assistant;
+using VelteLio.Application.Services.Licensing;
 using VelteLio.Domain;
 
 namespace VelteLio.Tests;
@@ -37,6 +39,8 @@ public sealed class UiResourceTests
             ("FinancialCategory_", typeof(FinancialCategory)), ("FinancialYearPositionType_", typeof(FinancialYearPositionType)),
             ("FinancialEntryType_", typeof(FinancialEntryType)), ("DunningLevel", typeof(DunningLevel)),
             ("DunningRunResult", typeof(DunningRunItemResult)), ("DunningDocumentStatus", typeof(DunningDocumentStatus)),
+            ("LicenseActivationRejected_", typeof(LicenseActivationRejectionReason)),
+            ("AssistantLoadError", typeof(AssistantLoadFailureKind)), ("AssistantDownloadError", typeof(AssistantModelDownloadFailureKind)),
         ];
         foreach (var (prefix, type) in families)
             keys.UnionWith(Enum.GetNames(type).Select(name => prefix + name));
