@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.Data.Sqlite;

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,4 +1,0 @@
-using Microsoft.Data.Sqlite;
-using VelteLio.Domain;
-
-namespace VelteLio.Infrastructure.Repositories;
