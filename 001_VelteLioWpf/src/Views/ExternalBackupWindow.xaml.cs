@@ -109,14 +109,17 @@ public partial class ExternalBackupWindow : Window
             Owner = this
         };
         // Cancel and an empty choice are both treated as no change.
-        if (setup.ShowDialog() != true || string.IsNullOrWhiteSpace(setup.SelectedDestinationPath))
+        if (setup.ShowDialog() != true || (!setup.DeactivateRequested && string.IsNullOrWhiteSpace(setup.SelectedDestinationPath)))
         {
             return;
         }
 
         try
         {
-            _services.ExternalBackup.Configure(TenantPath, setup.SelectedDestinationPath);
+            if (setup.DeactivateRequested)
+                _services.ExternalBackup.Disable(TenantPath);
+            else
+                _services.ExternalBackup.Configure(TenantPath, setup.SelectedDestinationPath);
             RefreshAll();
         }
         catch (Exception ex)

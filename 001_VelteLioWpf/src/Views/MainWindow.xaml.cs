@@ -360,8 +360,12 @@ public partial class MainWindow : Window
             defaultPath,
             _services.Settings.LoadLastTenantPath()
         }.FirstOrDefault(File.Exists);
-        if (path is not null && OpenTenant(path))
-            return;
+        if (path is not null)
+        {
+            SwitchTenant(() => OpenTenant(path));
+            if (_services.HasTenant)
+                return;
+        }
 
         SwitchTenant(OpenManagedTenant);
     }
