@@ -35,7 +35,14 @@ public partial class AmountPromptWindow
         try
         {
             // Whether the amount fits the quote is checked by the billing service.
-            Value = WindowHelpers.ParseDecimal(ValueBox.Text, UiText.T("Amount"));
+            // The prompt asks for a percentage as "30%"; the sign selects the percent option.
+            var text = ValueBox.Text.Trim();
+            if (text.EndsWith('%'))
+            {
+                PercentOption.IsChecked = true;
+                text = text.TrimEnd('%', ' ');
+            }
+            Value = WindowHelpers.ParseDecimal(text, UiText.T("Amount"));
         }
         catch (InvalidOperationException exception)
         {

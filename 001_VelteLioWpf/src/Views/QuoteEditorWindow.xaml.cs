@@ -181,7 +181,8 @@ public partial class QuoteEditorWindow : Window
             .Where(
                 status => status is not (
                     QuoteStatus.Converted or
-                    QuoteStatus.InBilling))
+                    QuoteStatus.InBilling or
+                    QuoteStatus.FullyBilled))
             .Select(x => new QuoteStatusOption(x, UiText.QuoteStatusLabel(x)))
             .ToArray();
         StatusBox.SelectedValue = _quote.Status;

@@ -107,6 +107,7 @@ public partial class QuotesView : UserControl, IRefreshableView
         EditButtonText.Text = UiText.T("Edit");
         MoreButtonText.Text = UiText.T("WorkspaceMoreActions");
         DuplicateMenuItem.Header = UiText.T("QuoteDuplicate");
+        BillMenuItem.Header = UiText.T("QuoteAcceptedBillingTitle");
         FinalInvoiceMenuItem.Header = UiText.T("CreateFinalInvoice");
         DeleteMenuItem.Header = UiText.T("Delete");
         SearchBox.ToolTip = UiText.T("WorkspaceQuoteSearchTip");
@@ -148,6 +149,9 @@ public partial class QuotesView : UserControl, IRefreshableView
         var quote = SelectedRow is null ? null : _services.Quotes.GetById(SelectedRow.Id);
         DuplicateMenuItem.IsEnabled = writable && quote is not null;
         DeleteMenuItem.IsEnabled = writable && quote is not null;
+        // An accepted quote, or one in billing for further down payments, is billed from here once
+        // its editor is read-only.
+        BillMenuItem.IsEnabled = writable && quote?.Status is QuoteStatus.Accepted or QuoteStatus.InBilling;
         // A final invoice settles a quote whose down payments are already billed.
         FinalInvoiceMenuItem.IsEnabled = writable && quote?.Status == QuoteStatus.InBilling;
     }
@@ -202,6 +206,28 @@ public partial class QuotesView : UserControl, IRefreshableView
             Edit(_services.QuoteService.Clone(source));
         }
         catch (Exception exception) { WindowHelpers.Error(OwnerWindow, exception, UiText.T("QuoteDuplicate")); }
+    }
+
+    private void Bill_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedRow is null || !EnsureWritable() || _services.Quotes.GetById(SelectedRow.Id) is not { } quote) return;
+        var prompt = new QuoteAcceptedBillingWindow { Owner = OwnerWindow };
+        if (prompt.ShowDialog() != true || prompt.Choice == QuoteAcceptedBillingChoice.Cancel) return;
+        try
+        {
+            Invoice invoice;
+            if (prompt.Choice == QuoteAcceptedBillingChoice.StandardInvoice)
+                invoice = _services.QuoteService.CreateStandardInvoice(quote);
+            else
+            {
+                var dialog = new AmountPromptWindow(UiText.T("CreateAkontoInvoice"), UiText.T("AkontoPrompt"), isPercent: true, defaultValue: "30") { Owner = OwnerWindow };
+                if (dialog.ShowDialog() != true) return;
+                invoice = _services.QuoteService.CreateAkontoInvoice(quote, dialog.Value, dialog.IsPercent);
+            }
+            RefreshData();
+            OpenInvoiceRequested?.Invoke(invoice.Id);
+        }
+        catch (Exception exception) { WindowHelpers.Error(OwnerWindow, exception, UiText.T("QuoteAcceptedBillingTitle")); }
     }
 
     private void FinalInvoice_Click(object sender, RoutedEventArgs e)
