@@ -228,8 +228,9 @@ public partial class FinancesView : UserControl, IRefreshableView
         public bool IsDemo => Row.IsDemo;
         public string? DemoToolTip => IsDemo ? UiText.T("DemoDataRowTooltip") : null;
         public DateOnly Date => Row.Date;
-        public string Type => FinancialUi.EntryTypeLabel(Row.DisplayType);
-        public string Category => FinancialUi.ExpenseCategories().FirstOrDefault(option => option.Value == Row.Category)?.Label ?? string.Empty;
+        // Invoice payments are named as in the year report.
+        public string Type => Row.Source == CashbookSource.InvoicePayment ? UiText.T("FinancialEntryType_InvoicePayment") : FinancialUi.EntryTypeLabel(Row.DisplayType);
+        public string Category => Row.Category == FinancialCategory.None ? string.Empty : UiText.T("FinancialCategory_" + Row.Category);
         public string Counterparty => Row.Counterparty;
         public string Description => Row.Description;
         public string PaymentMethod => FinancialUi.PaymentMethodLabel(Row.PaymentMethod);

@@ -17,6 +17,8 @@ internal static class AssistantNumberText
         // The Swiss "45.-" means 45.00; currency, spaces, apostrophes and percent signs go.
         var value = Regex.Replace(text.Trim(), @"[.,]\s*[-–]$", string.Empty);
         value = Regex.Replace(value, @"[^\d.,\-]", string.Empty);
+        // The dot of a currency word such as "Fr." is no separator.
+        value = value.Trim('.', ',');
         // With both separators the last one is decimal; a single separator of one kind is decimal,
         // a repeated one groups thousands.
         var dots = value.Count(c => c == '.');
