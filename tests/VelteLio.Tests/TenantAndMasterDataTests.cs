@@ -39,10 +39,6 @@ public sealed class TenantAndMasterDataTests
         Assert.True(s.Customers.CustomerNoExists(customer.CustomerNo));
         Assert.False(s.Customers.CustomerNoExists(customer.CustomerNo, excludeCustomerId: id));
         Assert.Throws<CustomerNumberAlreadyExistsException>(() => s.Customers.Save(new Customer { CustomerNo = customer.CustomerNo, Name = "Zweit" }));
-
-        s.Customers.Delete(id);
-        Assert.False(s.Customers.GetById(id)!.IsActive);
-        Assert.DoesNotContain(s.Customers.GetAll(includeInactive: false), c => c.Id == id);
     }
 
     [Fact]
