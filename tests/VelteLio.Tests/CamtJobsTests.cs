@@ -33,29 +33,30 @@ public sealed class CamtJobsTests
         """;
 
     [Fact]
-    public void Camt054_books_the_payment_against_the_invoice_once_and_the_journal_lists_both_imports()
+    public void Camt054_books_the_rest_of_a_partly_paid_invoice_once_and_the_journal_lists_both_imports()
     {
         using var s = new TestServices();
         s.SetUpCompany();
-        var invoice = s.AddInvoice(s.AddCustomer(), 100m);
+        var invoice = s.AddInvoice(s.AddCustomer(), 206.36m);
+        s.Invoices.RecordPayment(invoice.Id, 100m, DateOnly.FromDateTime(DateTime.Today), "Teil");
         var file = Path.Combine(s.Directory, "camt054.xml");
-        File.WriteAllText(file, Camt054(invoice.PaymentReference, "108.10", DateOnly.FromDateTime(DateTime.Today)));
+        File.WriteAllText(file, Camt054(invoice.PaymentReference, "123.08", DateOnly.FromDateTime(DateTime.Today)));
 
         var preview = s.Camt.Preview(file);
         var entry = Assert.Single(preview.Entries);
-        Assert.Equal((BankImportEntryStatus.Booked, invoice.Id, 108.10m), (entry.Status, entry.MatchedInvoiceId, entry.BookedAmount));
+        Assert.Equal((BankImportEntryStatus.Booked, invoice.Id, 123.08m), (entry.Status, entry.MatchedInvoiceId, entry.BookedAmount));
         var first = s.Camt.Commit(preview);
 
-        Assert.Equal((1, 108.10m), (first.BookedEntries, first.BookedAmount));
+        Assert.Equal((1, 123.08m), (first.BookedEntries, first.BookedAmount));
         var paid = s.Invoices.GetById(invoice.Id)!;
-        Assert.Equal((InvoiceStatus.Paid, "camt.054"), (paid.Status, Assert.Single(paid.Payments).Source));
+        Assert.Equal((InvoiceStatus.Paid, "camt.054"), (paid.Status, paid.Payments.Single(p => p.Amount == 123.08m).Source));
 
         var again = s.Camt.Preview(file);
         Assert.True(again.IsDuplicateFile);
         var second = s.Camt.Commit(again);
 
         Assert.Equal((0, 1, 0m), (second.BookedEntries, second.DuplicateEntries, second.BookedAmount));
-        Assert.Single(s.Invoices.GetPayments(invoice.Id));
+        Assert.Equal(2, s.Invoices.GetPayments(invoice.Id).Count);
         var batches = s.Camt.GetBatches();
         Assert.Equal(new[] { "Duplicate", "Imported" }, batches.Select(b => b.Status));
         Assert.Equal(invoice.InvoiceNo, Assert.Single(s.Camt.GetEntries(first.BatchId)).MatchedInvoiceNo);

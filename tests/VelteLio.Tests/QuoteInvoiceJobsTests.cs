@@ -129,18 +129,19 @@ public sealed class QuoteInvoiceJobsTests
     {
         using var s = new TestServices();
         s.SetUpCompany();
-        var invoice = s.AddInvoice(s.AddCustomer(), 100m);
+        var invoice = s.AddInvoice(s.AddCustomer(), 206.36m);
 
-        s.Invoices.RecordPayment(invoice.Id, 50m, Today, "Teil");
-        Assert.Equal((InvoiceStatus.PartiallyPaid, 50m, 58.10m), State(s, invoice.Id));
-        s.Invoices.RecordPayment(invoice.Id, 58.10m, Today, "Rest");
-        Assert.Equal((InvoiceStatus.Paid, 108.10m, 0m), State(s, invoice.Id));
+        s.Invoices.RecordPayment(invoice.Id, 100m, Today, "Teil");
+        Assert.Equal((InvoiceStatus.PartiallyPaid, 100m, 123.08m), State(s, invoice.Id));
+        s.Invoices.RecordPayment(invoice.Id, 123.08m, Today, "Rest");
+        Assert.Equal((InvoiceStatus.Paid, 223.08m, 0m), State(s, invoice.Id));
+        Assert.NotNull(s.Invoices.GetById(invoice.Id)!.PaidAt);
         Assert.Throws<InvalidOperationException>(() => s.Invoices.RecordPayment(invoice.Id, 1m, Today, "zu viel"));
         Assert.Throws<InvalidOperationException>(() => s.Invoices.Delete(invoice.Id));
 
-        s.Invoices.CancelPayment(s.Invoices.GetPayments(invoice.Id).Single(p => p.Amount == 58.10m).Id, "Rückbuchung");
+        s.Invoices.CancelPayment(s.Invoices.GetPayments(invoice.Id).Single(p => p.Amount == 123.08m).Id, "Rückbuchung");
 
-        Assert.Equal((InvoiceStatus.PartiallyPaid, 50m, 58.10m), State(s, invoice.Id));
+        Assert.Equal((InvoiceStatus.PartiallyPaid, 100m, 123.08m), State(s, invoice.Id));
         Assert.Single(s.Invoices.GetPayments(invoice.Id), p => p.IsCancelled);
         Assert.Throws<ArgumentOutOfRangeException>(() => s.Invoices.RecordPayment(invoice.Id, 12.345m, Today, "Rappen"));
     }

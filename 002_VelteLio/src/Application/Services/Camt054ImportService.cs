@@ -917,7 +917,7 @@ SELECT last_insert_rowid();";
             paymentsCmd.Parameters.AddValue("$id", invoiceId);
             using var pr = paymentsCmd.ExecuteReader();
             pr.Read();
-            paid = pr.IsDBNull(0) ? 0m : pr.GetDecimal(0);
+            paid = pr.IsDBNull(0) ? 0m : Round2(pr.GetDecimal(0));
             lastDate = pr.IsDBNull(1) ? null : pr.GetString(1);
         }
 

@@ -1007,7 +1007,7 @@ UPDATE bank_import_entries SET matched_invoice_no=$no WHERE matched_invoice_id=$
             read.Parameters.AddValue("$id", invoiceId);
             using var r = read.ExecuteReader();
             r.Read();
-            paid = r.IsDBNull(0) ? 0m : r.GetDecimal(0);
+            paid = r.IsDBNull(0) ? 0m : Math.Round(r.GetDecimal(0), 2, MidpointRounding.AwayFromZero);
             latestPaymentDate = r.IsDBNull(1) ? null : r.GetString(1);
         }
 
