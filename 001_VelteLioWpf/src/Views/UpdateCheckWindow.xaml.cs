@@ -208,7 +208,7 @@ public partial class UpdateCheckWindow
         }
 
         // The file is checked against the publisher name before the user is even asked to install.
-        if (!UpdateInstallerSignature.IsSignedBy(setupPath, "Northwind Tools Ltd", out var rejection))
+        if (!UpdateInstallerSignature.IsSignedBy(setupPath, UpdateInstallerSignature.ExpectedSignerName, out var rejection))
         {
             AppLog.Warning($"Downloaded setup rejected. File={Path.GetFileName(setupPath)}, Reason={rejection}");
             // A rejected file is deleted so it cannot be run later; a failed delete is only
