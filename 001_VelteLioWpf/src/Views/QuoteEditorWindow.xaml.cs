@@ -618,6 +618,10 @@ public partial class QuoteEditorWindow : Window
         // status, arms the billing prompt.
         var wasAccepted = _persistedStatus == QuoteStatus.Accepted;
         SyncQuoteFromForm(includeHeader: true);
+        // Stored as Accepted in this session, the quote is locked now: a further save goes on to
+        // the pending billing question instead of saving it again.
+        if (_acceptedBillingPromptPending && _quote.Status == QuoteStatus.Accepted)
+            return true;
 
         if (_quote.CustomerId == 0 ||
             string.IsNullOrWhiteSpace(_quote.QuoteNo) ||
