@@ -11,5 +11,5 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 
 using var server = new StandInServer(newsFile, port);
 Console.WriteLine($"Shop API stand-in on {server.BaseAddress} (licences and trials are refused).");
-Console.WriteLine($"Set VELTELIO_SHOP_API_URL and VELTELIO_NEWS_API_URL to {server.BaseAddress}; Ctrl+C ends.");
+Console.WriteLine($"Set VELTELIO_NEWS_API_URL to {server.BaseAddress} for the news; only the licence tests point the shop clients here. Ctrl+C ends.");
 await Task.Delay(Timeout.Infinite);

@@ -41,7 +41,7 @@ public sealed class LicensingTests
     public void The_licence_server_stand_in_refuses_activation_and_trial()
     {
         using var server = new StandInServer();
-        Environment.SetEnvironmentVariable("VELTELIO_SHOP_API_URL", server.BaseAddress.AbsoluteUri);
+        ApexShopApiEndpoints.BaseUrl = server.BaseAddress.AbsoluteUri;
         var license = LicenseModel.FromAquaticPrimeDictionary(new Dictionary<string, string>
         {
             ["Product"] = "VelteLio", ["Edition"] = "Pro", ["LicenseId"] = "L-1", ["Order"] = "O-1"
@@ -65,7 +65,7 @@ public sealed class LicensingTests
         probe.Start();
         var closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Environment.SetEnvironmentVariable("VELTELIO_SHOP_API_URL", $"http://127.0.0.1:{closedPort}/");
+        ApexShopApiEndpoints.BaseUrl = $"http://127.0.0.1:{closedPort}/";
 
         Assert.Equal(LicenseHelper.TrialDays, FreshState().RemainingTrialDays);
 

@@ -152,6 +152,7 @@ public partial class MainWindow : Window
         HelpMenuItem.Header = UiText.T("HelpWindowTitle");
         ManualMenuItem.Header = UiText.T("UserManualWindowTitle");
         UpdateMenuItem.Header = UiText.T("MenuCheckUpdates");
+        LicenseMenuItem.Header = UiText.T("MenuLicense");
 
         LanguageMenuItem.Items.Clear();
         foreach (var language in Enum.GetValues<AppLanguage>())
@@ -697,6 +698,12 @@ public partial class MainWindow : Window
             ? UpdateCheckService.CreateFromDirectory(feedDirectory)
             : UpdateCheckService.CreateOnline();
         new UpdateCheckWindow(service) { Owner = this }.ShowDialog();
+    }
+
+    private void License_Click(object sender, RoutedEventArgs e)
+    {
+        LicenseStartupCoordinator.ShowLicense(this);
+        UpdateTitle();
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)

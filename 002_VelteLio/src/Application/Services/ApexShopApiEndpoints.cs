@@ -6,6 +6,6 @@ namespace VelteLio.Application.Services;
 internal static class ApexShopApiEndpoints
 {
     /// <summary>Shop-/API-Basis-URL für externe HTTP-Aufrufe.</summary>
-    /// <remarks>VELTELIO_SHOP_API_URL points it at another host, e.g. a local stand-in.</remarks>
-    internal static string BaseUrl => Environment.GetEnvironmentVariable("VELTELIO_SHOP_API_URL") ?? "https://shop.rendanex.ch/";
+    /// <remarks>Fixed for every run; only the tests' own calls point it at the local stand-in.</remarks>
+    internal static string BaseUrl { get; set; } = "https://shop.rendanex.ch/";
 }
