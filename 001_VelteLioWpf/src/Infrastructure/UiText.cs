@@ -148,8 +148,8 @@ internal static class UiText
                 // The escaped template has its {0} and {1} placeholders replaced by capture
                 // groups, so "… EUR … CHF" in any language is rewritten in the current one.
                 var pattern = "^" + Regex.Escape(template)
-                    .Replace("\\{0\\}", "(?<c0>[A-Z]{3})")
-                    .Replace("\\{1\\}", "(?<c1>[A-Z]{3})") + "$";
+                    .Replace("\\{0}", "(?<c0>[A-Z]{3})")
+                    .Replace("\\{1}", "(?<c1>[A-Z]{3})") + "$";
                 var match = Regex.Match(value, pattern);
                 if (match.Success)
                 {
