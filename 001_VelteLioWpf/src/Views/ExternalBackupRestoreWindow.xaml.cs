@@ -35,12 +35,18 @@ public partial class ExternalBackupRestoreWindow : Window
 
     private void Restore_Click(object sender, RoutedEventArgs e) => ConfirmRestore();
 
-    private void BackupsList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => ConfirmRestore();
+    private void BackupsList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (e.OriginalSource is DependencyObject source
+            && BackupsList.ContainerFromElement(source) is System.Windows.Controls.ListBoxItem)
+        {
+            ConfirmRestore();
+        }
+    }
 
     private void ConfirmRestore()
     {
-        // A double-click on empty space or an unselected list reaches here with no item; the
-        // dialog then stays open.
+        // Restore on an unselected list reaches here with no item; the dialog then stays open.
         if (BackupsList.SelectedItem is not BackupItem item)
         {
             return;
