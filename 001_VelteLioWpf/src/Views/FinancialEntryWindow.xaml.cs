@@ -375,7 +375,9 @@ public partial class FinancialEntryWindow
         AmountBox.Text = reviewed.Amount.ToString("0.00", UiText.Culture);
 
         _vatBreakdown = reviewed.VatBreakdown.Select(CloneVat).ToList();
-        VatIncludedCheck.IsChecked = _vatBreakdown.Count > 0;
+        _updatingVat = true;
+        try { VatIncludedCheck.IsChecked = _vatBreakdown.Count > 0; }
+        finally { _updatingVat = false; }
         // With no VAT line, the rate box falls back to the default rate for new entries.
         decimal rate = _vatBreakdown.FirstOrDefault()?.VatRate ?? _services.Financial.DefaultVatRateForNewEntries();
         VatRateBox.Text = rate.ToString("0.##", UiText.Culture);
@@ -468,10 +470,13 @@ public partial class FinancialEntryWindow
         {
             // FileInfo.Length throws if a queued file has since been deleted or moved.
             var info = new FileInfo(path);
+            string size;
+            try { size = $"{(info.Length / 1024.0).ToString("N0", UiText.Culture)} KB"; }
+            catch (IOException) { size = "?"; }
             _attachmentItems.Add(new AttachmentItem
             {
                 PendingPath = path,
-                Display = $"{info.Name}  ({(info.Length / 1024.0).ToString("N0", UiText.Culture)} KB)  [{UiText.T("FinancialAttachmentNew")}]"
+                Display = $"{info.Name}  ({size})  [{UiText.T("FinancialAttachmentNew")}]"
             });
         }
     }
