@@ -211,8 +211,8 @@ public partial class FinancialReceiptBatchImportWindow : Window
         _items.Add(item);
         ApplyAnalysis(item, analysis);
         item.AnalysisCompleted = true;
-        _current = item;
         QueueGrid.SelectedItem = item;
+        _current = item;
         LoadEditor(item);
         Preview.LoadAsync(path);
         UpdateBatchText();
@@ -1369,7 +1369,8 @@ public partial class FinancialReceiptBatchImportWindow : Window
     /// </summary>
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (!_singleReviewMode && e.Key == Key.V && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
+        if (!_singleReviewMode && e.Key == Key.V && Keyboard.Modifiers.HasFlag(ModifierKeys.Control)
+            && !(Keyboard.FocusedElement is TextBox && Clipboard.ContainsText()))
         {
             PasteFromClipboard();
             e.Handled = true;
