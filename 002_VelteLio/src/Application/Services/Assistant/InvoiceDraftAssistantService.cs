@@ -442,11 +442,12 @@ internal sealed class InvoiceDraftAssistantService
         // "12.5", and 12.345 as "12.35".
         var dot = value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         var comma = dot.Replace('.', ',');
-        var escapedDot = Regex.Escape(dot);
-        var escapedComma = Regex.Escape(comma);
+        var zeros = dot.Contains('.') ? "0*" : string.Empty;
+        var escapedDot = Regex.Escape(dot) + zeros;
+        var escapedComma = Regex.Escape(comma) + zeros;
         // For a whole number such as 40, the dot and comma forms are the same, so only one pattern
-        // is returned. For 12.5 the patterns match "12.5" or "12,5". The digit lookarounds stop 40
-        // from matching inside 140 or 4.05.
+        // is returned. For 12.5 the patterns match "12.5" or "12,5", with optional trailing zeros
+        // such as "12.50". The digit lookarounds stop 40 from matching inside 140 or 4.05.
         return escapedDot == escapedComma
             ? [@"(?<!\d)" + escapedDot + @"(?!\d)"]
             : [@"(?<!\d)" + escapedDot + @"(?!\d)", @"(?<!\d)" + escapedComma + @"(?!\d)"];
