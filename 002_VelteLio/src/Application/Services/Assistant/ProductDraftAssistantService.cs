@@ -345,8 +345,8 @@ internal sealed class ProductDraftAssistantService
 
     /// <summary>
     /// Builds the number as written with a point and with a comma, so 12.5 yields "12.5" and
-    /// "12,5". The "0.##" format drops trailing zeros, so 12.50 is searched as "12.5" and a request
-    /// written "12.50" does not match. The lookarounds stop 5 from matching inside 15 or 50.
+    /// "12,5". The "0.##" format drops trailing zeros, so decimal forms accept optional trailing
+    /// zeros and a request written "12.50" still matches. The lookarounds stop 5 from matching inside 15 or 50.
     /// </summary>
     private static IReadOnlyList<string> NumericPatterns(decimal value)
     {
@@ -358,7 +358,7 @@ internal sealed class ProductDraftAssistantService
         // twice.
         return escapedInvariant == escapedAlternate
             ? [@"(?<!\d)" + escapedInvariant + @"(?!\d)"]
-            : [@"(?<!\d)" + escapedInvariant + @"(?!\d)", @"(?<!\d)" + escapedAlternate + @"(?!\d)"];
+            : [@"(?<!\d)" + escapedInvariant + @"0*(?!\d)", @"(?<!\d)" + escapedAlternate + @"0*(?!\d)"];
     }
 
     /// <summary>
