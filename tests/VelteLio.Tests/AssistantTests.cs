@@ -141,6 +141,19 @@ public sealed class AssistantTests : IDisposable
         Assert.Throws<InvalidDataException>(() => ParseDraft(typeof(ProductDraftAssistantService), "{ sku: BER-1 }"));
     }
 
+    [Theory]
+    [InlineData(typeof(InvoiceDraftAssistantService))]
+    [InlineData(typeof(QuoteDraftAssistantService))]
+    [InlineData(typeof(ProductDraftAssistantService))]
+    public void A_price_the_request_states_with_cents_is_kept(Type service)
+    {
+        var validate = service.GetMethod("ValidateExplicitUnitPrice", BindingFlags.NonPublic | BindingFlags.Static)!;
+        object? Validate(string request) => validate.Invoke(null, [request, (decimal?)12.5m]);
+
+        Assert.Equal(12.5m, Validate("Beratung zu CHF 12.50 pro Stunde"));
+        Assert.Null(Validate("Beratung zu CHF 12.55 pro Stunde"));
+    }
+
     /// <summary>
     /// The service's own private parser: ParseResult(raw, ParseIntent) for invoice and quote,
     /// ParseResult(raw) for the product.

@@ -456,9 +456,10 @@ internal sealed class QuoteDraftAssistantService
         var comma = invariant.Replace('.', ',');
         var escapedInvariant = Regex.Escape(invariant);
         var escapedComma = Regex.Escape(comma);
+        var trailingZeros = invariant.Contains('.') ? "0*" : string.Empty;
         return escapedInvariant == escapedComma
-            ? ["(?<!\\d)" + escapedInvariant + "(?!\\d)"]
-            : ["(?<!\\d)" + escapedInvariant + "(?!\\d)", "(?<!\\d)" + escapedComma + "(?!\\d)"];
+            ? ["(?<!\\d)" + escapedInvariant + trailingZeros + "(?!\\d)"]
+            : ["(?<!\\d)" + escapedInvariant + trailingZeros + "(?!\\d)", "(?<!\\d)" + escapedComma + trailingZeros + "(?!\\d)"];
     }
 
     /// <summary>
