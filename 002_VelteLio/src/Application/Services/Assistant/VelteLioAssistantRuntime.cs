@@ -567,15 +567,24 @@ internal sealed class VelteLioAssistantRuntime : IDisposable
         ThrowIfDisposed();
         if (string.IsNullOrWhiteSpace(userPrompt))
             return string.Empty;
-        progress?.Report(AppText.T("AssistantRuntimeEvaluatingInformation"));
-        StringBuilder answer = new();
-        await foreach (string token in _chatModel.GenerateAsync(userPrompt, maxTokens, cancellationToken, systemPrompt)
-                           .ConfigureAwait(false))
+        await _requestGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            answer.Append(token);
-        }
+            ThrowIfDisposed();
+            progress?.Report(AppText.T("AssistantRuntimeEvaluatingInformation"));
+            StringBuilder answer = new();
+            await foreach (string token in _chatModel.GenerateAsync(userPrompt, maxTokens, cancellationToken, systemPrompt)
+                               .ConfigureAwait(false))
+            {
+                answer.Append(token);
+            }
 
-        return answer.ToString();
+            return answer.ToString();
+        }
+        finally
+        {
+            _requestGate.Release();
+        }
     }
 
     private static string? ExtractStreamableAnswer(
