@@ -1,4 +1,6 @@
+using Microsoft.Data.Sqlite;
 using VelteLio.Application.Services;
+using VelteLio.Infrastructure.Database;
 
 namespace VelteLio.Tests;
 
@@ -64,7 +66,14 @@ public sealed class BackupAuditDemoJobsTests
         Assert.True(s.DemoData.CountDemoRecords() > 0);
         Assert.NotEmpty(s.DemoData.GetDemoInvoiceIds());
 
-        s.DemoData.RemoveDemoData();
+        // The program's factory pools connections, so a second removal meets the first one's
+        // connection again.
+        var pooled = new SqliteConnectionFactory();
+        pooled.UseDatabase(s.TenantPath);
+        var demoData = new DemoDataService(pooled);
+        demoData.RemoveDemoData();
+        Assert.Equal(0, demoData.RemoveDemoData());
+        SqliteConnection.ClearAllPools();
 
         Assert.Equal(0, s.DemoData.CountDemoRecords());
         Assert.Empty(s.Customers.GetAll());

@@ -47,12 +47,13 @@ public sealed class DemoDataService
         AppLog.Warning("Demo-data removal started.");
         using var con = _factory.CreateConnection();
         con.Open();
+        bool hasAuditLog = TableExists(con, "audit_log");
         using var tx = con.BeginTransaction();
 
         // The snapshot must be taken before any row is cleared or deleted, because the later
         // deletes look up dependants by demo invoice, quote and audit markers that would otherwise
         // already be gone.
-        CreateDemoIdSnapshot(con, tx);
+        CreateDemoIdSnapshot(con, tx, hasAuditLog);
         // References from kept rows are set to NULL first, so that real bank import entries,
         // quotes and invoices survive when the demo invoices, quotes and payments they point to
         // are deleted.
@@ -82,11 +83,12 @@ public sealed class DemoDataService
 
         // This runs only after the marked entries and positions are deleted, because the snapshot
         // was built from these same DemoSeeded audit rows.
-        deleted += Execute(con, tx, """
-            DELETE FROM audit_log
-            WHERE (entity = 'FinancialEntry' AND entity_id IN (SELECT id FROM temp_demo_financial_entry_ids))
-               OR (entity = 'FinancialYearPosition' AND entity_id IN (SELECT id FROM temp_demo_financial_year_position_ids));
-            """);
+        if (hasAuditLog)
+            deleted += Execute(con, tx, """
+                DELETE FROM audit_log
+                WHERE (entity = 'FinancialEntry' AND entity_id IN (SELECT id FROM temp_demo_financial_entry_ids))
+                   OR (entity = 'FinancialYearPosition' AND entity_id IN (SELECT id FROM temp_demo_financial_year_position_ids));
+                """);
 
         deleted += Execute(con, tx, "DELETE FROM dunning_run_items WHERE invoice_id IN (SELECT id FROM temp_demo_invoice_ids);");
         deleted += Execute(con, tx, "DELETE FROM dunning_documents WHERE invoice_id IN (SELECT id FROM temp_demo_invoice_ids);");
@@ -96,22 +98,24 @@ public sealed class DemoDataService
         deleted += Execute(con, tx, "DELETE FROM quotes WHERE id IN (SELECT id FROM temp_demo_quote_ids);");
         deleted += Execute(con, tx, "DELETE FROM invoices WHERE id IN (SELECT id FROM temp_demo_invoice_ids);");
 
-        deleted += Execute(con, tx, """
-            DELETE FROM audit_log
-            WHERE (entity = 'Quote' AND entity_id IN (SELECT id FROM temp_demo_quote_ids))
-               OR (entity = 'Invoice' AND entity_id IN (SELECT id FROM temp_demo_invoice_ids))
-               OR (entity = 'DunningDocument' AND entity_id IN (SELECT id FROM temp_demo_dunning_document_ids));
-            """);
+        if (hasAuditLog)
+            deleted += Execute(con, tx, """
+                DELETE FROM audit_log
+                WHERE (entity = 'Quote' AND entity_id IN (SELECT id FROM temp_demo_quote_ids))
+                   OR (entity = 'Invoice' AND entity_id IN (SELECT id FROM temp_demo_invoice_ids))
+                   OR (entity = 'DunningDocument' AND entity_id IN (SELECT id FROM temp_demo_dunning_document_ids));
+                """);
 
         // A dunning run may hold documents or items of real invoices as well; the run and its
         // audit rows are kept while any such row still references it.
-        deleted += Execute(con, tx, """
-            DELETE FROM audit_log
-            WHERE entity = 'DunningRun'
-              AND entity_id IN (SELECT id FROM temp_demo_dunning_run_ids)
-              AND NOT EXISTS (SELECT 1 FROM dunning_documents d WHERE d.run_id = audit_log.entity_id)
-              AND NOT EXISTS (SELECT 1 FROM dunning_run_items ri WHERE ri.run_id = audit_log.entity_id);
-            """);
+        if (hasAuditLog)
+            deleted += Execute(con, tx, """
+                DELETE FROM audit_log
+                WHERE entity = 'DunningRun'
+                  AND entity_id IN (SELECT id FROM temp_demo_dunning_run_ids)
+                  AND NOT EXISTS (SELECT 1 FROM dunning_documents d WHERE d.run_id = audit_log.entity_id)
+                  AND NOT EXISTS (SELECT 1 FROM dunning_run_items ri WHERE ri.run_id = audit_log.entity_id);
+                """);
         deleted += Execute(con, tx, """
             DELETE FROM dunning_runs
             WHERE id IN (SELECT id FROM temp_demo_dunning_run_ids)
@@ -183,18 +187,20 @@ public sealed class DemoDataService
         // Audit rows of a year are removed only once the year itself has gone, except for the
         // DemoSeeded marker below, which is removed even for kept years so they stop counting as
         // demo data.
-        deleted += Execute(con, tx, """
-            DELETE FROM audit_log
-            WHERE entity = 'FinancialYear'
-              AND entity_id IN (SELECT year FROM temp_demo_financial_years)
-              AND NOT EXISTS (SELECT 1 FROM financial_year_closings y WHERE y.year = audit_log.entity_id);
-            """);
-        deleted += Execute(con, tx, """
-            DELETE FROM audit_log
-            WHERE entity = 'FinancialYear'
-              AND entity_id IN (SELECT year FROM temp_demo_financial_years)
-              AND action = $action;
-            """, ("$action", "DemoSeeded"));
+        if (hasAuditLog)
+            deleted += Execute(con, tx, """
+                DELETE FROM audit_log
+                WHERE entity = 'FinancialYear'
+                  AND entity_id IN (SELECT year FROM temp_demo_financial_years)
+                  AND NOT EXISTS (SELECT 1 FROM financial_year_closings y WHERE y.year = audit_log.entity_id);
+                """);
+        if (hasAuditLog)
+            deleted += Execute(con, tx, """
+                DELETE FROM audit_log
+                WHERE entity = 'FinancialYear'
+                  AND entity_id IN (SELECT year FROM temp_demo_financial_years)
+                  AND action = $action;
+                """, ("$action", "DemoSeeded"));
 
         // Everything above runs in one transaction, so a failure before this point leaves the
         // database unchanged.
@@ -212,18 +218,18 @@ public sealed class DemoDataService
     /// Temp tables exist only for this connection. The id columns are primary keys, so the same id
     /// cannot be listed twice.
     /// </summary>
-    private static void CreateDemoIdSnapshot(SqliteConnection con, SqliteTransaction tx)
+    private static void CreateDemoIdSnapshot(SqliteConnection con, SqliteTransaction tx, bool hasAuditLog)
     {
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_customer_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_product_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_invoice_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_quote_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_payment_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_dunning_document_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_dunning_run_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_financial_entry_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_financial_year_position_ids(id INTEGER PRIMARY KEY);");
-        Execute(con, tx, "CREATE TEMP TABLE temp_demo_financial_years(year INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_customer_ids; CREATE TEMP TABLE temp_demo_customer_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_product_ids; CREATE TEMP TABLE temp_demo_product_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_invoice_ids; CREATE TEMP TABLE temp_demo_invoice_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_quote_ids; CREATE TEMP TABLE temp_demo_quote_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_payment_ids; CREATE TEMP TABLE temp_demo_payment_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_dunning_document_ids; CREATE TEMP TABLE temp_demo_dunning_document_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_dunning_run_ids; CREATE TEMP TABLE temp_demo_dunning_run_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_financial_entry_ids; CREATE TEMP TABLE temp_demo_financial_entry_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_financial_year_position_ids; CREATE TEMP TABLE temp_demo_financial_year_position_ids(id INTEGER PRIMARY KEY);");
+        Execute(con, tx, "DROP TABLE IF EXISTS temp.temp_demo_financial_years; CREATE TEMP TABLE temp_demo_financial_years(year INTEGER PRIMARY KEY);");
 
         Execute(con, tx, "INSERT INTO temp_demo_customer_ids SELECT id FROM customers WHERE is_demo = 1;");
         Execute(con, tx, "INSERT INTO temp_demo_product_ids SELECT id FROM products WHERE is_demo = 1;");
@@ -239,6 +245,9 @@ public sealed class DemoDataService
             UNION
             SELECT run_id FROM dunning_run_items WHERE invoice_id IN (SELECT id FROM temp_demo_invoice_ids);
             """);
+
+        if (!hasAuditLog)
+            return;
 
         // Financial entries, positions and years carry no is_demo flag; they count as demo data
         // only through a DemoSeeded audit row.
