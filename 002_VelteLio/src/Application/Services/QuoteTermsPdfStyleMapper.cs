@@ -27,6 +27,11 @@ internal static class QuoteTermsPdfStyleMapper
             var plainText = string.Concat(block.Runs.Select(run => run.Text)).Trim();
             if (string.IsNullOrWhiteSpace(plainText))
             {
+                if (block.Kind != RichTextBlockKind.Numbered)
+                {
+                    ordinal = 1;
+                }
+
                 continue;
             }
 
