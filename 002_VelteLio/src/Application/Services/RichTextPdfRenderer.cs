@@ -128,7 +128,7 @@ internal static class RichTextPdfRenderer
                 {
                     var availableLength = maximumLength - currentLength;
                     var splitIndex = FindSplitPosition(remaining, availableLength);
-                    if (splitIndex > 0)
+                    if (splitIndex > 0 && char.IsWhiteSpace(remaining[splitIndex - 1]))
                     {
                         AppendRun(currentChunk, token with { Text = remaining[..splitIndex] });
                         remaining = remaining[splitIndex..];
