@@ -55,6 +55,8 @@ public sealed class NewsAndUpdateTests
         Assert.Equal("VelteLio-Setup-1.4.0.exe", UpdateInstallerDownloader.SetupFileNameFor(newer.Update.DownloadUrl));
 
         Assert.Equal(UpdateCheckStatus.UpToDate, (await service.CheckAsync("1.4.0")).Status);
+        Publish("1.4.0.7", "https://downloads.example/VelteLio-Setup-1.4.0.7.exe");
+        Assert.Equal(new AppVersion(1, 4, 0, 7), (await service.CheckAsync("1.4.0")).Update?.Version);
         Assert.Equal(UpdateCheckStatus.NoReleaseInFeed, (await service.CheckAsync("2.0.0")).Status);
 
         Publish("1.5.0", "http://downloads.example/VelteLio-Setup-1.5.0.exe");

@@ -23,13 +23,16 @@ public readonly record struct AppVersion(int Major, int Minor, int Patch, int Bu
             return false;
         }
 
-        // A purely numeric pre-release suffix becomes Build. For example, "1.0.15-5155" gives
+        // A legacy fourth component becomes Build, so "1.0.15.5150" gives 1.0.15 build 5150.
+        // Otherwise a purely numeric pre-release suffix becomes Build. For example, "1.0.15-5155" gives
         // 1.0.15 build 5155. Any other suffix, such as "beta", gives 0, and build metadata after
         // "+" is ignored.
         var suffix = match.Groups["suffix"].Value;
-        var revision = suffix.Length > 0 && suffix.All(char.IsAsciiDigit)
-            ? int.Parse(suffix, CultureInfo.InvariantCulture)
-            : 0;
+        var revision = match.Groups["revision"].Success
+            ? int.Parse(match.Groups["revision"].Value, CultureInfo.InvariantCulture)
+            : suffix.Length > 0 && suffix.All(char.IsAsciiDigit)
+                ? int.Parse(suffix, CultureInfo.InvariantCulture)
+                : 0;
         version = new AppVersion(
             int.Parse(match.Groups["major"].Value, CultureInfo.InvariantCulture),
             int.Parse(match.Groups["minor"].Value, CultureInfo.InvariantCulture),
