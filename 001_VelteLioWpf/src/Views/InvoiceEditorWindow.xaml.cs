@@ -517,13 +517,13 @@ public partial class InvoiceEditorWindow : Window
     /// Deferred via the dispatcher because the bound line property is not yet updated when the
     /// combo or cell edit event fires. Recalculating synchronously would use the old value.
     /// </summary>
-    private void LineOption_SelectionChanged(object sender, SelectionChangedEventArgs e) => Dispatcher.BeginInvoke((Action)RecalculatePreview, System.Windows.Threading.DispatcherPriority.Background);
-    private void LinesGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e) => Dispatcher.BeginInvoke((Action)RecalculatePreview, System.Windows.Threading.DispatcherPriority.Background);
+    private void LineOption_SelectionChanged(object sender, SelectionChangedEventArgs e) => Dispatcher.BeginInvoke(RecalculatePreview, System.Windows.Threading.DispatcherPriority.Background);
+    private void LinesGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e) => Dispatcher.BeginInvoke(RecalculatePreview, System.Windows.Threading.DispatcherPriority.Background);
     /// <summary>
     /// Row commit uses ContextIdle, a lower priority than the cell handlers, so the row-level
     /// recalculation runs after any pending cell recalculations.
     /// </summary>
-    private void LinesGrid_RowEditEnding(object? sender, DataGridRowEditEndingEventArgs e) => Dispatcher.BeginInvoke((Action)RecalculatePreview, System.Windows.Threading.DispatcherPriority.ContextIdle);
+    private void LinesGrid_RowEditEnding(object? sender, DataGridRowEditEndingEventArgs e) => Dispatcher.BeginInvoke(RecalculatePreview, System.Windows.Threading.DispatcherPriority.ContextIdle);
 
     /// <summary>
     /// Double-clicking the description opens the rich text editor, because the grid column itself

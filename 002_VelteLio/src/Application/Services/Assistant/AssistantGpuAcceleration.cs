@@ -54,7 +54,7 @@ internal sealed record AssistantGpuAssessment(
         }
 
         // Hard product minimum: reject dGPUs with too little dedicated VRAM before they reach model/KV offload.
-        var minimumDedicatedVram = (ulong)MinimumDedicatedVramGiB * 1024UL * 1024UL * 1024UL;
+        var minimumDedicatedVram = (ulong)(MinimumDedicatedVramGiB * GiB);
         if (adapter.DedicatedVideoMemoryBytes < minimumDedicatedVram)
         {
             reasons.Add("DedicatedVramTooLowForUsefulOffload");
