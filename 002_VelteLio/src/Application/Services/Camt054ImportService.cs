@@ -57,25 +57,25 @@ public sealed class Camt054ImportService
         {
             // Preview runs without a transaction and writes nothing. Commit re-evaluates every
             // entry against the invoices as they are at that time.
-            var preview1 = Evaluate(con, null, transaction);
-            HoldIfFinancialYearClosed(con, null, preview1);
+            var entryPreview = Evaluate(con, null, transaction);
+            HoldIfFinancialYearClosed(con, null, entryPreview);
             // This check runs after the closed-year hold. A repeated key is always shown as a
             // duplicate and never enters the projected amounts, so it cannot reduce the open
             // amount seen by later entries.
-            if (!seenKeys.Add(preview1.UniqueBankTransactionKey))
+            if (!seenKeys.Add(entryPreview.UniqueBankTransactionKey))
             {
                 // Intra-file duplicate: an identical movement appears twice in the same CAMT file.
-                preview1.Status = BankImportEntryStatus.Duplicate;
-                preview1.StatusReason = AppText.T("CamtReasonDuplicateInFile");
-                preview1.BookedAmount = 0m;
-                preview1.UnallocatedAmount = preview1.Amount;
+                entryPreview.Status = BankImportEntryStatus.Duplicate;
+                entryPreview.StatusReason = AppText.T("CamtReasonDuplicateInFile");
+                entryPreview.BookedAmount = 0m;
+                entryPreview.UnallocatedAmount = entryPreview.Amount;
             }
             else
             {
-                ApplyProjectedOpenAmount(projectedOpenByInvoiceId, preview1);
+                ApplyProjectedOpenAmount(projectedOpenByInvoiceId, entryPreview);
             }
 
-            preview.Entries.Add(preview1);
+            preview.Entries.Add(entryPreview);
         }
 
         var summary =

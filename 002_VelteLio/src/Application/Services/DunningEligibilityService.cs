@@ -65,7 +65,7 @@ public sealed class DunningEligibilityService(IInvoiceRepository invoices, Dunni
         // The new payment deadline counts from the cutoff date, not the trigger date. So a late
         // run still grants the full PaymentTermDays.
         DateOnly paymentDeadline = cutoffDate.AddDays(rule.PaymentTermDays);
-        decimal business = invoice.OpenAmount;
+        decimal openAmount = invoice.OpenAmount;
         string? reason = null;
 
         // The checks run in this order and only the first failing one sets the reason. An invoice
@@ -74,7 +74,7 @@ public sealed class DunningEligibilityService(IInvoiceRepository invoices, Dunni
         {
             reason = AppText.T("DunningReasonInvoiceNotOpen");
         }
-        else if (business < 0.01m)
+        else if (openAmount < 0.01m)
         {
             reason = AppText.T("DunningReasonNoOpenAmount");
         }
@@ -117,7 +117,7 @@ public sealed class DunningEligibilityService(IInvoiceRepository invoices, Dunni
             TriggerDate = triggerDate,
             PaymentDeadline = paymentDeadline,
             DaysOverdue = Math.Max(0, cutoffDate.DayNumber - invoice.DueDate.DayNumber),
-            OpenAmount = business,
+            OpenAmount = openAmount,
             IsEligible = reason == null,
             Reason = reason
         };

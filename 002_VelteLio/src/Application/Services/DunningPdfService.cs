@@ -422,11 +422,11 @@ public sealed class DunningPdfService
         {
             // Validation failures are wrapped with a localized message, logged, and rethrown. The
             // library message and the inner exception are preserved.
-            var message = new InvalidOperationException(
+            var wrapped = new InvalidOperationException(
                 AppText.Format("ErrorSwissQrBillValidationFailed", ex.Message),
                 ex);
-            AppLog.Error("Swiss QR bill generation failed validation.", message);
-            throw message;
+            AppLog.Error("Swiss QR bill generation failed validation.", wrapped);
+            throw wrapped;
         }
     }
 

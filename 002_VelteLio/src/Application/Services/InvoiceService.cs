@@ -212,17 +212,17 @@ public sealed class InvoiceService
     /// </summary>
     private void AssignPaymentIdentity(CompanyProfile company, Customer? customer, Invoice invoice, string invoiceNo)
     {
-        var qrCountry = IsSwissQrPaymentCountry(customer?.CountryCode)
+        var useQrReference = IsSwissQrPaymentCountry(customer?.CountryCode)
             && SwissQrBillInputValidator.IsQrIban(company.QrIban);
         // A QR-IBAN in the normal IBAN field is rejected, since the non-QR path uses that field.
-        if (!qrCountry && SwissQrBillInputValidator.IsQrIban(company.Iban))
+        if (!useQrReference && SwissQrBillInputValidator.IsQrIban(company.Iban))
             throw new InvalidOperationException(AppText.T("ErrorQrIbanInNormalIbanField"));
-        invoice.PaymentReferenceType = qrCountry
+        invoice.PaymentReferenceType = useQrReference
             ? InvoicePaymentReferenceType.QrReference
             : InvoicePaymentReferenceType.Iso11649;
         invoice.PaymentAccountIbanSnapshot = SwissQrBillInputValidator.NormalizeIban(
-            qrCountry ? company.QrIban : company.Iban);
-        invoice.PaymentReference = qrCountry
+            useQrReference ? company.QrIban : company.Iban);
+        invoice.PaymentReference = useQrReference
             ? _references.CreateQrReference(invoice.CustomerId, invoiceNo)
             : _references.CreateIso11649Reference(invoiceNo);
     }

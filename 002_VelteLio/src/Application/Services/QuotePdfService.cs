@@ -52,7 +52,7 @@ public sealed class QuotePdfService
         // block mentions the terms, so the two always agree.
         var hasTerms = !string.IsNullOrWhiteSpace(RichTextContent.ToPlainText(termsContent));
 
-        var pdfBytes = Document.Create(container =>
+        var document = Document.Create(container =>
         {
             container.Page(page =>
             {
@@ -84,7 +84,7 @@ public sealed class QuotePdfService
         });
         // The PDF is written atomically, so a failed write never leaves a partial file at
         // outputPath.
-        PdfFileWriter.GeneratePdfAtomically(pdfBytes, outputPath);
+        PdfFileWriter.GeneratePdfAtomically(document, outputPath);
 
         AppLog.Info($"Quote PDF generated. QuoteId={quote.Id}, QuoteNo={quote.QuoteNo}, OutputFile={Path.GetFileName(outputPath)}");
     }
@@ -110,7 +110,7 @@ public sealed class QuotePdfService
         var palette = PdfColorPaletteFactory.Create(company.PdfAccentColor);
         var groups = BuildTermsGroups(content);
         var documentTitle = L(language, "TermsAndConditions");
-        var pdfBytes = Document.Create(container =>
+        var document = Document.Create(container =>
         {
             container.Page(page =>
             {
@@ -132,7 +132,7 @@ public sealed class QuotePdfService
                 page.Footer().Element(c => PdfLayoutPolicy.PageFooterWithMargins(c, company, documentTitle));
             });
         });
-        PdfFileWriter.GeneratePdfAtomically(pdfBytes, outputPath);
+        PdfFileWriter.GeneratePdfAtomically(document, outputPath);
 
         AppLog.Info($"Terms PDF generated. Language={language}, OutputFile={Path.GetFileName(outputPath)}");
     }

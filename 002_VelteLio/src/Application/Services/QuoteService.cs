@@ -162,7 +162,7 @@ public sealed class QuoteService
 
         // A down-payment invoice has a single flat line, so it can carry only one VAT rate, taken
         // from the quote.
-        if (!DocumentVatRatePolicy.TryGetSingleEffectiveRate(quote, out var terminVatRate))
+        if (!DocumentVatRatePolicy.TryGetSingleEffectiveRate(quote, out var akontoVatRate))
         {
             throw new InvalidOperationException(AppText.T("ErrorAkontoMixedVatRates"));
         }
@@ -194,7 +194,7 @@ public sealed class QuoteService
         // down-payment invoices, including cancelled ones, so numbers are never reused. The first
         // installment gets 1.
         invoice.InstallmentNo = NextInstallmentNo(quote.Id);
-        var net = NetForGross(grossAmount, terminVatRate, invoice.VatApplied);
+        var net = NetForGross(grossAmount, akontoVatRate, invoice.VatApplied);
         invoice.Title = _texts.T(quote.Language, "AkontoInvoiceTitle");
         invoice.Lines.Add(new InvoiceLine
         {
@@ -207,7 +207,7 @@ public sealed class QuoteService
             Quantity = 1,
             Unit = _texts.T(quote.Language, "FlatRateUnit"),
             UnitPrice = net,
-            VatRate = terminVatRate
+            VatRate = akontoVatRate
         });
         var invoiceId = _invoiceService.SaveForQuoteBilling(
             invoice,

@@ -124,11 +124,11 @@ public static class RichTextContent
 
         // Content that is only unformatted paragraphs is stored as plain lines without the marker,
         // so it reads back through the plain-text path. Any list or formatting forces marked HTML.
-        var rawRequired = list.Any(block =>
+        var markupRequired = list.Any(block =>
             block.Kind != RichTextBlockKind.Paragraph
             || block.Runs.Any(run => run.Bold || run.Italic || run.Underline));
 
-        if (!rawRequired)
+        if (!markupRequired)
         {
             // Trailing empty paragraphs are lost here because of TrimEnd, so a round trip can
             // yield fewer blocks.
