@@ -94,13 +94,13 @@ internal static class Camt054MapperV08
     {
         // A transaction amount wins over the amount details; when neither exists the entry amount
         // stands in, and HasTransactionAmount records that the fallback was used.
-        var amountDetails = transaction?.Amt
+        var transactionAmount = transaction?.Amt
                             ?? transaction?.AmtDtls?.TxAmt?.Amt;
-        var amount = amountDetails ?? entry.Amt;
+        var amount = transactionAmount ?? entry.Amt;
         var refs = transaction?.Refs;
         var debtor = transaction?.RltdPties?.Dbtr;
         var remittance = transaction?.RmtInf;
-        var domain = transaction?.BkTxCd ?? entry.BkTxCd;
+        var bankTransactionCode = transaction?.BkTxCd ?? entry.BkTxCd;
         var entryCharges = entry.Chrgs;
         // Entry charges are copied to the transaction only for entry-only records; with
         // transaction details present, a transaction without its own charges gets none, so entry
@@ -113,7 +113,7 @@ internal static class Camt054MapperV08
                                                  .Select(s => s.CdtrRefInf)
                                                  .FirstOrDefault(r => !string.IsNullOrWhiteSpace(r?.Ref));
         var returnInfo = transaction?.RtrInf;
-        var domainCode = NormalizeOrNull(domain?.Domn?.Fmly?.SubFmlyCd);
+        var subFamilyCode = NormalizeOrNull(bankTransactionCode?.Domn?.Fmly?.SubFmlyCd);
 
         var result = new Camt054Transaction
                      {
@@ -125,7 +125,7 @@ internal static class Camt054MapperV08
                          ValueDate = ParseDate(entry.ValDt?.Dt, entry.ValDt?.DtTm, "ValDt"),
                          Amount = ParseAmount(amount?.Value),
                          Currency = NormalizeCurrency(amount?.Ccy),
-                         HasTransactionAmount = amountDetails != null,
+                         HasTransactionAmount = transactionAmount != null,
                          CreditDebitIndicator = NormalizeOrEmpty(FirstNonEmpty(
                                                         transaction?.CdtDbtInd,
                                                         entry.CdtDbtInd)).ToUpperInvariant(),
@@ -134,11 +134,11 @@ internal static class Camt054MapperV08
                          EntryCreditDebitIndicator = NormalizeOrNull(entry.CdtDbtInd)?.ToUpperInvariant(),
                          Status = FirstNonEmpty(entry.Sts?.Cd, entry.Sts?.Prtry),
                          IsReversal = ParseNullableBoolean(entry.RvslInd),
-                         IsReturn = string.Equals(domainCode, "RRTN", StringComparison.OrdinalIgnoreCase)
+                         IsReturn = string.Equals(subFamilyCode, "RRTN", StringComparison.OrdinalIgnoreCase)
                              || returnInfo != null,
-                         BankTransactionDomain = NormalizeOrNull(domain?.Domn?.Cd),
-                         BankTransactionFamily = NormalizeOrNull(domain?.Domn?.Fmly?.Cd),
-                         BankTransactionSubFamily = domainCode,
+                         BankTransactionDomain = NormalizeOrNull(bankTransactionCode?.Domn?.Cd),
+                         BankTransactionFamily = NormalizeOrNull(bankTransactionCode?.Domn?.Fmly?.Cd),
+                         BankTransactionSubFamily = subFamilyCode,
                          BatchTransactionCount = ParseNullableInt(batch?.NbOfTxs),
                          BatchTotalAmount = ParseNullableAmount(batch?.TtlAmt?.Value),
                          BatchCurrency = batch?.TtlAmt == null ? null : NormalizeCurrency(batch.TtlAmt.Ccy),

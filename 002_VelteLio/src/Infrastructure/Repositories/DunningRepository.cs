@@ -405,20 +405,20 @@ SELECT last_insert_rowid();
             }
         }
 
-        using (var invoice = con.CreateCommand())
+        using (var addFee = con.CreateCommand())
         {
-            invoice.Transaction = tx;
+            addFee.Transaction = tx;
             // The fee is added to both reminder_fee and total_gross in the same transaction as the
             // status change. If completion fails below, the rollback also undoes this addition.
             // Example: fee 20.00 on an invoice of 500.00 gives total_gross 520.00.
-            invoice.CommandText = """
+            addFee.CommandText = """
 UPDATE invoices
 SET reminder_fee=reminder_fee+$fee,total_gross=total_gross+$fee,updated_at=CURRENT_TIMESTAMP
 WHERE id=$id;
 """;
-            invoice.Parameters.AddValue("$fee", fee);
-            invoice.Parameters.AddValue("$id", invoiceId);
-            invoice.ExecuteNonQuery();
+            addFee.Parameters.AddValue("$fee", fee);
+            addFee.Parameters.AddValue("$id", invoiceId);
+            addFee.ExecuteNonQuery();
         }
 
         using (var complete = con.CreateCommand())

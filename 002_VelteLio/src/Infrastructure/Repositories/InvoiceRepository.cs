@@ -469,10 +469,10 @@ VALUES($invoice_id,$product_id,$position,$line_type,$item_no,$text,$description,
         // A Draft that never had a PDF created and was never sent is deleted physically. Every
         // other invoice is only marked Cancelled, so issued numbers stay on record.
         var draftCleanup = invoice.Status == InvoiceStatus.Draft && invoice.PdfCreatedAt is null && invoice.SentAt is null;
-        var history = DateTime.Now;
+        var now = DateTime.Now;
         // A draft is checked against its own invoice date. A cancellation is checked against
         // today's period, because that is when it is recorded.
-        FinancialPeriodGuard.EnsureOpen(con, tx, draftCleanup ? invoice.InvoiceDate : DateOnly.FromDateTime(history));
+        FinancialPeriodGuard.EnsureOpen(con, tx, draftCleanup ? invoice.InvoiceDate : DateOnly.FromDateTime(now));
         // An Akonto invoice cannot be removed while an active Final invoice of the same quote
         // exists. The error names that Final invoice.
         if (invoice.InvoiceType == InvoiceType.Akonto && invoice.SourceQuoteId is not null)
@@ -494,7 +494,7 @@ VALUES($invoice_id,$product_id,$position,$line_type,$item_no,$text,$description,
             {
                 cmd.CommandText = "UPDATE invoices SET status=$cancelled, cancelled_at=$cancelled_at, updated_at=CURRENT_TIMESTAMP WHERE id=$id";
                 cmd.Parameters.AddValue("$cancelled", (int)InvoiceStatus.Cancelled);
-                cmd.Parameters.AddValue("$cancelled_at", history.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                cmd.Parameters.AddValue("$cancelled_at", now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 cmd.Parameters.AddValue("$id", id);
             }
             cmd.ExecuteNonQuery();
@@ -536,16 +536,16 @@ VALUES($invoice_id,$product_id,$position,$line_type,$item_no,$text,$description,
             using var r = cmd.ExecuteReader();
             while (r.Read()) active.Add((r.GetInt32(0), (InvoiceType)r.GetInt32(1)));
         }
-        var hasTerminal = active.FirstOrDefault(i => i.Type is InvoiceType.Standard or InvoiceType.Final);
+        var terminalInvoice = active.FirstOrDefault(i => i.Type is InvoiceType.Standard or InvoiceType.Final);
         // Status follows the active invoices: any Standard or Final makes the quote FullyBilled,
         // any other active invoice makes it InBilling, and none at all returns it to Accepted.
         // Example: Akonto #1 and #2 remain after a Final is cancelled, so the status becomes
         // InBilling.
-        var next = hasTerminal.Id != 0 ? QuoteStatus.FullyBilled : active.Count > 0 ? QuoteStatus.InBilling : QuoteStatus.Accepted;
+        var next = terminalInvoice.Id != 0 ? QuoteStatus.FullyBilled : active.Count > 0 ? QuoteStatus.InBilling : QuoteStatus.Accepted;
         // converted_invoice_id points at the terminal invoice if there is one, otherwise at the
         // newest active invoice (the list is sorted by id descending), and is set to NULL when
         // nothing is active.
-        var invoiceId = hasTerminal.Id != 0 ? hasTerminal.Id : active.Count > 0 ? active[0].Id : (int?)null;
+        var invoiceId = terminalInvoice.Id != 0 ? terminalInvoice.Id : active.Count > 0 ? active[0].Id : (int?)null;
 
         using var update = con.CreateCommand();
         update.Transaction = tx;

@@ -96,14 +96,14 @@ public sealed class QuoteRepository : IQuoteRepository
         // Quotes that have been billed in any way can be neither deleted nor cancelled.
         if(q.Status==QuoteStatus.Converted||q.Status==QuoteStatus.InBilling||q.Status==QuoteStatus.FullyBilled){throw new InvalidOperationException(AppText.T("ErrorQuoteBillingCannotDelete"));}
 
-        using var merge = con.CreateCommand();
+        using var linkedInvoices = con.CreateCommand();
         // A quote referenced by any invoice through source_quote_id is also blocked, whatever its
         // status.
-        merge.CommandText = "SELECT COUNT(1) FROM invoices WHERE source_quote_id = @quoteId;";
-        merge.Parameters.AddWithValue("@quoteId", id);
-        var mergeCountRaw = merge.ExecuteScalar();
-        var mergeCount = Convert.ToInt32(mergeCountRaw, CultureInfo.InvariantCulture);
-        if (mergeCount > 0)
+        linkedInvoices.CommandText = "SELECT COUNT(1) FROM invoices WHERE source_quote_id = @quoteId;";
+        linkedInvoices.Parameters.AddWithValue("@quoteId", id);
+        var mergeCountRaw = linkedInvoices.ExecuteScalar();
+        var linkedInvoiceCount = Convert.ToInt32(mergeCountRaw, CultureInfo.InvariantCulture);
+        if (linkedInvoiceCount > 0)
         {
             throw new InvalidOperationException(AppText.T("ErrorQuoteHasLinkedInvoice"));
         }
