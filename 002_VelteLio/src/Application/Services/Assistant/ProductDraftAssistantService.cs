@@ -73,8 +73,8 @@ internal sealed class ProductDraftAssistantService
         string sku = NormalizeSku(draft.Sku, name);
         // The validated value, not the clamped one, decides the last constructor argument, so a
         // stated price of 0 still counts as stated.
-        decimal? source = ValidateExplicitUnitPrice(request, draft.UnitPrice);
-        decimal unitPrice = ClampMoney(source) ?? 0m;
+        decimal? explicitUnitPrice = ValidateExplicitUnitPrice(request, draft.UnitPrice);
+        decimal unitPrice = ClampMoney(explicitUnitPrice) ?? 0m;
         decimal? explicitVat = ValidateExplicitVatRate(request, draft.VatRate);
         // A VAT rate that cannot be found in the request falls back to the caller's default, which
         // is clamped to 0–100 in the same way.
@@ -102,7 +102,7 @@ internal sealed class ProductDraftAssistantService
             discountValue,
             fromQuantity,
             draft.IsPercentBased,
-            source is null);
+            explicitUnitPrice is null);
     }
 
     /// <summary>
@@ -282,9 +282,9 @@ internal sealed class ProductDraftAssistantService
         {
             // The VAT figure must carry a percent sign and sit within 18 characters of a VAT
             // keyword on the same line, in either order, e.g. "MWST 8.1 %" or "8,1 % MwSt".
-            string once = $@"(?:MWST|MwSt|VAT|TVA|IVA)[^\r\n]{{0,18}}(?:{numberPattern})\s*%|" +
+            string pattern = $@"(?:MWST|MwSt|VAT|TVA|IVA)[^\r\n]{{0,18}}(?:{numberPattern})\s*%|" +
                           $@"(?:{numberPattern})\s*%[^\r\n]{{0,18}}(?:MWST|MwSt|VAT|TVA|IVA)";
-            if (Regex.IsMatch(request, once, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            if (Regex.IsMatch(request, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return value;
         }
         return null;
@@ -298,9 +298,9 @@ internal sealed class ProductDraftAssistantService
         {
             // Same rule as for VAT, but with a 24-character window and percent written as a sign
             // or as a word in the four supported languages.
-            string once = $@"(?:Rabatt|discount|rabais|sconto)[^\r\n]{{0,24}}(?:{numberPattern})\s*(?:%|Prozent|percent|pourcent|per\s*cento)|" +
+            string pattern = $@"(?:Rabatt|discount|rabais|sconto)[^\r\n]{{0,24}}(?:{numberPattern})\s*(?:%|Prozent|percent|pourcent|per\s*cento)|" +
                           $@"(?:{numberPattern})\s*(?:%|Prozent|percent|pourcent|per\s*cento)[^\r\n]{{0,24}}(?:Rabatt|discount|rabais|sconto)";
-            if (Regex.IsMatch(request, once, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            if (Regex.IsMatch(request, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return value;
         }
         return null;
@@ -336,8 +336,8 @@ internal sealed class ProductDraftAssistantService
         {
             // The threshold must follow "ab", "from", "dès" or "da" directly, optionally with
             // "Menge"; a quantity mentioned elsewhere is dropped and becomes 0.
-            string once = @"(?:ab|from|dès|da)\s*(?:Menge\s*)?(?:" + numberPattern + @")(?:\s*(?:Stk|Stück|pcs|pièces|pezzi))?";
-            if (Regex.IsMatch(request, once, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            string pattern = @"(?:ab|from|dès|da)\s*(?:Menge\s*)?(?:" + numberPattern + @")(?:\s*(?:Stk|Stück|pcs|pièces|pezzi))?";
+            if (Regex.IsMatch(request, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return value;
         }
         return null;

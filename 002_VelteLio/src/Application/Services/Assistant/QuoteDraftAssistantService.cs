@@ -438,8 +438,8 @@ internal sealed class QuoteDraftAssistantService
         {
             // The number may come before or after the percent word, for example "10 %" or "Prozent
             // 10".
-            var concat = $@"(?:{pattern})\s*(?:%|Prozent|percent|pourcent|per\s*cento)|(?:%|Prozent|percent|pourcent|per\s*cento)\s*(?:{pattern})";
-            if (Regex.IsMatch(request, concat, RegexOptions.CultureInvariant | RegexOptions.IgnoreCase))
+            var percentPattern = $@"(?:{pattern})\s*(?:%|Prozent|percent|pourcent|per\s*cento)|(?:%|Prozent|percent|pourcent|per\s*cento)\s*(?:{pattern})";
+            if (Regex.IsMatch(request, percentPattern, RegexOptions.CultureInvariant | RegexOptions.IgnoreCase))
                 return value.Value;
         }
         return null;

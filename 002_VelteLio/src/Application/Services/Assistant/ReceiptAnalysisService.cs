@@ -611,8 +611,8 @@ internal sealed class ReceiptAnalysisService
         // A text layer counts as usable only with at least 80 letters or digits and at least 12
         // word-like tokens. Tokens must start with a letter and be 2 or more characters long.
         // Image-only PDFs, which often carry a few stray characters, therefore go to OCR.
-        var ignored = text.Count(char.IsLetterOrDigit);
-        if (ignored < 80)
+        var letterOrDigitCount = text.Count(char.IsLetterOrDigit);
+        if (letterOrDigitCount < 80)
             return false;
 
         var words = Regex.Matches(text, "\\p{L}[\\p{L}\\p{N}.-]{1,}");
