@@ -110,8 +110,8 @@ public partial class DunningRunWindow : Window
         {
             // A cleared date picker falls back to today, so the preview never runs without a
             // cutoff date.
-            System.DateOnly today = System.DateOnly.FromDateTime((RunDatePicker.SelectedDate ?? System.DateTime.Today).Date);
-            _rows = _services.DunningEligibility.BuildPreview(today).Select(candidate => new RunRow(candidate)).ToList();
+            System.DateOnly cutoffDate = System.DateOnly.FromDateTime((RunDatePicker.SelectedDate ?? System.DateTime.Today).Date);
+            _rows = _services.DunningEligibility.BuildPreview(cutoffDate).Select(candidate => new RunRow(candidate)).ToList();
             Grid.ItemsSource = _rows;
         }
         catch (Exception ex)
@@ -159,8 +159,8 @@ public partial class DunningRunWindow : Window
                 RefreshButton.IsEnabled = false;
                 // The date is read again at run time, so a date changed without refreshing is used
                 // for the run while the rows still come from the older preview.
-                System.DateOnly today = System.DateOnly.FromDateTime((RunDatePicker.SelectedDate ?? System.DateTime.Today).Date);
-                DunningRunResult result = _services.DunningRun.Execute(today, selectedIds, outputDirectory);
+                System.DateOnly runDate = System.DateOnly.FromDateTime((RunDatePicker.SelectedDate ?? System.DateTime.Today).Date);
+                DunningRunResult result = _services.DunningRun.Execute(runDate, selectedIds, outputDirectory);
                 RunExecuted = true; // Dokumente liegen auf Disk, auch wenn der Bericht scheitert
 
                 // A failed report does not fail the run; the summary states the report error in

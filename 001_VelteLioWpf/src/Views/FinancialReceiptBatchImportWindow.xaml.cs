@@ -1213,13 +1213,13 @@ public partial class FinancialReceiptBatchImportWindow : Window
     {
         try
         {
-            var current = _services.Attachments.ComputeSha256(item.Path);
-            if (string.Equals(current, item.Sha256, StringComparison.OrdinalIgnoreCase))
+            var currentHash = _services.Attachments.ComputeSha256(item.Path);
+            if (string.Equals(currentHash, item.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
-            item.Sha256 = current;
-            item.ExistingDuplicate = _services.Attachments.FindDuplicateBySha256(current);
+            item.Sha256 = currentHash;
+            item.ExistingDuplicate = _services.Attachments.FindDuplicateBySha256(currentHash);
             item.AnalysisCompleted = false;
             item.Evidence = Array.Empty<ReceiptAnalysisEvidence>();
             item.AnalysisError = null;
@@ -1302,9 +1302,9 @@ public partial class FinancialReceiptBatchImportWindow : Window
         {
             CaptureEditor(_current, validate: false);
         }
-        var current = _current is null ? 0 : _items.IndexOf(_current);
-        current = Math.Clamp(current + delta, 0, _items.Count - 1);
-        QueueGrid.SelectedIndex = current;
+        var index = _current is null ? 0 : _items.IndexOf(_current);
+        index = Math.Clamp(index + delta, 0, _items.Count - 1);
+        QueueGrid.SelectedIndex = index;
         QueueGrid.ScrollIntoView(QueueGrid.SelectedItem);
     }
 

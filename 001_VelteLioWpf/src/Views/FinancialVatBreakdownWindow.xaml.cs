@@ -7,7 +7,7 @@ using System.Windows.Data;
 using VelteLio.Domain;
 using VelteLio.Wpf.Infrastructure;
 using VelteLio.Wpf.Services;
-using GlobalSwissNumberParser = VelteLio.Application.Services.SwissNumberParser;
+using SwissNumberParser = VelteLio.Application.Services.SwissNumberParser;
 
 namespace VelteLio.Wpf.Views;
 
@@ -103,7 +103,7 @@ public partial class FinancialVatBreakdownWindow : Window
     }
 
     private static bool TryDecimal(string? text, out decimal value)
-        => GlobalSwissNumberParser.TryParse(text, UiText.Culture, out value);
+        => SwissNumberParser.TryParse(text, UiText.Culture, out value);
 
     /// <summary>
     /// Net and VAT amounts are derived from gross and rate so changing one cannot silently

@@ -522,7 +522,7 @@ namespace VelteLio.Wpf.Views
             {
                 // For an invoice created from a quote, every invoice of that quote is passed to
                 // the PDF export; for others the list is empty.
-                var akont = invoice.SourceQuoteId is { } qid
+                var quoteInvoices = invoice.SourceQuoteId is { } qid
                     ? _services.InvoiceService.GetInvoicesForQuote(qid)
                     : Array.Empty<Invoice>();
                 InvoicePdfExportFlow.Save(
@@ -530,7 +530,7 @@ namespace VelteLio.Wpf.Views
                     _services,
                     invoice,
                     path,
-                    akont);
+                    quoteInvoices);
                 // The PDF-created mark is skipped for unsaved invoices (Id 0 or less) and in
                 // read-only mode.
                 if (invoice.Id > 0 && !_services.IsReadOnly)

@@ -270,14 +270,14 @@ namespace VelteLio.Wpf.Views
         private void ApplyFilter(int? preferredProductId = null)
         {
             if (Grid is null || SearchBox is null || ActivityBox is null) return;
-            var q = SearchBox.Text.Trim();
+            var query = SearchBox.Text.Trim();
             var activityIndex = ActivityBox.SelectedIndex;
             // Without an open company file no demo IDs are looked up and no row is marked as demo.
             var demoIds = _services.HasTenant ? _services.DemoData.GetDemoProductIds() : new HashSet<int>();
             var filtered = _all
                 .Where(product =>
                     activityIndex switch { 1 => product.IsActive, 2 => !product.IsActive, _ => true })
-                .Where(product => q.Length == 0 || MatchesSearch(product, q))
+                .Where(product => query.Length == 0 || MatchesSearch(product, query))
                 .Select(product => new ProductListRow(product, demoIds.Contains(product.Id)))
                 .ToList();
             // The selected ID is read before ItemsSource is replaced, because the new rows are new

@@ -725,12 +725,12 @@ public partial class QuoteEditorWindow : Window
 
                 // With exactly one rate, for example 8.1, the prompt shows that rate. The amount
                 // dialog starts as a percentage, default 30.
-                var prompt2 = rates.Count == 1
+                var akontoPromptText = rates.Count == 1
                     ? string.Format(UiText.Culture, UiText.T("AkontoPromptSingleVatRate"), rates[0])
                     : UiText.T("AkontoPrompt");
                 var dialog = new AmountPromptWindow(
                     UiText.T("CreateAkontoInvoice"),
-                    prompt2,
+                    akontoPromptText,
                     isPercent: true,
                     defaultValue: "30")
                 {
