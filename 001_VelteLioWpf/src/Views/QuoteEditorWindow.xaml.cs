@@ -345,7 +345,7 @@ public partial class QuoteEditorWindow : Window
             quantity = WindowHelpers.ParseDecimal(QuantityQuickBox.Text, UiText.T("Quantity"));
             // Quantity must be between 0.01 and 999999 inclusive. Parse and range errors share one
             // warning and refocus the box.
-            if (quantity < (decimal)0.01 || quantity > 999999)
+            if (quantity < 0.01m || quantity > 999999)
                 throw new InvalidOperationException(UiText.T("Quantity") + ": 0.01–999999");
         }
         catch (Exception exception)

@@ -413,8 +413,7 @@ public sealed class Camt054ImportService
 
         // Every path that reaches this point has a CRDT entry, a matching currency and an invoice
         // that is neither draft nor cancelled.
-        var openAmount = invoice.OpenAmount;
-        ApplyInvoiceOpenAmountDecision(entry, openAmount);
+        ApplyInvoiceOpenAmountDecision(entry, invoice.OpenAmount);
 
         return entry;
     }
@@ -434,8 +433,7 @@ public sealed class Camt054ImportService
         if (!entry.WillBook)
             return;
 
-        var date = PaymentDate(entry);
-        var year = date.Year;
+        var year = PaymentDate(entry).Year;
         if (!FinancialPeriodGuard.IsClosed(con, tx, year))
             return;
 

@@ -54,7 +54,7 @@ public sealed class InvoiceService
     {
         var company = _companyRepo.Get();
         var discountApplies = product.DiscountValue > 0 && (product.DiscountFromQuantity <= 0 || quantity >= product.DiscountFromQuantity);
-        var line = new InvoiceLine
+        return new InvoiceLine
         {
             ProductId = product.Id,
             ItemNo = product.Sku,
@@ -68,7 +68,6 @@ public sealed class InvoiceService
             DiscountAmount = discountApplies && product.DiscountMode == DiscountType.Amount ? product.DiscountAmount : 0m,
             VatRate = (vatApplied ?? company.IsVatLiable) ? product.VatRate : 0m
         };
-        return line;
     }
 
     public decimal DefaultVatRateForNewLine(bool vatApplied)

@@ -518,12 +518,11 @@ internal sealed class PdfPositionsPaginationComponent<TItem>
             PageIndex = nextPageIndex
         };
 
-        var result = new DynamicComponentComposeResult
+        return new DynamicComponentComposeResult
         {
             Content = content,
             HasMoreContent = nextPageIndex < pages.Count
         };
-        return result;
     }
 
     /// <summary>

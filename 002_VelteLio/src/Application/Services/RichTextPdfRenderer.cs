@@ -189,7 +189,7 @@ internal static class RichTextPdfRenderer
             }
         }
 
-        return chunks.Select(chunk => (IReadOnlyList<RichTextRun>)chunk).ToList();
+        return chunks;
     }
 
     /// <summary>

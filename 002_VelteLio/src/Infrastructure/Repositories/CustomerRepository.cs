@@ -74,10 +74,9 @@ public sealed class CustomerRepository : ICustomerRepository
         var isNew = c.Id == 0; if (string.IsNullOrWhiteSpace(c.CustomerNo)) c.CustomerNo = NextCustomerNo();
         // Stored numbers are trimmed, so " K00001" and "K00001" count as the same number.
         c.CustomerNo = NormalizeCustomerNo(c.CustomerNo);
-        var customerNo = c.CustomerNo;
         // Passing the customer's own id on update keeps it from matching its own row. A new
         // customer (id 0) is checked against every row.
-        if (CustomerNoExists(customerNo, c.Id == 0 ? null : c.Id))
+        if (CustomerNoExists(c.CustomerNo, c.Id == 0 ? null : c.Id))
         {
             AppLog.Warning($"Customer save rejected because the customer number already exists. CustomerId={c.Id}, CustomerNo={c.CustomerNo}");
             throw new CustomerNumberAlreadyExistsException(c.CustomerNo, null);

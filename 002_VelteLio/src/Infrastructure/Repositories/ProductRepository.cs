@@ -94,10 +94,9 @@ SELECT EXISTS(
         bool isNew = p.Id == 0;
         p.Sku = NormalizeSku(p.Sku);
         NormalizeDiscount(p);
-        string normalizedSku = p.Sku;
         // Pre-check with the trimmed SKU, excluding the product's own row on update. The unique
         // constraint caught below still covers a row inserted between this check and the write.
-        if (SkuExists(normalizedSku, p.Id == 0 ? null : p.Id))
+        if (SkuExists(p.Sku, p.Id == 0 ? null : p.Id))
         {
             AppLog.Warning($"Product save rejected because the SKU already exists. ProductId={p.Id}, Sku={p.Sku}");
             throw new ProductSkuAlreadyExistsException(p.Sku);

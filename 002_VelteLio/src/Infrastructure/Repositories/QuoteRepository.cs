@@ -101,8 +101,7 @@ public sealed class QuoteRepository : IQuoteRepository
         // status.
         linkedInvoices.CommandText = "SELECT COUNT(1) FROM invoices WHERE source_quote_id = @quoteId;";
         linkedInvoices.Parameters.AddWithValue("@quoteId", id);
-        var mergeCountRaw = linkedInvoices.ExecuteScalar();
-        var linkedInvoiceCount = Convert.ToInt32(mergeCountRaw, CultureInfo.InvariantCulture);
+        var linkedInvoiceCount = Convert.ToInt32(linkedInvoices.ExecuteScalar(), CultureInfo.InvariantCulture);
         if (linkedInvoiceCount > 0)
         {
             throw new InvalidOperationException(AppText.T("ErrorQuoteHasLinkedInvoice"));

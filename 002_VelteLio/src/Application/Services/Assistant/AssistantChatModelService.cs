@@ -118,7 +118,6 @@ internal sealed class AssistantChatModelService : IDisposable
         try
         {
             ThrowIfDisposed();
-            CancellationToken inferenceCancellationToken = cancellationToken;
             // A per-call system prompt gets its own executor over the shared weights, so the
             // default executor keeps its own system message.
             StatelessExecutor executor = _executor;
@@ -142,7 +141,7 @@ internal sealed class AssistantChatModelService : IDisposable
             };
 
             await foreach (string token in executor
-                .InferAsync(userPrompt, inferenceParams, inferenceCancellationToken)
+                .InferAsync(userPrompt, inferenceParams, cancellationToken)
                 .ConfigureAwait(false))
             {
                 // The gate stays held across every yield, so another caller waits until this

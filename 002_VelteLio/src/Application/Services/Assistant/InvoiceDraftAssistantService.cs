@@ -553,8 +553,7 @@ BENUTZERWUNSCH ENDE
             foreach (var candidate in set.Candidates)
             {
                 var p = candidate.Product;
-                var nameDe = Safe(p.NameDe);
-                builder.AppendLine($"  id={p.Id}; art={Safe(p.Sku)}; name={nameDe}; einheit={Safe(p.Unit)}; preis={p.UnitPrice.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                builder.AppendLine($"  id={p.Id}; art={Safe(p.Sku)}; name={Safe(p.NameDe)}; einheit={Safe(p.Unit)}; preis={p.UnitPrice.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
             }
         }
 

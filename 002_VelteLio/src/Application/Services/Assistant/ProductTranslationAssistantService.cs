@@ -50,8 +50,7 @@ namespace VelteLio.Application.Services.Assistant
                 // sent; it is translated with its markup and stays empty when skipped.
                 if (!string.IsNullOrWhiteSpace(RichTextContent.ToPlainText(sourceDescription)))
                 {
-                    string translation = await textService.TranslateAsync(sourceDescription, language, cancellationToken).ConfigureAwait(false);
-                    translatedDescription = translation;
+                    translatedDescription = await textService.TranslateAsync(sourceDescription, language, cancellationToken).ConfigureAwait(false);
                 }
 
                 // ProductId stays 0 here.

@@ -570,8 +570,7 @@ internal sealed class QuoteDraftAssistantService
             foreach (var candidate in set.Candidates)
             {
                 var product = candidate.Product;
-                var name = Safe(product.NameDe);
-                builder.AppendLine($"  id={product.Id}; art={Safe(product.Sku)}; name={name}; einheit={Safe(product.Unit)}; preis={product.UnitPrice.ToString(CultureInfo.InvariantCulture)}");
+                builder.AppendLine($"  id={product.Id}; art={Safe(product.Sku)}; name={Safe(product.NameDe)}; einheit={Safe(product.Unit)}; preis={product.UnitPrice.ToString(CultureInfo.InvariantCulture)}");
             }
         }
         builder.AppendLine();

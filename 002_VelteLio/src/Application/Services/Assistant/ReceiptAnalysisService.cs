@@ -225,8 +225,8 @@ internal sealed class ReceiptAnalysisService
                         sb.AppendLine(pageText);
                     }
 
-                    var width = (double)page.Width;
-                    var height = (double)page.Height;
+                    var width = page.Width;
+                    var height = page.Height;
                     if (width <= 0 || height <= 0)
                         continue;
 
