@@ -370,9 +370,9 @@ public partial class AssistantView : UserControl, IRefreshableView, IDisposable
 
         // Only the last five completed turns are sent. For example, eight answered questions give
         // turns 4 to 8 and drop the first three.
-        return turns.Count <= 5
+        return turns.Count <= AssistantConversationContextPolicy.MaxHistoryTurns
             ? turns
-            : turns.TakeLast(5).ToArray();
+            : turns.TakeLast(AssistantConversationContextPolicy.MaxHistoryTurns).ToArray();
     }
 
     private void NewChat_Click(object sender, System.Windows.RoutedEventArgs e)

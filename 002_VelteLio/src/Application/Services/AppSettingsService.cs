@@ -543,7 +543,7 @@ public sealed class AppSettingsService
                     LastAttemptUtc: ParseDateTimeOffset(element.Element("LastAttemptUtc")?.Value),
                     LastReminderUtc: ParseDateTimeOffset(element.Element("LastReminderUtc")?.Value),
                     OpenCount: ParseInt(element.Element("OpenCount")?.Value, 0),
-                    RetentionCount: ParseInt(element.Element("RetentionCount")?.Value, 30),
+                    RetentionCount: ParseInt(element.Element("RetentionCount")?.Value, ExternalBackupSettings.DefaultRetentionCount),
                     LastError: NormalizeOptionalString(element.Element("LastError")?.Value));
             }
             catch (Exception ex)

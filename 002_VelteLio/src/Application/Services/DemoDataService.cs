@@ -200,7 +200,7 @@ public sealed class DemoDataService
                 WHERE entity = 'FinancialYear'
                   AND entity_id IN (SELECT year FROM temp_demo_financial_years)
                   AND action = $action;
-                """, ("$action", "DemoSeeded"));
+                """, ("$action", DemoDataMarkers.SeededAuditAction));
 
         // Everything above runs in one transaction, so a failure before this point leaves the
         // database unchanged.
@@ -260,7 +260,7 @@ public sealed class DemoDataService
                 WHERE a.entity = 'FinancialEntry'
                   AND a.entity_id = f.id
                   AND a.action = $action);
-            """, ("$action", "DemoSeeded"));
+            """, ("$action", DemoDataMarkers.SeededAuditAction));
 
         Execute(con, tx, """
             INSERT INTO temp_demo_financial_year_position_ids
@@ -271,7 +271,7 @@ public sealed class DemoDataService
                 WHERE a.entity = 'FinancialYearPosition'
                   AND a.entity_id = p.id
                   AND a.action = $action);
-            """, ("$action", "DemoSeeded"));
+            """, ("$action", DemoDataMarkers.SeededAuditAction));
 
         Execute(con, tx, """
             INSERT INTO temp_demo_financial_years
@@ -282,7 +282,7 @@ public sealed class DemoDataService
                 WHERE a.entity = 'FinancialYear'
                   AND a.entity_id = y.year
                   AND a.action = $action);
-            """, ("$action", "DemoSeeded"));
+            """, ("$action", DemoDataMarkers.SeededAuditAction));
     }
 
     private static void ClearReferencesToDemoDocuments(SqliteConnection con, SqliteTransaction tx)
@@ -357,7 +357,7 @@ public sealed class DemoDataService
                   AND a.action=$action);
             """;
         cmd.Parameters.AddValue("$entity", entity);
-        cmd.Parameters.AddValue("$action", "DemoSeeded");
+        cmd.Parameters.AddValue("$action", DemoDataMarkers.SeededAuditAction);
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
 

@@ -143,16 +143,16 @@ public sealed class DunningPdfService
             {
                 page.Size(PageSizes.A4); page.Margin(0);
                 page.DefaultTextStyle(x => x.FontFamily("Arial").FontSize(10));
-                page.Content().PaddingTop(20)
+                page.Content().PaddingTop(PdfLayoutPolicy.PageTopMargin)
                     .Column(col =>
                 {
                     // The header and the recipient address share this fixed 250-point band as
                     // layers, so the address can sit over the header area wherever the company's
                     // position setting places it.
-                    col.Item().Height(250)
+                    col.Item().Height(PdfLayoutPolicy.FirstPageTopBlockHeight)
                         .Layers(layers =>
                         {
-                            layers.PrimaryLayer().PaddingHorizontal(28)
+                            layers.PrimaryLayer().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin)
                             .Element(c => Header(
                                 c,
                                 company,
@@ -172,11 +172,11 @@ public sealed class DunningPdfService
                     // The body block is left out entirely when the rule text is blank.
                     if (!string.IsNullOrWhiteSpace(snapshot.Body))
                         col.Item()
-                            .PaddingHorizontal(28)
+                            .PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin)
                             .Element(c => DunningBody(c, snapshot.Body));
-                    col.Item().PaddingHorizontal(28)
+                    col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin)
                         .PaddingTop(18)
-                        .EnsureSpace(185)
+                        .EnsureSpace(PdfLayoutPolicy.DunningFinalBlockMinimumHeight)
                         .Element(c => FinalDunningBlock(
                             c,
                             company,
@@ -211,7 +211,7 @@ public sealed class DunningPdfService
         float titleMaximumFontSize,
         float titleMinimumFontSize)
     {
-        container.Height(78)
+        container.Height(PdfLayoutPolicy.FirstPageHeaderHeight)
             .BorderBottom(1).BorderColor(Colors.Grey.Lighten2)
             .PaddingBottom(8).Row(row =>
         {
@@ -222,8 +222,8 @@ public sealed class DunningPdfService
                 {
                     // The logo is fitted into a 102 by 34 box without distortion. When no logo is
                     // usable, the company identity takes the whole brand area instead.
-                    brand.ConstantItem(102)
-                        .Height(34).Image(logo)
+                    brand.ConstantItem(PdfLayoutPolicy.LogoWidth)
+                        .Height(PdfLayoutPolicy.LogoHeight).Image(logo)
                         .FitArea();
                     brand.RelativeItem().PaddingLeft(8)
                         .Element(c => CompanyIdentity(c, company, palette));
@@ -234,7 +234,7 @@ public sealed class DunningPdfService
                         .Element(c => CompanyIdentity(c, company, palette));
                 }
             });
-            row.ConstantItem(245).AlignRight().Column(col =>
+            row.ConstantItem(PdfLayoutPolicy.DunningTitleWidth).AlignRight().Column(col =>
             {
                 col.Item().Element(c => PdfLayoutPolicy
                     .DocumentTitle(
@@ -340,7 +340,7 @@ public sealed class DunningPdfService
             .AlignRight().Width(380)
             .Table(table =>
         {
-            table.ColumnsDefinition(cols => { cols.RelativeColumn(); cols.ConstantColumn(150); });
+            table.ColumnsDefinition(cols => { cols.RelativeColumn(); cols.ConstantColumn(PdfLayoutPolicy.DunningAmountColumnWidth); });
             Row(table, snapshot.Text.BalanceLabel, snapshot.Text.BalanceValue);
             Row(table, snapshot.Text.PaidAmountLabel, snapshot.Text.PaidAmountValue);
             Row(table, snapshot.Text.OpenAmountLabel, snapshot.Text.OpenAmountValue);

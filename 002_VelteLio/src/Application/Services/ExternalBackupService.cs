@@ -190,7 +190,7 @@ public sealed class ExternalBackupService
         var tenantName = SafeDirectoryName(Path.GetFileNameWithoutExtension(tenantPath));
         var instanceId = StableTenantId(tenantPath);
         var targetDirectory = Path.Combine(settings.DestinationRoot, "VelteLio", "Backups", tenantName + "_" + instanceId);
-        var fileName = tenantName + "_" + now.ToLocalTime().ToString("yyyyMMdd_HHmmss") + ".qrfbackup";
+        var fileName = tenantName + "_" + now.ToLocalTime().ToString("yyyyMMdd_HHmmss") + BackupService.BackupExtension;
         var finalPath = Path.Combine(targetDirectory, fileName);
         // The temporary name ends in ".<guid>.tmp", which is the shape
         // CleanupStaleTemporaryBackups looks for; it also keeps the file out of the "*.qrfbackup"

@@ -43,31 +43,31 @@ public sealed class FinancialYearReportService
             // therefore adds its own 28 point horizontal padding.
             page.Margin(0);
             page.DefaultTextStyle(x => x.FontFamily("Arial").FontSize(9));
-            page.Content().PaddingTop(20).Column(col =>
+            page.Content().PaddingTop(PdfLayoutPolicy.PageTopMargin).Column(col =>
             {
                 col.Spacing(14);
-                col.Item().PaddingHorizontal(28).Element(c => Header(c, company, year, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Element(c => Header(c, company, year, palette));
                 // ShowEntire keeps the intro box on one page; if it could not fit on any page,
                 // layout would fail instead of splitting it.
-                col.Item().PaddingHorizontal(28).ShowEntire().Element(c => Intro(c, palette));
-                col.Item().PaddingHorizontal(28).EnsureSpace(92).Element(c => Summary(c, summary, palette));
-                col.Item().PaddingHorizontal(28).EnsureSpace(118).Element(c => Transactions(c, rows, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).ShowEntire().Element(c => Intro(c, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialCompactBlockMinimumHeight).Element(c => Summary(c, summary, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialTableSectionMinimumHeight).Element(c => Transactions(c, rows, palette));
                 // HasExpenseCategories repeats the filter used inside ExpenseCategories; keep the
                 // two predicates identical so the section is skipped exactly when no groups would
                 // be built.
                 if (HasExpenseCategories(rows))
-                    col.Item().PaddingHorizontal(28).EnsureSpace(92).Element(c => ExpenseCategories(c, rows, summary.Currency, palette));
-                col.Item().PaddingHorizontal(28).EnsureSpace(92).Element(c => PrivateMovements(c, summary, palette));
-                col.Item().PaddingHorizontal(28).EnsureSpace(78).Element(c => Receivables(c, receivables, summary.Currency, year, palette));
-                col.Item().PaddingHorizontal(28).EnsureSpace(78).Element(c => FinancialPosition(c, closing, summary.Currency, year, palette));
+                    col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialCompactBlockMinimumHeight).Element(c => ExpenseCategories(c, rows, summary.Currency, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialCompactBlockMinimumHeight).Element(c => PrivateMovements(c, summary, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialSectionMinimumHeight).Element(c => Receivables(c, receivables, summary.Currency, year, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialSectionMinimumHeight).Element(c => FinancialPosition(c, closing, summary.Currency, year, palette));
                 // The section is added only when at least one financial entry reports an
                 // attachment; AttachmentIndex filters the same way and returns early, so both
                 // checks must stay in step or an empty section title could appear.
                 if (rows.Any(x => x.Source == CashbookSource.FinancialEntry && x.HasAttachment))
-                    col.Item().PaddingHorizontal(28).EnsureSpace(118).Element(c => AttachmentIndex(c, rows, palette));
+                    col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).EnsureSpace(PdfLayoutPolicy.FinancialTableSectionMinimumHeight).Element(c => AttachmentIndex(c, rows, palette));
                 // The disclaimer is kept whole and needs at least 44 points of room, so it moves
                 // to a new page rather than being split.
-                col.Item().PaddingHorizontal(28).PaddingTop(2).EnsureSpace(44).ShowEntire().Element(c => Disclaimer(c, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).PaddingTop(2).EnsureSpace(44).ShowEntire().Element(c => Disclaimer(c, palette));
             });
             page.Footer()
                 .Element(c => PdfLayoutPolicy.PageFooterWithMargins(
@@ -81,21 +81,21 @@ public sealed class FinancialYearReportService
 
     private static void Header(IContainer container, CompanyProfile company, int year, PdfColorPalette palette)
     {
-        container.Height(78).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
+        container.Height(PdfLayoutPolicy.FirstPageHeaderHeight).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
         {
             row.RelativeItem().Row(brand =>
             {
                 var logo = DecodeLogo(company);
                 if (logo is not null)
                 {
-                    brand.ConstantItem(102).Height(34).Image(logo).FitArea();
+                    brand.ConstantItem(PdfLayoutPolicy.LogoWidth).Height(PdfLayoutPolicy.LogoHeight).Image(logo).FitArea();
                     brand.RelativeItem().PaddingLeft(8).Element(c => CompanyIdentity(c, company, palette));
                     return;
                 }
 
                 brand.RelativeItem().Element(c => CompanyIdentity(c, company, palette));
             });
-            row.ConstantItem(280).AlignRight().Column(col =>
+            row.ConstantItem(PdfLayoutPolicy.FinancialReportTitleWidth).AlignRight().Column(col =>
             {
                 col.Item().Element(c => PdfLayoutPolicy.DocumentTitle(
                     c,
@@ -141,14 +141,14 @@ public sealed class FinancialYearReportService
             col.Item().PaddingTop(5).Background(palette.Background).BorderTop(1).BorderColor(Colors.Grey.Lighten2).Padding(8).Row(row =>
             {
                 row.RelativeItem().Text(AppText.T("FinancialCashBasisResult")).FontSize(11).Bold().FontColor(palette.Strong);
-                row.ConstantItem(128).AlignRight().Text(Money(summary.CashBasisResult, summary.Currency)).FontSize(11).Bold().FontColor(palette.Strong);
+                row.ConstantItem(PdfLayoutPolicy.FinancialReportAmountColumnWidth).AlignRight().Text(Money(summary.CashBasisResult, summary.Currency)).FontSize(11).Bold().FontColor(palette.Strong);
             });
         });
     }
 
     private static void Transactions(IContainer container, IReadOnlyList<CashbookRow> rows, PdfColorPalette palette)
     {
-        container.EnsureSpace(118).Column(col =>
+        container.EnsureSpace(PdfLayoutPolicy.FinancialTableSectionMinimumHeight).Column(col =>
         {
             SectionTitle(col, AppText.T("FinancialTransactions"), palette);
             if (rows.Count == 0) return;
@@ -204,7 +204,7 @@ public sealed class FinancialYearReportService
             .ToList();
         if (groups.Count == 0) return;
 
-        container.EnsureSpace(92).Column(col =>
+        container.EnsureSpace(PdfLayoutPolicy.FinancialCompactBlockMinimumHeight).Column(col =>
         {
             SectionTitle(col, AppText.T("FinancialExpensesByCategory"), palette);
             // The category value is turned into a text key by name, so every category needs a
@@ -246,7 +246,7 @@ public sealed class FinancialYearReportService
     private static void Receivables(IContainer container, IReadOnlyList<OpenReceivableAtDate> receivables, string currency, int year, PdfColorPalette palette)
     {
         var renderRows = BuildReceivableRenderRows(receivables);
-        container.EnsureSpace(78).Column(col =>
+        container.EnsureSpace(PdfLayoutPolicy.FinancialSectionMinimumHeight).Column(col =>
         {
             SectionTitle(col, AppText.Format("FinancialReceivablesAt", year), palette);
             if (renderRows.Count == 0)
@@ -256,7 +256,7 @@ public sealed class FinancialYearReportService
             }
             col.Item().Table(table =>
             {
-                table.ColumnsDefinition(c => { c.ConstantColumn(95); c.RelativeColumn(1); c.ConstantColumn(128); });
+                table.ColumnsDefinition(c => { c.ConstantColumn(95); c.RelativeColumn(1); c.ConstantColumn(PdfLayoutPolicy.FinancialReportAmountColumnWidth); });
                 table.Header(header =>
                 {
                     HeaderCell(header.Cell(), AppText.T("InvoiceNo"), palette);
@@ -286,7 +286,7 @@ public sealed class FinancialYearReportService
     private static void FinancialPosition(IContainer container, FinancialYearClosing closing, string currency, int year, PdfColorPalette palette)
     {
         var renderRows = BuildFinancialPositionRenderRows(closing);
-        container.EnsureSpace(78).Column(col =>
+        container.EnsureSpace(PdfLayoutPolicy.FinancialSectionMinimumHeight).Column(col =>
         {
             SectionTitle(col, AppText.Format("FinancialPositionAt", year), palette);
             if (renderRows.Count == 0)
@@ -337,7 +337,7 @@ public sealed class FinancialYearReportService
             .ToList();
         if (entries.Count == 0) return;
 
-        container.EnsureSpace(118).Column(col =>
+        container.EnsureSpace(PdfLayoutPolicy.FinancialTableSectionMinimumHeight).Column(col =>
         {
             SectionTitle(col, AppText.T("FinancialAttachmentIndex"), palette);
             col.Item().Table(table =>
@@ -396,7 +396,7 @@ public sealed class FinancialYearReportService
         container.PreventPageBreak().PaddingVertical(2).Row(row =>
         {
             row.RelativeItem().Text(label);
-            row.ConstantItem(128).AlignRight().Text(Money(value, currency));
+            row.ConstantItem(PdfLayoutPolicy.FinancialReportAmountColumnWidth).AlignRight().Text(Money(value, currency));
         });
     }
 

@@ -84,7 +84,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
                 // multi-page tables, and the closing summary plus trailing block
                 // after the last position.
                 page.Content()
-                    .PaddingTop(20)
+                    .PaddingTop(PdfLayoutPolicy.PageTopMargin)
                     .Dynamic(new PdfPositionsPaginationComponent<PdfPositionPart<InvoiceLine>>(
                         PdfPositionParts.Expand(orderedLines, line => line.Description),
                         composeFirstPagePrefix: c => FirstPagePrefix(c, company, invoice, title, palette, copyAsOf),
@@ -116,10 +116,10 @@ public sealed class InvoicePdfService(LocalizationService texts)
     {
         // Fixed height of 250 so the recipient layer, drawn over the header at the configured
         // address position, has a stable area regardless of header content.
-        container.Height(250).Layers(layers =>
+        container.Height(PdfLayoutPolicy.FirstPageTopBlockHeight).Layers(layers =>
         {
             layers.PrimaryLayer()
-                .PaddingHorizontal(28)
+                .PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin)
                 .Element(c => Header(c, company, invoice, title, palette, copyAsOf));
 
             layers.Layer()
@@ -133,14 +133,14 @@ public sealed class InvoicePdfService(LocalizationService texts)
     private void Header(IContainer container, CompanyProfile company, Invoice invoice, string title,
         PdfColorPalette palette, DateOnly? copyAsOf)
     {
-        container.Height(78).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
+        container.Height(PdfLayoutPolicy.FirstPageHeaderHeight).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
         {
             row.RelativeItem().Row(brand =>
             {
                 var logo = DecodeLogo(company);
                 if (logo != null)
                 {
-                    brand.ConstantItem(102).Height(34).Image(logo).FitArea();
+                    brand.ConstantItem(PdfLayoutPolicy.LogoWidth).Height(PdfLayoutPolicy.LogoHeight).Image(logo).FitArea();
                     brand.RelativeItem().PaddingLeft(8).Element(c => CompanyIdentity(c, company, invoice, palette));
                     return;
                 }
@@ -150,7 +150,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
 
             // ScaleToFit shrinks the title column as a whole when long titles or optional lines
             // would not fit the fixed 78-point header.
-            row.ConstantItem(240).AlignRight().ScaleToFit().Column(col =>
+            row.ConstantItem(PdfLayoutPolicy.InvoiceTitleWidth).AlignRight().ScaleToFit().Column(col =>
             {
                 col.Item().Element(c => PdfLayoutPolicy.DocumentTitle(
                     c,
@@ -219,7 +219,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
 
     private void PositionHeader(IContainer container, CustomerLanguage lang, bool isVatLiable, PdfColorPalette palette)
     {
-        container.PaddingHorizontal(28).Table(table =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Table(table =>
         {
             PositionColumns(table, isVatLiable);
             HeaderCell(table.Cell(), "Pos.", palette);
@@ -249,7 +249,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
         // are still emitted, because the table must receive exactly one cell per column.
         if (part.IsContinuation)
         {
-            container.PaddingHorizontal(28).Table(table =>
+            container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Table(table =>
             {
                 PositionColumns(table, isVatLiable);
                 BodyCell(table.Cell(), string.Empty);
@@ -277,7 +277,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
             return;
         }
 
-        container.PaddingHorizontal(28).Table(table =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Table(table =>
         {
             PositionColumns(table, isVatLiable);
 
@@ -334,14 +334,14 @@ public sealed class InvoicePdfService(LocalizationService texts)
             cols.ConstantColumn(32);  // Pos.
             cols.RelativeColumn(4);   // Beschreibung
             cols.ConstantColumn(55);  // Menge
-            cols.ConstantColumn(48);  // Einheit
-            cols.ConstantColumn(92);  // Preis
+            cols.ConstantColumn(PdfLayoutPolicy.PositionUnitColumnWidth);  // Einheit
+            cols.ConstantColumn(PdfLayoutPolicy.PositionUnitPriceColumnWidth);  // Preis
             if (isVatLiable)
             {
                 cols.ConstantColumn(54);  // MwSt.
             }
 
-            cols.ConstantColumn(100); // Total
+            cols.ConstantColumn(PdfLayoutPolicy.PositionTotalAmountColumnWidth); // Total
         });
     }
 
@@ -427,7 +427,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
                 .PaddingVertical(5).PaddingLeft(8).PaddingRight(8).Row(row =>
                 {
                     row.RelativeItem().Text(_texts.T(l, "Total")).FontSize(12).Bold().FontColor(palette.Strong);
-                    row.ConstantItem(135).AlignRight().Text(Money(InvoiceAmount(invoice), invoice.Currency)).FontSize(12).Bold()
+                    row.ConstantItem(PdfLayoutPolicy.SummaryAmountColumnWidth).AlignRight().Text(Money(InvoiceAmount(invoice), invoice.Currency)).FontSize(12).Bold()
                         .FontColor(palette.Strong);
                 });
 
@@ -458,7 +458,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
         bool hasAkontoOverview,
         PdfColorPalette palette)
     {
-        container.PaddingHorizontal(28).Column(col =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Column(col =>
         {
             if (hasAkontoOverview)
             {
@@ -478,7 +478,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
         Invoice invoice,
         InvoiceQrPaymentData payment)
     {
-        container.PaddingHorizontal(28).PaddingTop(16).ShowEntire()
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).PaddingTop(16).ShowEntire()
             .Element(c => FooterNote(c, company, invoice, payment));
     }
 
@@ -564,7 +564,7 @@ public sealed class InvoicePdfService(LocalizationService texts)
         c.PaddingVertical(4).PaddingLeft(8).PaddingRight(5).Row(row =>
         {
             row.RelativeItem().Text(label);
-            row.ConstantItem(135).AlignRight().Text(value).SemiBold();
+            row.ConstantItem(PdfLayoutPolicy.SummaryAmountColumnWidth).AlignRight().Text(value).SemiBold();
         });
     }
 

@@ -63,7 +63,7 @@ public sealed class QuotePdfService
                 // The dynamic component paginates the lines. The prefix goes on the first page,
                 // the column header repeats, and each expanded line part is one row, followed by
                 // the summary and the trailing block.
-                page.Content().PaddingTop(20).Dynamic(
+                page.Content().PaddingTop(PdfLayoutPolicy.PageTopMargin).Dynamic(
                     new PdfPositionsPaginationComponent<PdfPositionPart<QuoteLine>>(
                         PdfPositionParts.Expand(orderedLines, static line => line.Description),
                         c => FirstPagePrefix(c, company, quote, title, palette),
@@ -117,9 +117,9 @@ public sealed class QuotePdfService
                 page.Size(PageSizes.A4);
                 page.Margin(0);
                 page.DefaultTextStyle(x => x.FontSize(9).FontFamily("Arial"));
-                page.Content().PaddingTop(20).Column(column =>
+                page.Content().PaddingTop(PdfLayoutPolicy.PageTopMargin).Column(column =>
                 {
-                    column.Item().PaddingHorizontal(28).Element(c => TermsDocumentHeader(c, company, language, documentTitle, palette));
+                    column.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Element(c => TermsDocumentHeader(c, company, language, documentTitle, palette));
                     column.Item().Height(14);
                     // The standalone terms document passes false for includeHeading because the
                     // page header already shows the title.
@@ -144,14 +144,14 @@ public sealed class QuotePdfService
         string title,
         PdfColorPalette palette)
     {
-        container.Height(78).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
+        container.Height(PdfLayoutPolicy.FirstPageHeaderHeight).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
         {
             row.RelativeItem().Row(brand =>
             {
                 var logo = DecodeLogo(company);
                 if (logo != null)
                 {
-                    brand.ConstantItem(102).Height(34).Image(logo).FitArea();
+                    brand.ConstantItem(PdfLayoutPolicy.LogoWidth).Height(PdfLayoutPolicy.LogoHeight).Image(logo).FitArea();
                     brand.RelativeItem().PaddingLeft(8).Element(c => TermsCompanyIdentity(c, company, palette));
                     return;
                 }
@@ -159,7 +159,7 @@ public sealed class QuotePdfService
                 brand.RelativeItem().Element(c => TermsCompanyIdentity(c, company, palette));
             });
 
-            row.ConstantItem(240).AlignRight().ScaleToFit().Column(col =>
+            row.ConstantItem(PdfLayoutPolicy.QuoteTitleWidth).AlignRight().ScaleToFit().Column(col =>
             {
                 col.Item().Element(c => PdfLayoutPolicy.DocumentTitle(
                     c,
@@ -204,9 +204,9 @@ public sealed class QuotePdfService
             // The fixed 250-point height reserves room for the header. The address layer is
             // positioned independently, presumably for window envelopes, so it must fit inside
             // this band.
-            col.Item().Height(250).Layers(layers =>
+            col.Item().Height(PdfLayoutPolicy.FirstPageTopBlockHeight).Layers(layers =>
             {
-                layers.PrimaryLayer().PaddingHorizontal(28).Element(c => Header(c, company, quote, title, palette));
+                layers.PrimaryLayer().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Element(c => Header(c, company, quote, title, palette));
                 layers.Layer().Element(c => PdfLayoutPolicy.RecipientAddress(
                     c,
                     company.RecipientAddressPosition,
@@ -215,7 +215,7 @@ public sealed class QuotePdfService
             if (!string.IsNullOrWhiteSpace(quote.Title) || !string.IsNullOrWhiteSpace(quote.Notes))
             {
                 // ShowEntire keeps the title and notes together on one page.
-                col.Item().PaddingHorizontal(28).ShowEntire().Element(c => IntroBlock(c, quote, palette));
+                col.Item().PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).ShowEntire().Element(c => IntroBlock(c, quote, palette));
             }
             col.Item().Height(18);
         });
@@ -223,14 +223,14 @@ public sealed class QuotePdfService
 
     private void Header(IContainer container, CompanyProfile company, Quote quote, string title, PdfColorPalette palette)
     {
-        container.Height(78).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
+        container.Height(PdfLayoutPolicy.FirstPageHeaderHeight).BorderBottom(1).BorderColor(Colors.Grey.Lighten3).PaddingBottom(8).Row(row =>
         {
             row.RelativeItem().Row(brand =>
             {
                 var logo = DecodeLogo(company);
                 if (logo != null)
                 {
-                    brand.ConstantItem(102).Height(34).Image(logo).FitArea();
+                    brand.ConstantItem(PdfLayoutPolicy.LogoWidth).Height(PdfLayoutPolicy.LogoHeight).Image(logo).FitArea();
                     brand.RelativeItem().PaddingLeft(8).Element(c => CompanyIdentity(c, company, quote, palette));
                     return;
                 }
@@ -238,7 +238,7 @@ public sealed class QuotePdfService
                 brand.RelativeItem().Element(c => CompanyIdentity(c, company, quote, palette));
             });
 
-            row.ConstantItem(240).AlignRight().ScaleToFit().Column(col =>
+            row.ConstantItem(PdfLayoutPolicy.QuoteTitleWidth).AlignRight().ScaleToFit().Column(col =>
             {
                 col.Item().Element(c => PdfLayoutPolicy.DocumentTitle(
                     c,
@@ -316,7 +316,7 @@ public sealed class QuotePdfService
         bool isVatLiable,
         PdfColorPalette palette)
     {
-        container.PaddingHorizontal(28).Table(table =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Table(table =>
         {
             PositionColumns(table, isVatLiable);
             HeaderCell(table.Cell(), "Pos.", palette);
@@ -347,7 +347,7 @@ public sealed class QuotePdfService
         // layout with empty cells so that the grid lines stay continuous across pages.
         if (part.IsContinuation)
         {
-            container.PaddingHorizontal(28).Table(table =>
+            container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Table(table =>
             {
                 PositionColumns(table, isVatLiable);
                 BodyCell(table.Cell(), string.Empty);
@@ -367,7 +367,7 @@ public sealed class QuotePdfService
             return;
         }
 
-        container.PaddingHorizontal(28).Table(table =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).Table(table =>
         {
             PositionColumns(table, isVatLiable);
             BodyCell(table.Cell(), line.Position.ToString());
@@ -420,14 +420,14 @@ public sealed class QuotePdfService
             cols.ConstantColumn(32);
             cols.RelativeColumn(4);
             cols.ConstantColumn(55);
-            cols.ConstantColumn(48);
-            cols.ConstantColumn(92);
+            cols.ConstantColumn(PdfLayoutPolicy.PositionUnitColumnWidth);
+            cols.ConstantColumn(PdfLayoutPolicy.PositionUnitPriceColumnWidth);
             if (isVatLiable)
             {
                 cols.ConstantColumn(54);
             }
 
-            cols.ConstantColumn(100);
+            cols.ConstantColumn(PdfLayoutPolicy.PositionTotalAmountColumnWidth);
         });
     }
 
@@ -462,14 +462,14 @@ public sealed class QuotePdfService
                 .PaddingVertical(8).PaddingLeft(8).PaddingRight(5).Row(row =>
                 {
                     row.RelativeItem().Text(_texts.T(lang, "Total")).Bold().FontSize(12).FontColor(palette.Strong);
-                    row.ConstantItem(135).AlignRight().Text(Money(quote.TotalGross, quote.Currency)).Bold().FontSize(12).FontColor(palette.Strong);
+                    row.ConstantItem(PdfLayoutPolicy.SummaryAmountColumnWidth).AlignRight().Text(Money(quote.TotalGross, quote.Currency)).Bold().FontSize(12).FontColor(palette.Strong);
                 });
         });
     }
 
     private void ClosingSummary(IContainer container, Quote quote, PdfColorPalette palette)
     {
-        container.PaddingHorizontal(28).PaddingTop(10).ShowEntire().Element(c =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).PaddingTop(10).ShowEntire().Element(c =>
             Summary(c, quote, quote.VatApplied, palette));
     }
 
@@ -532,7 +532,7 @@ public sealed class QuotePdfService
             page.Size(PageSizes.A4);
             page.Margin(0);
             page.DefaultTextStyle(x => x.FontSize(9).FontFamily("Arial"));
-            page.Content().PaddingTop(20).Column(column =>
+            page.Content().PaddingTop(PdfLayoutPolicy.PageTopMargin).Column(column =>
             {
                 for (var i = 0; i < groups.Count; i++)
                 {
@@ -629,7 +629,7 @@ public sealed class QuotePdfService
             : chunks[0].Role == QuoteTermsPdfRole.ClauseHeading ? 8f
             : chunks[0].IsBlockStart ? 4f
             : 1.5f;
-        container.PaddingHorizontal(28).PaddingTop(startSpacing).ShowEntire().Column(column =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).PaddingTop(startSpacing).ShowEntire().Column(column =>
         {
             if (includeHeading)
             {
@@ -696,7 +696,7 @@ public sealed class QuotePdfService
         Quote quote,
         PdfColorPalette palette,
         bool includesTerms) =>
-        container.PaddingHorizontal(28).PaddingTop(18).Element(c =>
+        container.PaddingHorizontal(PdfLayoutPolicy.PageHorizontalMargin).PaddingTop(18).Element(c =>
             FinalAcceptanceBlock(c, company, quote, palette, includesTerms));
 
     private void FinalAcceptanceBlock(
@@ -856,7 +856,7 @@ public sealed class QuotePdfService
         container.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(4).PaddingLeft(8).PaddingRight(5).Row(row =>
         {
             row.RelativeItem().Text(label);
-            row.ConstantItem(135).AlignRight().Text(value).SemiBold();
+            row.ConstantItem(PdfLayoutPolicy.SummaryAmountColumnWidth).AlignRight().Text(value).SemiBold();
         });
     }
 

@@ -133,11 +133,11 @@ internal static class Camt054MapperV02
 				? Camt054MappingHelpers.SerializeFragment(
 					entry,
 					"Ntry",
-					"urn:iso:std:iso:20022:tech:xsd:camt.054.001.02")
+					Camt054SchemaNamespaces.V02)
 				: Camt054MappingHelpers.SerializeFragment(
 					transaction,
 					"TxDtls",
-					"urn:iso:std:iso:20022:tech:xsd:camt.054.001.02"),
+					Camt054SchemaNamespaces.V02),
 		};
 	}
 }

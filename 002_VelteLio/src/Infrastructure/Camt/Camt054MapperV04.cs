@@ -155,11 +155,11 @@ internal static class Camt054MapperV04
 				? Camt054MappingHelpers.SerializeFragment(
 					entry,
 					"Ntry",
-					"urn:iso:std:iso:20022:tech:xsd:camt.054.001.04")
+					Camt054SchemaNamespaces.V04)
 				: Camt054MappingHelpers.SerializeFragment(
 					transaction,
 					"TxDtls",
-					"urn:iso:std:iso:20022:tech:xsd:camt.054.001.04"),
+					Camt054SchemaNamespaces.V04),
 		};
 
 		// Charge records are filled in after the object is built because the lists are properties

@@ -26,11 +26,11 @@ internal sealed class Camt054SchemaDeserializer
         // same unsupported-file error that the user sees.
         return schemaNamespace switch
         {
-            "urn:iso:std:iso:20022:tech:xsd:camt.054.001.02" => Camt054MapperV02.Map(
+            Camt054SchemaNamespaces.V02 => Camt054MapperV02.Map(
                 Deserialize<Generated.V02.Document>(filePath, V02Serializer)),
-            "urn:iso:std:iso:20022:tech:xsd:camt.054.001.04" => Camt054MapperV04.Map(
+            Camt054SchemaNamespaces.V04 => Camt054MapperV04.Map(
                 Deserialize<Generated.V04.Document>(filePath, V04Serializer)),
-            "urn:iso:std:iso:20022:tech:xsd:camt.054.001.08" => Camt054MapperV08.Map(
+            Camt054SchemaNamespaces.V08 => Camt054MapperV08.Map(
                 Deserialize<Generated.V08.Document>(filePath, V08Serializer)),
             _ => throw new InvalidOperationException(AppText.T("ErrorCamt054UnsupportedFile"))
         };

@@ -341,7 +341,7 @@ INSERT OR IGNORE INTO financial_year_closings(year, status, notes)
 VALUES($year, $status, NULL);
 """;
         c.Parameters.AddValue("$year", DemoYear);
-        c.Parameters.AddValue("$status", 0);
+        c.Parameters.AddValue("$status", (int)FinancialYearStatus.Open);
         // The year audit row is written only when the closing row was actually inserted. The
         // positions below are inserted on every run regardless.
         if (c.ExecuteNonQuery() > 0)
@@ -391,7 +391,7 @@ VALUES($entity, $entity_id, $action, $details);
 """;
         c.Parameters.AddValue("$entity", entity);
         c.Parameters.AddValue("$entity_id", entityId);
-        c.Parameters.AddValue("$action", "DemoSeeded");
+        c.Parameters.AddValue("$action", DemoDataMarkers.SeededAuditAction);
         c.Parameters.AddValue("$details", details);
         c.ExecuteNonQuery();
     }

@@ -143,7 +143,7 @@ FROM financial_entries f
 WHERE substr(f.entry_date,1,4)=$year
 ORDER BY f.entry_date,f.id;";
                 cmd.AddValue("$year", year.ToString("0000"));
-                cmd.AddValue("$demo_action", "DemoSeeded");
+                cmd.AddValue("$demo_action", DemoDataMarkers.SeededAuditAction);
                 using var r = cmd.ExecuteReader();
                 while (r.Read())
                 {
@@ -780,7 +780,7 @@ FROM financial_year_positions p
 WHERE p.year=$year
 ORDER BY p.position_type,p.id;";
                 cmd.AddValue("$year", year);
-                cmd.AddValue("$demo_action", "DemoSeeded");
+                cmd.AddValue("$demo_action", DemoDataMarkers.SeededAuditAction);
                 using var r = cmd.ExecuteReader();
                 while (r.Read()) closing.Positions.Add(MapYearPosition(r));
             }
@@ -827,7 +827,7 @@ ON CONFLICT(year) DO UPDATE SET notes=$notes,updated_at=CURRENT_TIMESTAMP;";
 WHERE entity='FinancialYearPosition'
   AND action=$action
   AND entity_id IN (SELECT id FROM financial_year_positions WHERE year=$year);";
-                cmd.AddValue("$action", "DemoSeeded");
+                cmd.AddValue("$action", DemoDataMarkers.SeededAuditAction);
                 cmd.AddValue("$year", closing.Year);
                 cmd.ExecuteNonQuery();
             }
@@ -1092,7 +1092,7 @@ ORDER BY created_at,id;";
             return new FinancialYearClosing
             {
                 Year = r.GetInt32(r.GetOrdinal("year")),
-                Status = r.GetInt32(r.GetOrdinal("status")) == 1 ? FinancialYearStatus.Closed : FinancialYearStatus.Open,
+                Status = r.GetInt32(r.GetOrdinal("status")) == (int)FinancialYearStatus.Closed ? FinancialYearStatus.Closed : FinancialYearStatus.Open,
                 ClosedAt = DbUtils.GetNullableDateTime(r, "closed_at"),
                 Notes = DbUtils.GetNullableString(r, "notes"),
                 CreatedAt = DateTime.Parse(r.GetString(r.GetOrdinal("created_at"))),
@@ -1124,7 +1124,7 @@ ORDER BY created_at,id;";
             cmd.CommandText = "INSERT INTO audit_log(entity,entity_id,action,details) VALUES($entity,$entity_id,$action,$details);";
             cmd.AddValue("$entity", entity);
             cmd.AddValue("$entity_id", entityId);
-            cmd.AddValue("$action", "DemoSeeded");
+            cmd.AddValue("$action", DemoDataMarkers.SeededAuditAction);
             cmd.AddValue("$details", details);
             cmd.ExecuteNonQuery();
         }
