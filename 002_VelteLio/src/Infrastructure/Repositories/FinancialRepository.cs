@@ -220,7 +220,7 @@ ORDER BY f.entry_date,f.id;";
             con.Open();
             using var tx = con.BeginTransaction();
 
-            // FIN-02: a closed fiscal year accepts no change of ANY kind — neither a
+            // A closed fiscal year accepts no change of ANY kind — neither a
             // new booking nor a correction of an old one.  For an existing row the
             // governing date is the row's CURRENT date too, so an edit cannot slip out
             // by MOVING it: e.g. setting an FY-2026 booking to 2027-01-02 while 2026 is
@@ -351,7 +351,7 @@ VALUES($entry,$rate,$net,$vat,$gross);";
             {
                 var entry = item.Entry;
 
-                // FIN-02: a batch positions every entry by its own `EntryDate`, so each
+                // A batch positions every entry by its own `EntryDate`, so each
                 // date is guarded rather than hoisting the call above the loop.
                 FinancialPeriodGuard.EnsureOpen(con, tx, entry.EntryDate);
 
@@ -509,7 +509,7 @@ LIMIT 1;";
             con.Open();
             using var tx = con.BeginTransaction();
 
-            // FIN-02: attaching is no exception — a closed year may not acquire new
+            // Attaching is no exception — a closed year may not acquire new
             // evidence either.
             var entryDate = ReadEntryDate(con, tx, financialEntryId)
                 ?? throw new InvalidOperationException(AppText.T("ErrorFinancialEntryNotFound"));
@@ -708,7 +708,7 @@ FROM invoices i
 JOIN customers c ON c.id=i.customer_id
 WHERE i.invoice_date <= $date
   AND i.status <> $draft
-  -- FIN-02: an invoice cancelled after the reporting date was still open on that date.
+  -- An invoice cancelled after the reporting date was still open on that date.
   -- Cancellations of earlier versions have no date and keep counting as before the date.
   AND (i.status <> $cancelled OR (i.cancelled_at IS NOT NULL AND substr(i.cancelled_at,1,10) > $date))
   AND i.total_gross > 0
@@ -800,7 +800,7 @@ ORDER BY p.position_type,p.id;";
             con.Open();
             using var tx = con.BeginTransaction();
 
-            // FIN-02: an already closed year's closing and positions must not change;
+            // An already closed year's closing and positions must not change;
             // this check holds for every caller, not only the UI.
             if (FinancialPeriodGuard.IsClosed(con, tx, closing.Year))
                 throw new InvalidOperationException(

@@ -74,7 +74,7 @@ public sealed class UpdateCheckService
     /// <summary>
     /// Fetches the feed of the current major line and reports whether it carries a newer
     /// version. A transport failure, an unexpected status or an unusable feed is
-    /// <see cref="UpdateMessages.CheckFailed"/>.
+    /// <see cref="UpdateCheckStatus.Failed"/>.
     /// </summary>
     public async Task<UpdateCheckResult> CheckAsync(string currentVersionText, CancellationToken cancellationToken = default)
     {
@@ -105,7 +105,7 @@ public sealed class UpdateCheckService
         catch (Exception ex) when (IsUnreachable(ex, cancellationToken))
         {
             // Cancellation by the caller is not caught here and still propagates; only a timeout
-            // or transport error becomes CheckFailed.
+            // or transport error becomes UpdateCheckStatus.Failed.
             return new UpdateCheckResult(current, UpdateCheckStatus.Failed, null, null, ex.Message);
         }
         catch (Exception ex) when (ex is JsonException or IOException or FormatException or InvalidDataException)
@@ -171,7 +171,7 @@ public sealed class UpdateCheckService
         }
 
         // Any status other than 404 and success throws HttpRequestException, which IsUnreachable
-        // turns into CheckFailed.
+        // turns into UpdateCheckStatus.Failed.
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
     }
