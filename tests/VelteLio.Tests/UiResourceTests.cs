@@ -98,7 +98,7 @@ public sealed class UiResourceTests
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "VelteLio.sln")))
             root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("VelteLio.sln");
-        return new[] { "001_VelteLioWpf/src", "002_VelteLio/src" }
+        return new[] { "VelteLio.Wpf/src", "VelteLio/src" }
             .SelectMany(dir => Directory.EnumerateFiles(Path.Combine(root, dir), "*.cs", SearchOption.AllDirectories))
             .Select(file => (file, Regex.Replace(File.ReadAllText(file), @"^\s*//.*$", "", RegexOptions.Multiline)));
     }

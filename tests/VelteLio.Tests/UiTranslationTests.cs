@@ -25,7 +25,7 @@ public sealed class UiTranslationTests
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "VelteLio.sln")))
             root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("VelteLio.sln");
-        return XDocument.Load(Path.Combine(root, "002_VelteLio/src/Resources", fileName)).Root!.Elements("data")
+        return XDocument.Load(Path.Combine(root, "VelteLio/src/Resources", fileName)).Root!.Elements("data")
             .ToDictionary(d => (string)d.Attribute("name")!, d => (string?)d.Element("value") ?? "", StringComparer.Ordinal);
     }
 }
