@@ -45,6 +45,28 @@ public sealed class QuoteInvoiceJobsTests
     }
 
     [Fact]
+    public void A_new_quote_or_invoice_whose_line_insert_rolled_back_is_stored_when_saved_again()
+    {
+        using var s = new TestServices();
+        s.SetUpCompany();
+        var customer = s.AddCustomer();
+        var quote = s.QuoteService.CreateDraft(customer.Id);
+        quote.Lines.Add(new QuoteLine { Position = 1, ProductId = 4242, Text = "Arbeit", Quantity = 1m, UnitPrice = 100m, VatRate = 8.1m });
+        var invoice = s.InvoiceService.CreateDraft(customer.Id);
+        invoice.Lines.Add(new InvoiceLine { Position = 1, ProductId = 4242, Text = "Arbeit", Quantity = 1m, UnitPrice = 100m, VatRate = 8.1m });
+        Assert.ThrowsAny<Exception>(() => s.QuoteService.Save(quote));
+        Assert.ThrowsAny<Exception>(() => s.InvoiceService.Save(invoice));
+
+        quote.Lines[0].ProductId = null;
+        invoice.Lines[0].ProductId = null;
+        s.QuoteService.Save(quote);
+        s.InvoiceService.Save(invoice);
+
+        Assert.Single(s.Quotes.GetById(quote.Id)!.Lines);
+        Assert.Single(s.Invoices.GetById(invoice.Id)!.Lines);
+    }
+
+    [Fact]
     public void Accepted_quote_becomes_one_standard_invoice()
     {
         using var s = new TestServices();

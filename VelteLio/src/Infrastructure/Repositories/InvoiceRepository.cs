@@ -193,7 +193,9 @@ ORDER BY i.invoice_date ASC, i.id ASC
         using var con = _factory.CreateConnection();
         con.Open();
         using var tx = con.BeginTransaction();
-        SaveInTransaction(con, tx, invoice);
+        // A new invoice whose save rolls back is set back to id 0, so a retry inserts it again.
+        try { SaveInTransaction(con, tx, invoice); }
+        catch { if (isNew) invoice.Id = 0; throw; }
         tx.Commit();
         _audit.Add("Invoice", invoice.Id, isNew ? "Created" : "Updated", invoice.InvoiceNo);
         return invoice.Id;

@@ -55,12 +55,12 @@ public sealed class QuoteRepository : IQuoteRepository
         if (isInsert) cmd.CommandText = "INSERT INTO quotes(quote_no,customer_id,quote_date,valid_until,status,language,currency,vat_applied,title,notes,overall_discount_type,overall_discount_percent,overall_discount_amount,overall_discount_applied,subtotal_net,vat_amount,total_gross,converted_invoice_id)\r\nVALUES($quote_no,$customer_id,$quote_date,$valid_until,$status,$language,$currency,$vat_applied,$title,$notes,$overall_discount_type,$overall_discount_percent,$overall_discount_amount,$overall_discount_applied,$subtotal_net,$vat_amount,$total_gross,$converted_invoice_id);\r\nSELECT last_insert_rowid();";
         else { cmd.CommandText = "UPDATE quotes SET quote_no=$quote_no,customer_id=$customer_id,quote_date=$quote_date,valid_until=$valid_until,status=$status,\r\nlanguage=$language,currency=$currency,vat_applied=$vat_applied,title=$title,notes=$notes,overall_discount_type=$overall_discount_type,\r\noverall_discount_percent=$overall_discount_percent,overall_discount_amount=$overall_discount_amount,overall_discount_applied=$overall_discount_applied,\r\nsubtotal_net=$subtotal_net,vat_amount=$vat_amount,total_gross=$total_gross,\r\nconverted_invoice_id=$converted_invoice_id,updated_at=CURRENT_TIMESTAMP\r\nWHERE id=$id;\r\nSELECT $id;"; cmd.Parameters.AddValue("$id", quote.Id); }
         AddQuoteParameters(cmd, quote);
+        int id;
         try
         {
-            // After an insert this assigns the new rowid back onto the passed quote, so the
-            // caller's object carries the id even if a later step fails and the transaction rolls
-            // back.
-            quote.Id = Convert.ToInt32(cmd.ExecuteScalar());
+            // The new rowid is assigned to the passed quote only after the commit, so a save that
+            // rolls back leaves a new quote at id 0 and a retry inserts it again.
+            id = Convert.ToInt32(cmd.ExecuteScalar());
         }
         catch (SqliteException ex) when(ex.SqliteErrorCode == 19)
         {
@@ -72,21 +72,21 @@ public sealed class QuoteRepository : IQuoteRepository
         }
         // Lines are replaced wholesale: delete all, then re-insert in Position order. Line ids
         // therefore change on every save.
-        using var d=con.CreateCommand();d.Transaction=tx;d.CommandText="DELETE FROM quote_lines WHERE quote_id=$id";d.Parameters.AddValue("$id",quote.Id);d.ExecuteNonQuery();
+        using var d=con.CreateCommand();d.Transaction=tx;d.CommandText="DELETE FROM quote_lines WHERE quote_id=$id";d.Parameters.AddValue("$id",id);d.ExecuteNonQuery();
         foreach (var line in quote.Lines.OrderBy(l => l.Position))
         {
             using var c = con.CreateCommand(); c.Transaction = tx;
             c.CommandText =
 "INSERT INTO quote_lines(quote_id,product_id,position,line_type,item_no,text,description,quantity,unit,unit_price,discount_type,discount_percent,discount_amount,vat_rate,line_net,line_vat,line_gross)\r\nVALUES($quote_id,$product_id,$position,$line_type,$item_no,$text,$description,$quantity,$unit,$unit_price,$discount_type,$discount_percent,$discount_amount,$vat_rate,$line_net,$line_vat,$line_gross)";
 
-            c.Parameters.AddValue("$quote_id", quote.Id); c.Parameters.AddValue("$product_id", line.ProductId); c.Parameters.AddValue("$position", line.Position);
+            c.Parameters.AddValue("$quote_id", id); c.Parameters.AddValue("$product_id", line.ProductId); c.Parameters.AddValue("$position", line.Position);
             c.Parameters.AddValue("$line_type", (int)line.LineType); c.Parameters.AddValue("$item_no", line.ItemNo); c.Parameters.AddValue("$text", line.Text); c.Parameters.AddValue("$description", line.Description);
             c.Parameters.AddValue("$quantity", line.Quantity); c.Parameters.AddValue("$unit", line.Unit); c.Parameters.AddValue("$unit_price", line.UnitPrice); c.Parameters.AddValue("$discount_type", (int)line.DiscountMode);
             c.Parameters.AddValue("$discount_percent", line.DiscountPercent); c.Parameters.AddValue("$discount_amount", line.DiscountAmount); c.Parameters.AddValue("$vat_rate", line.VatRate); c.Parameters.AddValue("$line_net", line.LineNet); c.Parameters.AddValue("$line_vat", line.LineVat); c.Parameters.AddValue("$line_gross", line.LineGross);
             c.ExecuteNonQuery();
         }
         // The audit entry is written only after commit, so a failed save leaves no audit record.
-        tx.Commit(); _audit.Add("Quote", quote.Id, isInsert ? "Created" : "Updated", quote.QuoteNo); return quote.Id;
+        tx.Commit(); quote.Id = id; _audit.Add("Quote", quote.Id, isInsert ? "Created" : "Updated", quote.QuoteNo); return quote.Id;
     }
     public void Delete(int id)
     {
