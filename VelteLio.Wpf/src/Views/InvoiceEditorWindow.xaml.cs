@@ -915,11 +915,12 @@ public partial class InvoiceEditorWindow : Window
 
     /// <summary>
     /// Read-only invoices report success without saving, so Save and Ctrl+Enter just close the
-    /// window. Customer, number and at least one line are required.
+    /// window; a financially locked one saves when its notes, which stay editable, were changed.
+    /// Customer, number and at least one line are required.
     /// </summary>
     private bool TrySaveInvoice()
     {
-        if (_financialReadOnly) return true;
+        if (_financialReadOnly && (_fullReadOnly || NotesBox.Text == (_invoice.Notes ?? string.Empty))) return true;
         if (!CommitLineEdits())
         {
             WindowHelpers.Warning(this, UiText.T("InvalidNumberInLines"), UiText.T("Validation"));
@@ -946,7 +947,7 @@ public partial class InvoiceEditorWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (_financialReadOnly)
+        if (_fullReadOnly)
         {
             Close();
             return;
@@ -1008,7 +1009,7 @@ public partial class InvoiceEditorWindow : Window
         EditDescriptionButton.IsEnabled = false;
         RemoveLineButton.IsEnabled = false;
         AiDraftButton.IsEnabled = false;
-        SaveButton.IsEnabled = false;
+        SaveButton.IsEnabled = !_fullReadOnly;
         if (_fullReadOnly)
             NotesBox.IsReadOnly = true;
         UpdatePaymentButtons();
@@ -1059,7 +1060,7 @@ public partial class InvoiceEditorWindow : Window
 
         if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
-            if (_financialReadOnly)
+            if (_fullReadOnly)
             {
                 Close();
             }
